@@ -7,11 +7,14 @@ namespace Valrolor
     {
         static Initializer()
         {
-            // Subscribes only if an Application already exists when this type first initializes;
-            // otherwise this path never loads the dictionaries.
-            if (Application.Current!=null)
+            // The library is usually first used after Application.Startup has fired, so the
+            // dictionaries are merged at once, on the application's thread. Without an Application
+            // there is nothing to merge into.
+            var application=Application.Current;
+            if (application!=null)
             {
-                Application.Current.Startup+=Current_Startup;
+                if (application.Dispatcher.CheckAccess()) Current_Startup(application,null);
+                else application.Dispatcher.InvokeAsync(() => Current_Startup(application,null));
             }
         }
 
@@ -25,6 +28,20 @@ namespace Valrolor
             {
                 Logger.TraceSource.TraceEvent(TraceEventType.Error,0,"[Initializer] Erreur de chargement des ressources : {0}",[ex]);
             }
+        }
+    }
+
+    /// <summary>
+    /// Runs Initializer's static constructor when the assembly is first used. In a host without
+    /// WPF at run time (a test host) that constructor cannot run, and nothing is merged.
+    /// </summary>
+    internal static class InitializerStart
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Start()
+        {
+            try { System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Initializer).TypeHandle); }
+            catch (System.Exception) { }
         }
     }
 }

@@ -109,8 +109,8 @@ public static class VSDeviceManager
                     onConnected(ToConnectStatus(status), null);
                 }
             },
-            disconnectedCallback: onDisconnected,
-            keepAuto: keepAutoConnect);
+            onSessionLost: onDisconnected,
+            autoReconnect: keepAutoConnect);
     }
 
     public static void CancelAutoConnect(VSDeviceParam param)
@@ -171,8 +171,8 @@ public static class VSDeviceManager
                 var connector = DeviceConnector.FromExistingConnection(connectionId);
                 device.Reinitialize(connector);
             },
-            disconnectedCallback: reconnectDisconnectedCallback,
-            keepAuto: option != null && option.AutoReconnect);
+            onSessionLost: reconnectDisconnectedCallback,
+            autoReconnect: option != null && option.AutoReconnect);
     }
 
     public static IReadOnlyList<VSDeviceInfo> Search(VSSearchParam param)

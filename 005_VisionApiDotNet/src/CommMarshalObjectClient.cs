@@ -20,7 +20,7 @@ namespace VisionApiDotNet
         /// <param name="binding">WCFのバインディング.</param>
         /// <param name="remoteAddress">参照するWCFサービスのアドレス情報.</param>
         public CommMarshalObjectClient(object callbackInstance, Binding binding, EndpointAddress remoteAddress)
-            : base(callbackInstance, binding, remoteAddress)
+            : base(new InstanceContext(callbackInstance), binding, remoteAddress)
         {
         }
 

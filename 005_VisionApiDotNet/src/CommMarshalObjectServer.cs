@@ -157,7 +157,7 @@ namespace VisionApiDotNet
         {
             this.CallVisionEngineClient(() =>
             {
-                Comm.AddClientProcessId(processId);
+                Comm.SetClientProcessId(processId);
             });
         }
 
@@ -169,7 +169,7 @@ namespace VisionApiDotNet
         {
             this.CallVisionEngineClient(() =>
             {
-                Comm.SetClientProcessId(processId);
+                Comm.AddClientProcessId(processId);
             });
         }
 

@@ -2,13 +2,6 @@ using System;
 
 namespace VisionApiDotNet
 {
-    public delegate void CommInterprocessValueEventHandler(object sender, CommInterprocessValueChangedEventArgs e);
-    public delegate void CommProcessEventHandler(object sender, CommProcessEventArgs e);
-    public delegate void CommEventHandler(object sender, CommEventArgs e);
-    public delegate void CommControlHandler(object sender, CommControlArgs e);
-
-    public delegate void ConnectionLostEventHandler(object sender, ConnectionLostEventArgs e);
-
     public delegate void VeControllerLogCallBackDelegate(int requestId, CommRequestObject request, CommResponseObject response, bool bStart);
 
     /// <summary>
@@ -57,6 +50,7 @@ namespace VisionApiDotNet
         CommTester,
         APITester,
         Controller,
+        USER_INTERFACE,
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ namespace VsSimulatorDiag.Mode
                 VSDevice device = null;
                 VSConnectStatus connectStatus = VSDeviceManager.Connect(
                     new VSDeviceParam(address),
-                    ref device,
+                    out device,
                     null,
                     new VSConnectOption(false));
 

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Threading;
 using CoreToolKit.Com.OpcUa;
-using CoreToolKit.Com.OpcUa.OpcUaClient;
+using static CoreToolKit.Com.OpcUa.OpcUaClient;
 
 namespace Valrolor.BaseViews.OpcUa;
 

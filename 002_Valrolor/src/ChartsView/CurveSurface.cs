@@ -118,7 +118,7 @@ namespace Valrolor.ChartsView
                 series => series,
                 series => series.GetSamples(owner.UseHistory));
             foreach (var series in activeSeries) series.UpdateLegend(samples[series], owner.StartTime, owner.EndTime);
-            var bands = owner.Layout == CurveLayout.Merged
+            var bands = owner.Layout == CurveLayout.Overlay
                 ? new[] { activeSeries }
                 : activeSeries.GroupBy(BandKey).Select(group => group.ToArray()).ToArray();
             var groupedBands = bands.Select(band => band.GroupBy(AxisKey).Select(group => group.ToArray()).ToArray()).ToArray();

@@ -542,7 +542,7 @@ namespace Valrolor.ChartsView
             double effectiveEndX = ContainerBar.ActualWidth - endPaddingX; // position avant le padding de fin
 
             // Valeur actuelle centrée (indicateur uniquement) — utilise Value pour le décalage de l'Indicator
-            double currentValue = Converters.Scale(
+            double currentValue = CoreToolKit.MathUtilities.Converters.Scale(
                 Math.Clamp(Value, Minimum, Maximum),
                 Minimum, Maximum,
                 effectiveStartX,
@@ -550,7 +550,7 @@ namespace Valrolor.ChartsView
             );
 
             // Limite maximale de la barre (fin totale pour le fond)
-            double maxPosition = Converters.Scale(Maximum, Minimum, Maximum, effectiveStartX, effectiveEndX);
+            double maxPosition = CoreToolKit.MathUtilities.Converters.Scale(Maximum, Minimum, Maximum, effectiveStartX, effectiveEndX);
 
             // ────────────────────
             // Barre complète (fond)

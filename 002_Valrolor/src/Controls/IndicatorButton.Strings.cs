@@ -9,7 +9,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Valrolor.Properties;
-using Valrolor.Themes;
 
 
 namespace Valrolor.Controls

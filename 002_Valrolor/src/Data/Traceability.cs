@@ -130,6 +130,15 @@ namespace Valrolor.Data
 		private int maxRecords = 1000;
 
 		/// <summary>
+		/// Gets or sets the recording interval in Timer mode; a change restarts the timer.
+		/// </summary>
+		public TimeSpan Interval
+		{
+			get { return _interval; }
+			set { _interval = value; ConfigureTimer(); }
+		}
+
+		/// <summary>
 		/// Gets the read-only snapshot of recorded items.
 		/// </summary>
 		public IReadOnlyList<TraceabilityRecord> Values
@@ -237,7 +246,7 @@ namespace Valrolor.Data
 
 			if (CoreToolKit.IO.AccessTools.ValidateDirectory(Path.GetDirectoryName(filePathDest)))
 			{
-				NdjsonWriter.DefaultWriteAll(snapshot, filePathDest, new NdjsonWriteOptions() { JsonSettings = Serializer.JsonSettingsProvider.GetSettings() });
+				NdjsonWriter.DefaultWriteAll(snapshot, filePathDest, new NdjsonWriteOptions() { JsonSettings = Serializer.JsonSettingsProvider?.GetSettings() });
 			}
 			else
 			{
@@ -474,7 +483,7 @@ namespace Valrolor.Data
 
 			// No timer runs unless the interval is positive, so Time mode with a zero interval
 			// records nothing.
-			if (Mode == TraceabilityMode.Time && _interval.TotalMilliseconds > 0)
+			if (Mode == TraceabilityMode.Timer && _interval.TotalMilliseconds > 0)
 			{
 				_timer = new Timer(_interval.TotalMilliseconds);
 				_timer.Elapsed += OnTimerElapsed;

@@ -10,7 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows;
 using System.Windows.Threading;
-using CoreToolKit.Com.OpcUa.OpcUaClient;
+using static CoreToolKit.Com.OpcUa.OpcUaClient;
 using CoreToolKit.Logging;
 using CoreToolKit.Com.OpcUa.Resources;
 

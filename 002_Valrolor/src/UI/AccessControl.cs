@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using CoreToolKit.Com.OpcUa.OpcUaClient;
+using static CoreToolKit.Com.OpcUa.OpcUaClient;
 using static Valrolor.UI.AccessControl;
 
 namespace Valrolor.UI

@@ -19,6 +19,12 @@ public class Button : ButtonBase
             typeof(Button),
             new PropertyMetadata(new CornerRadius(5)));
 
+    /// <summary>
+    /// Glyph shown by the template in place of the content (for example "&#xE898;").
+    /// </summary>
+    public static readonly DependencyProperty IconProperty =
+        DependencyProperty.Register(nameof(Icon), typeof(string), typeof(Button), new PropertyMetadata(""));
+
     static Button()
     {
         // Without this, the control would keep the base type's style key and would not pick up a
@@ -30,5 +36,11 @@ public class Button : ButtonBase
     {
         get => (CornerRadius)GetValue(CornerRadiusProperty);
         set => SetValue(CornerRadiusProperty, value);
+    }
+
+    public string Icon
+    {
+        get => (string)GetValue(IconProperty);
+        set => SetValue(IconProperty, value);
     }
 }

@@ -14,7 +14,7 @@ namespace Valrolor.UI
     /// <summary>
     /// Base class for operator buttons with OPC-UA/PLC interaction and trigger-based background changes.
     /// </summary>
-    public abstract class ButtonBase : Button
+    public abstract class ButtonBase : System.Windows.Controls.Button
     {
         #region Public Delegates
         /// <summary>

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static CoreToolKit.Com.OpcUa.OpcUaClient;
 
 namespace Valrolor.UI
 {
@@ -23,13 +24,6 @@ namespace Valrolor.UI
         private readonly System.Collections.Generic.Dictionary<string, OperationClick> listOnPush = new System.Collections.Generic.Dictionary<string, OperationClick>();
         private readonly System.Collections.Generic.Dictionary<string, OperationClick> listOnClick = new System.Collections.Generic.Dictionary<string, OperationClick>();
         private readonly System.Collections.Generic.Dictionary<string, OperationClick> listWhileIsPush = new System.Collections.Generic.Dictionary<string, OperationClick>();
-
-        public enum StateResult
-        {
-            SetTrue = 1,
-            SetFalse = 0,
-            SetInverted = 2
-        }
 
         private class OperationClick
         {
@@ -63,7 +57,7 @@ namespace Valrolor.UI
                                 Item.Value = false;
                                 break;
 
-                            case StateResult.SetInverted:
+                            case StateResult.SetInvr:
                                 // Requires the tag's current Value to hold a bool.
                                 Item.Value = !(bool)Item.Value;
                                 break;

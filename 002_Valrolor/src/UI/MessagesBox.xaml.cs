@@ -10,6 +10,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using Timer = CoreToolKit.Utilities.Timer;
 
 namespace Valrolor.UI
 {
@@ -171,7 +172,7 @@ namespace Valrolor.UI
                 // Assure que la fenêtre a bien le focus
                 Activate();
                 Focus();
-                Button defaultButton = ConfigureDefaultButton();
+                System.Windows.Controls.Button defaultButton = ConfigureDefaultButton();
                 if (defaultButton is not null)
                 {
                     Keyboard.Focus(defaultButton);
@@ -199,7 +200,7 @@ namespace Valrolor.UI
         /// Only a visible button can become default. With the OK style the hidden Left button still
         /// holds Abort, so DefaultResult = Abort makes no button default and null matches none.
         /// </summary>
-        private Button ConfigureDefaultButton()
+        private System.Windows.Controls.Button ConfigureDefaultButton()
         {
             BT_Left.IsDefault = DefaultResult == RetValButtonLeft && BT_Left.IsVisible;
             BT_Middle.IsDefault = DefaultResult == RetValButtonMiddle && BT_Middle.IsVisible;

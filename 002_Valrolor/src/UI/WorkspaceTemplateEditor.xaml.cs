@@ -233,7 +233,7 @@ public partial class WorkspaceTemplateEditor
     /// <summary>Ouvre le dialogue d'ajout d'un dossier.</summary>
     public void AddDirectory() { if(Ready && CommitProperties()) ShowEditor("folder"); }
     /// <summary>Notifie le file handler que le fichier cible est prêt.</summary>
-    public void AddFile() { if(Ready && CommitProperties()) FileRequested?.Invoke(this, new(DestinationPath)); }
+    public void AddFile() { if(Ready && CommitProperties()) FileRequested?.Invoke(this, new(DestinationPath, "")); }
     /// <summary>Demande la suppression de l'élément sélectionné.</summary>
     public void RemoveSelected() { if(Ready && SelectedPath.Length > 0 && CommitProperties()) ShowEditor("remove"); }
     /// <summary>Valide et enregistre les propriétés.</summary>
@@ -269,7 +269,7 @@ public partial class WorkspaceTemplateEditor
     /// <summary>Teste si _IsEditError_ remplit la condition.</summary>
     /// <param name="error">L’exception métier à transformer en message utilisateur.</param>
     /// <returns>Valeur vraie si _IsEditError_ remplit la condition ; sinon, valeur fausse.</returns>
-    private static bool IsEditError(Exception error) => error is ArgumentException or InvalidDataException or InvalidOperationException or OverflowException;
+    internal static bool IsEditError(Exception error) => error is ArgumentException or System.IO.InvalidDataException or InvalidOperationException or OverflowException;
 
     /// <summary>Calcule le message du modèle en fonction du contexte courant.</summary>
     /// <param name="error">L’exception métier à transformer en message utilisateur.</param>

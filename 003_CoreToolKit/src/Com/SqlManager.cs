@@ -612,7 +612,8 @@ namespace CoreToolKit.Com
             catch (Exception ex)
             {
                 _exceptionLogger.LogException(ex);
-                if (storeOnFailure) { AddQueryToQueue(query, dataBase, tableName, null, values, null, _attempt); }
+                // The key column travels in the OptConditionLogic slot so that the replay can rebuild the MERGE.
+                if (storeOnFailure) { AddQueryToQueue(query, dataBase, tableName, null, values, new[] { keyColumn }, _attempt); }
                 return 0;
             }
         }
@@ -789,9 +790,10 @@ namespace CoreToolKit.Com
             {
                 _eventLogger.LogEvent("Des requêtes en attente d'exécution ont été détecté." +
                     Environment.NewLine + "L'exécution des requêtes en attente va commencer.");
-                // The loop stops as soon as the connection leaves Open. The rest of the queue
-                // stays in place for the next reconnection.
-                while (_queryStore.Any() && (_sqlConnection != null && _sqlConnection.State == ConnectionState.Open))
+                // The loop stops as soon as the connection leaves Open, and after one pass over
+                // what was queued, so an entry that fails again waits for the next reconnection.
+                int pending = _queryStore.Count;
+                while (pending-- > 0 && _queryStore.Any() && (_sqlConnection != null && _sqlConnection.State == ConnectionState.Open))
                 {
                     // Only the leading keyword of the stored query text decides which method
                     // replays it. The SQL is rebuilt from the stored database, table and
@@ -800,10 +802,10 @@ namespace CoreToolKit.Com
 
                     try
                     {
-                        // The stored attempt count is placed in _attempt so that a write method
-                        // that fails again re-queues the item with the same count. AddQueryToQueue
-                        // puts _attempt back to 0 afterwards.
-                        _attempt = datas.Attempt;
+                        // The stored attempt count plus this one is placed in _attempt so that a
+                        // write method that fails again re-queues the item with that count.
+                        // AddQueryToQueue puts _attempt back to 0 afterwards.
+                        _attempt = datas.Attempt + 1;
                         // Les données ont déjà siffisament été analysé pour sauvegarder la query. Pas a repasser par les protections des queries
                         if (datas.Query.StartsWith("SELECT")) { SelectAsync(datas.DataBase, datas.TableName, datas.ConditionValue, datas.OptConditionLogic).Wait(); }
                         if (datas.Query.StartsWith("UPDATE")) { UpdateAsync(datas.DataBase, datas.TableName, datas.ConditionValue, datas.NewValue, datas.OptConditionLogic, true).Wait(); }
@@ -812,6 +814,7 @@ namespace CoreToolKit.Com
                         // NewValue.
                         if (datas.Query.StartsWith("INSERT")) { InsertAsync(datas.DataBase, datas.TableName, datas.ConditionValue, true).Wait(); }
                         if (datas.Query.StartsWith("DELETE")) { DeleteAsync(datas.DataBase, datas.TableName, datas.ConditionValue, datas.OptConditionLogic, true).Wait(); }
+                        if (datas.Query.TrimStart().StartsWith("MERGE")) { MergeAsync(datas.DataBase, datas.TableName, datas.NewValue, datas.OptConditionLogic[0], true).Wait(); }
                     }
                     catch (Exception ex) { _exceptionLogger.LogException(ex); _queryStore.Enqueue(datas); break; }
                 }
@@ -898,7 +901,7 @@ namespace CoreToolKit.Com
             {
                 if (File.Exists(_pendingQueriesFilePath))
                 {
-                    Queue<QueryStore> queryStore = Serializer.DeserializeJsonFromFile<Queue<QueryStore>>(_pendingQueriesFilePath);
+                    Queue<QueryStore> queryStore = Serializer.DeserializeJson<Queue<QueryStore>>(File.ReadAllText(_pendingQueriesFilePath));
                     // Loaded entries are appended after anything already queued.
                     if (queryStore != null) { foreach (QueryStore qstr in queryStore) { _queryStore.Enqueue(qstr); } }
                     _eventLogger.LogEvent("Requêtes en attente chargées.");

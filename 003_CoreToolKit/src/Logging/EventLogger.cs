@@ -141,6 +141,14 @@ namespace CoreToolKit.Logging
         public IReadOnlyList<DataLog> DataLogs => _dataLogs.AsReadOnly();
 
         /// <summary>
+        /// Copie des logs DataLog prise sous verrou : LogEvent/LogException peuvent être appelés depuis d'autres threads.
+        /// </summary>
+        public IEnumerable<DataLog> GetDataLogsSnapshot()
+        {
+            lock (_dataLogs) return _dataLogs.ToArray();
+        }
+
+        /// <summary>
         /// Constructeur de la classe `EventLogger`.
         /// </summary>
         /// <param name="logFilePath">Le chemin du fichier de log.</param>
@@ -201,7 +209,7 @@ namespace CoreToolKit.Logging
             var dataLogger = new DataLog(DateTime.Now, eventMessage, callerName, level, id, null, callerName, callerFile, callerLine);
             // The DataLog is added before the file write, so if the append throws, DataLogs has
             // the entry, the string list does not, and no event is raised.
-            _dataLogs.Add(dataLogger);
+            lock (_dataLogs) _dataLogs.Add(dataLogger);
 
             // Écrit dans le fichier texte
             if (_writeLogDisabled == false)
@@ -220,6 +228,7 @@ namespace CoreToolKit.Logging
                 // gradually. A limit of zero or less keeps nothing.
                 _eventLogs.RemoveAt(0);
             }
+            lock (_dataLogs)
             if (_dataLogs.Count > EntryLimit)
             {
                 _dataLogs.RemoveAt(0);

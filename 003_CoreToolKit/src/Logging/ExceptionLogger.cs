@@ -97,6 +97,14 @@ namespace CoreToolKit.Logging
         public IReadOnlyList<DataLog> DataLogs => _dataLogs.AsReadOnly();
 
         /// <summary>
+        /// Copie des logs DataLog prise sous verrou : LogEvent/LogException peuvent être appelés depuis d'autres threads.
+        /// </summary>
+        public IEnumerable<DataLog> GetDataLogsSnapshot()
+        {
+            lock (_dataLogs) return _dataLogs.ToArray();
+        }
+
+        /// <summary>
         /// Obtient les logs du programme.
         /// </summary>
         private static List<string> _allExceptions = new List<string>();
@@ -147,7 +155,7 @@ namespace CoreToolKit.Logging
 
             // Ajoute un journal générique dans la liste des logs génériques
             var dataLogger = new DataLog(DateTime.Now, optionalMessage, exception.Source, LogLevel.Error, id, exception, exception.TargetSite?.Name, exception.TargetSite?.Module?.Name);
-            _dataLogs.Add(dataLogger);
+            lock (_dataLogs) _dataLogs.Add(dataLogger);
 
             // Ecrit dans le fichier texte en ajoutant un nouveau ligne pour séparer chaque log
             if (!_writeLogDisabled && !TryAppendLog(_logFilePath, logEntry, out Exception logError))
@@ -171,6 +179,7 @@ namespace CoreToolKit.Logging
             {
                 _allExceptions.RemoveAt(0);
             }
+            lock (_dataLogs)
             if (_dataLogs.Count > EntryLimit)
             {
                 _dataLogs.RemoveAt(0);

@@ -68,7 +68,7 @@ namespace CoreToolKit.UsersManagement
         const string FileNameUser = "AppData_U.bin";
         const string FileNameGroup = "AppData_G.bin";
         const string FileNamePasswordRule = "AppData_P.bin";
-        const string PathData = "\\Bin\\";
+        static readonly string PathData = Path.DirectorySeparatorChar + "Bin" + Path.DirectorySeparatorChar;
         readonly bool _externalData;
 
         const string ErrMessBinarise = "Save data failure.";
@@ -192,6 +192,8 @@ namespace CoreToolKit.UsersManagement
                 Users = new Dictionary<string, UserInfos>();
             if (UsersGroups == null)
                 UsersGroups = new Dictionary<string, GroupSettings>();
+            if (MyRulesPassword == null)
+                MyRulesPassword = new PasswordRules();
 
             //Renvoi de la référence des groups sur chaque utilisateurs
             foreach (var U in Users.Values)
@@ -975,11 +977,11 @@ namespace CoreToolKit.UsersManagement
             // Création d'un dossier temp pour isoler le fichier binaire
             string tempDirectory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
             System.IO.Directory.CreateDirectory(tempDirectory);
-            System.IO.File.Copy(UsersDataFile, tempDirectory + $"\\File1");
-            System.IO.File.Copy(UsersGroupsDataFile, tempDirectory + $"\\File2");
-            System.IO.File.Copy(PasswordRulesDataFile, tempDirectory + $"\\File3");
+            System.IO.File.Copy(UsersDataFile, System.IO.Path.Combine(tempDirectory, "File1"));
+            System.IO.File.Copy(UsersGroupsDataFile, System.IO.Path.Combine(tempDirectory, "File2"));
+            System.IO.File.Copy(PasswordRulesDataFile, System.IO.Path.Combine(tempDirectory, "File3"));
 
-            IO.Zip.ZipFolderWithPassword(tempDirectory, Destination + $"\\Export_UserData.zip", Password);
+            IO.Zip.ZipFolderWithPassword(tempDirectory, System.IO.Path.Combine(Destination, "Export_UserData.zip"), Password);
 
             return ResultImportExportData.Success;
         }
@@ -997,7 +999,7 @@ namespace CoreToolKit.UsersManagement
 
             //Vérification du dossier de destination 
             string FTD = UsersDataFile;
-            FTD = FTD.Replace(UsersDataFile.Split('\\').Last(), "");
+            FTD = FTD.Replace(System.IO.Path.GetFileName(UsersDataFile), "");
             if (!AccessTools.ValidateDirectory(FTD, true, false))
                 return ResultImportExportData.AccessDenied;
 

@@ -352,11 +352,13 @@ namespace CoreToolKit.Utilities
         {
             try
             {
-                // Extraction de la taille des données encryptées
-                int size = int.Parse(value.Substring(0, 2));
+                // Extraction de la taille des données encryptées : au moins deux chiffres ("D2"), suivis
+                // d'une chaîne base 64 dont la longueur est un multiple de 4
+                int digits = 2 + (value.Length - 2) % 4;
+                int size = int.Parse(value.Substring(0, digits));
 
                 // Retrait de la taille des données encryptées
-                value = value.Substring(2);
+                value = value.Substring(digits);
 
                 // Conversion base 64
                 byte[] array = Convert.FromBase64String(value);

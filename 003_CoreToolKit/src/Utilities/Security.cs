@@ -1,4 +1,4 @@
-using CoreToolKit.UsersManagement.ManageUsers;
+using static CoreToolKit.UsersManagement.ManageUsers;
 using System;
 using System.Collections.Generic;
 using System.IO;

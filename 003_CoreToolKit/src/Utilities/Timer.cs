@@ -42,15 +42,17 @@ namespace CoreToolKit.Utilities
         {
             if (IsRunning) { return; }
 
-            _stopwatch.Start();
+            _stopwatch.Restart();
 
             // Cancels any previous run loop before a fresh token source replaces it.
             Abort();
             TokenAbort = new CancellationTokenSource();
+            // An Abort that comes before the run loop has started must still cancel this run.
+            _isDisposed = false;
             ActiveTimers?.Add(this);
 
 #pragma warning disable CS4014
-            // Start has already started the stopwatch, so the first wait counts from here. Later
+            // Start has already restarted the stopwatch, so the first wait counts from here. Later
             // perpetual rounds restart it from zero.
             _ = Task.Run(() => { RunTimer(TokenAbort.Token); });
 #pragma warning restore CS4014

@@ -56,7 +56,7 @@ namespace Keyence.VSSdk.Infrastructure
         /// Enum.TryParse here is case-sensitive and also accepts numeric strings. Null or unknown
         /// text gives OperationFailed.
         /// </summary>
-        internal static EditStatus Parse(string result)
+        internal static EditStatus Parse(this string result)
         {
             if (result != null && Enum.TryParse(result, out EditStatus resultValue))
             {

@@ -22,6 +22,14 @@ namespace VisionApiDotNet.DebugTab
         public DebugTabViewModel VM { get { return vm; } }
         public ICommMarshalObject CommMarshalObject { get; set; }
 
+        /// <summary>
+        /// Shift_JIS comes from the code pages provider on .NET.
+        /// </summary>
+        static DebugTabModel()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public void Initialize(DebugTabView view)
         {
             view.DataContext = vm;

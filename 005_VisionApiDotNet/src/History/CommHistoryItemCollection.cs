@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 
 using VisionApiDotNet.Common;
 
-using VisionApiDotNet.Common.FileDialog;
+using static VisionApiDotNet.Common.FileDialog;
 
 namespace VisionApiDotNet.History
 {
@@ -211,7 +211,7 @@ namespace VisionApiDotNet.History
         /// コンストラクタ（通信完了イベント通知時用）
         /// </summary>
         public CommHistoryItem(CommProcessEventArgs e)
-            : this(e.SerialNum == -1 ? CommHistoryKind.CommandSynchronous : CommHistoryKind.CommandCompleted,
+            : this(e.SerialNum == -1 ? CommHistoryKind.Command : CommHistoryKind.CommandEnd,
                    e.Request, e.Response, e.CallDateTime, e.DurationMilliseconds, e.Result, string.Empty, e.SerialNum)
         {
         }
@@ -220,7 +220,7 @@ namespace VisionApiDotNet.History
         /// コンストラクタ（通信完了イベント通知時用）
         /// </summary>
         public CommHistoryItem(CommProcessEventArgs e, byte[] historyBinary)
-            : this(e.SerialNum == -1 ? CommHistoryKind.CommandSynchronous : CommHistoryKind.CommandCompleted,
+            : this(e.SerialNum == -1 ? CommHistoryKind.Command : CommHistoryKind.CommandEnd,
                    e.Request, e.Response, historyBinary, e.CallDateTime, e.DurationMilliseconds, e.Result, string.Empty, e.SerialNum)
         {
         }
@@ -254,7 +254,7 @@ namespace VisionApiDotNet.History
         /// コンストラクタ（別スレッド処理要求・終了通知用）
         /// </summary>
         public CommHistoryItem(CommControlArgs e)
-            : this(e.isStart ? CommHistoryKind.StartThread : CommHistoryKind.FinishThread,
+            : this(e.isStart ? CommHistoryKind.ControlStart : CommHistoryKind.ControlEnd,
                    e.Request, e.Response, e.CallDateTime, 0, 0, string.Empty, e.RequestId)
         {
         }

@@ -24,7 +24,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using VisionApiDotNet.Common;
-using VisionApiDotNet.Comm;
 using VisionApiDotNet.History;
 using VisionApiDotNet.Image;
 using VisionApiDotNet.Mnemonic.AddOn;
@@ -568,9 +567,9 @@ namespace VisionApiDotNet.Mnemonic
         public OperationModeController OperationController = new OperationModeController();
 
         /// <summary>
-        /// Must be set before any request is sent.
+        /// Must be set before any request is sent. The operation-mode controller shares it.
         /// </summary>
-        public ICommMarshalObject CommMarshalObject { get; set; }
+        public ICommMarshalObject CommMarshalObject { get => OperationController.CommMarshalObject; set => OperationController.CommMarshalObject = value; }
 
         /* VisionApiDotNet.Mnemonic.MnemonicView.xaml内の表記と同じである必要がある */
         public ObservableCollection<PackageItem> Packages { get; } = new ObservableCollection<PackageItem>();
@@ -2903,7 +2902,7 @@ namespace VisionApiDotNet.Mnemonic
         {
             var jsonObj = new JObject
             {
-                ["schemaType"] = "ActionWorksheetInsert",
+                ["schemaType"] = "ActionWorksheetRemove",
                 ["path"] = "Worksheet.Input.Worksheet.Remove",
                 ["address"] = address
             };

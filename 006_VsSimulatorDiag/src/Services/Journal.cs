@@ -305,7 +305,7 @@ DELETE FROM moved_photos WHERE hash=$p0 AND original=current;
    using(var passageCommand=Command(legacy,"SELECT compteur,revision,chemin,verdict,score,outils,manques,heure,id FROM passages WHERE essai=$p0 AND id>$p1 ORDER BY id",lid,last))
    {
     passageCommand.Transaction=read;using var pr=passageCommand.ExecuteReader();
-    while(pr.Read()){token.ThrowIfCancellationRequested();var measures=JsonSerializer.Deserialize<Dictionary<string,string>>(Text(pr,5)??"{}")!.ToDictionary(p=>p.Key,p=>new Measure(p.Value));
+    while(pr.Read()){token.ThrowIfCancellationRequested();var measures=JsonSerializer.Deserialize<Dictionary<string,string>>(Text(pr,5)??"{}")!.ToDictionary(p=>p.Key,p=>new Measure(p.Value,null));
      // A non-null score column is folded into tool "0022", keeping any verdict already read for
      // it.
      if(!pr.IsDBNull(4))measures["0022"]=new(measures.GetValueOrDefault("0022")?.Verdict,pr.GetDouble(4));

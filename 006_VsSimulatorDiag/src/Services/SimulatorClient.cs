@@ -45,7 +45,7 @@ internal sealed class SimulatorClient : IAsyncDisposable
     private async Task<HttpResponseMessage> Post(string path, object? body, CancellationToken token)
     {
         // A null body is sent as empty content, still labelled as JSON by the next line.
-        using var content = body is null ? new ByteArrayContent([]) : JsonContent.Create(body);
+        using HttpContent content = body is null ? new ByteArrayContent([]) : JsonContent.Create(body);
         content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         var response = await http.PostAsync($"g{group}/{path}", content, token);
         // The response is disposed before throwing, because the caller never receives it. A 403

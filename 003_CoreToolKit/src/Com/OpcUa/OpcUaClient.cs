@@ -253,7 +253,7 @@ namespace CoreToolKit.Com.OpcUa
             if (!File.Exists(path))
                 return;
 
-            var settings = Serializer.DeserializeXml<Settings>(path);
+            var settings = Serializer.DeserializeXmlFromFile<Settings>(path);
             Address = settings.Address;
             retryConnect = settings.TryReconnect;
             connectionInterval = (int)settings.IntervalConnection;
@@ -265,7 +265,7 @@ namespace CoreToolKit.Com.OpcUa
             if (!File.Exists(path))
                 return default;
 
-            var settings = Serializer.DeserializeXml<Settings>(path);
+            var settings = Serializer.DeserializeXmlFromFile<Settings>(path);
             return settings.Address;
         }
 
@@ -1648,7 +1648,7 @@ namespace CoreToolKit.Com.OpcUa
                 }
                 catch (Exception exception)
                 {
-                    throw new InvalidCastException(string.Format(CultureInfo.CurrentCulture, Com.OpcUa.Resources.OpcUaClientResources.ErrorCannotConvertValue, targetType.FullName ?? targetType.Name, valueType.FullName ?? valueType.Name), exception);
+                    throw new InvalidCastException(string.Format(CultureInfo.CurrentCulture, Com.OpcUa.Resources.OpcUaClientResources.ErrorCannotConvertValue, value, targetType.FullName ?? targetType.Name, exception.Message), exception);
                 }
             }
 

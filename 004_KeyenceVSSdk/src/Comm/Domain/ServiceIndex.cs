@@ -5,7 +5,7 @@ namespace Keyence.VSSdk.Comm.Domain
     /// <summary>
     /// Index for services that take one; None (-1) means the service has no index.
     /// </summary>
-    internal class ServiceIndex : ValueObjectBase<DomainIndex>
+    internal class ServiceIndex : ValueObjectBase<ServiceIndex>
     {
         private const int NoneIndex = -1;
         /// <summary>
@@ -25,7 +25,7 @@ namespace Keyence.VSSdk.Comm.Domain
 
         public int Value { get; }
 
-        protected override bool EqualsCore(DomainIndex other)
+        protected override bool EqualsCore(ServiceIndex other)
         {
             return Value == other.Value;
         }

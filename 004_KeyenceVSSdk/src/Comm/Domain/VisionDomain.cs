@@ -692,7 +692,7 @@ namespace Keyence.VSSdk.Comm.Domain
         /// </summary>
         /// <param name="mnemonic">Mnemonic</param>
         /// <returns>Command response code,状態,値</returns>
-        public (CommResponseCode, int, string) GetValue(string mnemonic, long revisionNumber)
+        public (CommResponseCode, int, string) GetValue(string mnemonic, long revisionNumber = -1)
         {
             var uriPath = new UriPath("value");
             var request = this.CreateApiServiceRequest(Method.GET, uriPath);

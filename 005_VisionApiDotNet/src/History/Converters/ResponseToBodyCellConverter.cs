@@ -115,9 +115,9 @@ namespace VisionApiDotNet.History.Converters
 			return text4Ret;
 		}
 
-		private static Image CreateImage(ImageSource imageSource)
+		private static System.Windows.Controls.Image CreateImage(ImageSource imageSource)
 		{
-			var image = new Image
+			var image = new System.Windows.Controls.Image
 			{
 				Width = 64,
 				Height = 64,
@@ -129,7 +129,7 @@ namespace VisionApiDotNet.History.Converters
 			// from the same source.
 			image.ToolTip = new ToolTip
 			{
-				Content = new Image
+				Content = new System.Windows.Controls.Image
 				{
 					Width = 640,
 					Height = 640,

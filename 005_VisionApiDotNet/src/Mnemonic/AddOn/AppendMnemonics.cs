@@ -1,4 +1,4 @@
-using MnemonicView;
+using static VisionApiDotNet.Mnemonic.MnemonicView;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -39,6 +39,7 @@ namespace VisionApiDotNet.Mnemonic.AddOn
         public void Execute(string package, string packageType)
         {
             this.AddGraphicMnemonics();
+            this.AddImageViewMnemonics(package, packageType);
             this.AddInputDataPackageMnemonics(package, packageType);
             this.AddDataHistoryPackageMnemonics(package, packageType);
             this.AddInputDataNonProcedualPackageMnemonics(package, packageType);
@@ -78,7 +79,8 @@ namespace VisionApiDotNet.Mnemonic.AddOn
                 }
 
                 // For example, "P.Input.Graphic.Line.Visible" becomes "P.Output.Graphic.Line".
-                string graphicMnemonic = $"{matchInput.Groups[1].Value}.Output.Graphic.{matchInput.Groups[2].Value}";
+                var match = matchInput.Success ? matchInput : matchOutput;
+                string graphicMnemonic = $"{match.Groups[1].Value}.Output.Graphic.{match.Groups[2].Value}";
 
                 if (this.OutputMnemonics.Any(m => string.Equals(m.Path, graphicMnemonic, StringComparison.Ordinal)))
                 {

@@ -61,7 +61,7 @@ namespace VisionApiDotNet.Operation.Presets
             ContentType contentType,
             string agent,
             string bodyText,
-            byte[] bodyBitmapImage)
+            byte[] bodyBitmapImage = null)
         {
             Header = header;
             ClientType = clientType;

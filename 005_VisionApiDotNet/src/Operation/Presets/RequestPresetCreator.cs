@@ -177,14 +177,14 @@ namespace VisionApiDotNet.Operation.Presets
         {
             var param = new JObject();
             return new RequestPreset("POST trigger", clientType, CommMethod.POST,  Scheme, NodeId, VisionDomain,
-                           VisionApiService, "trigger", Presets.ContentType.JSON, Agent,
+                           VisionApiService, "trigger", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateLockViewResult(ClientType clientType)
         {
             var param = new JObject();
             return new RequestPreset("POST lock_view_result", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                              VisionApiService, "lock_view_result", Presets.ContentType.JSON, Agent,
+                              VisionApiService, "lock_view_result", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateUnlockViewResult(ClientType clientType)
@@ -198,7 +198,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "revisionNumber", Int64.MaxValue },
             };
             return new RequestPreset("POST unlock_view_result", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                              VisionApiService, "unlock_view_result", Presets.ContentType.JSON, Agent,
+                              VisionApiService, "unlock_view_result", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetValue(ClientType clientType)
@@ -210,7 +210,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "revisionNumber", Int64.MaxValue },
             };
             return new RequestPreset("GET value", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "value", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "value", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetImage(ClientType clientType)
@@ -223,7 +223,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "resolution", "RATIO_1_1" },
             };
             return new RequestPreset("GET image", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "image", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "image", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetCombinedImage(ClientType clientType)
@@ -264,7 +264,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "lowerRight", lr },
             };
             return new RequestPreset("GET combinedImage", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "combinedImage", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "combinedImage", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetClippedImage(ClientType clientType)
@@ -290,7 +290,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "lowerRight", lr },
             };
             return new RequestPreset("GET clippedImage", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "clippedImage", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "clippedImage", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetThumbnail(ClientType clientType)
@@ -309,7 +309,7 @@ namespace VisionApiDotNet.Operation.Presets
             // text appears on one line. The empty-object bodies elsewhere come out as "{}" under
             // either setting.
             return new RequestPreset("GET thumbnails", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "history/thumbnails", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "history/thumbnails", ContentType.JSON, Agent,
                               param.ToString(Formatting.None));
         }
         private RequestPreset CreatePatchValue(ClientType clientType)
@@ -322,7 +322,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "value", "150" },
             };
             return new RequestPreset("PATCH value", clientType, CommMethod.PATCH, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "value", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "value", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetValues(ClientType clientType)
@@ -355,7 +355,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "revisionNumber", Int64.MaxValue },
             };
             return new RequestPreset("GET values", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "values", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "values", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetValuesAndTypes(ClientType clientType)
@@ -389,7 +389,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "revisionNumber", Int64.MaxValue },
             };
             return new RequestPreset("GET values_and_types", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "values_and_types", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "values_and_types", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetReference(ClientType clientType)
@@ -400,7 +400,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "path", "Tool[2].Input.Region.Shape.Height" },
             };
             return new RequestPreset("GET reference", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "reference", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "reference", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreatePatchReference(ClientType clientType)
@@ -412,7 +412,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "reference", "A1" },
             };
             return new RequestPreset("PATCH reference", clientType, CommMethod.PATCH, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "reference", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "reference", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateDeleteReference(ClientType clientType)
@@ -423,7 +423,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "path", "Tool[2].Input.Region.Shape.Height" },
             };
             return new RequestPreset("DELETE reference", clientType, CommMethod.DELETE, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "reference", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "reference", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetAttribute(ClientType clientType)
@@ -437,7 +437,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "revisionNumber", Int64.MaxValue },
             };
             return new RequestPreset("GET attribute", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "attribute", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "attribute", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetAction(ClientType clientType)
@@ -448,7 +448,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "path", "CameraDevice.param.cameraDevice.setConnectCamera" },
             };
             return new RequestPreset("GET action", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "action", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "action", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreatePostAction(ClientType clientType)
@@ -459,7 +459,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "path", "CameraDevice.param.cameraDevice.setConnectCamera" },
             };
             return new RequestPreset("POST action", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "action", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "action", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetOperationMode(ClientType clientType)
@@ -468,7 +468,7 @@ namespace VisionApiDotNet.Operation.Presets
             // This preset targets the dg_command service. The mode changes below go to
             // VisionApiService's "action" target instead.
             return new RequestPreset("GET operation_mode", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               DgCommand, "operation_mode", Presets.ContentType.JSON, Agent,
+                               DgCommand, "operation_mode", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         /// <summary>
@@ -486,7 +486,7 @@ namespace VisionApiDotNet.Operation.Presets
             // Every mode change shares the "action" target and schemaType. Only the path and title
             // carry the mode.
             return new RequestPreset("POST OperationMode." + mode, clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "action", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "action", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         /// <summary>
@@ -501,7 +501,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "path", "Misc.Input.History." + mode },
             };
             return new RequestPreset("POST History." + mode, clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "action", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "action", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateWorksheetInsert(ClientType clientType)
@@ -514,7 +514,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "formula", "0" }
             };
             return new RequestPreset("POST Worksheet Insert", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "action", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "action", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateWorksheetRemove(ClientType clientType)
@@ -526,7 +526,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "address", "A1" }
             };
             return new RequestPreset("POST Worksheet Remove", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "action", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "action", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateWorksheetUpdate(ClientType clientType)
@@ -540,21 +540,21 @@ namespace VisionApiDotNet.Operation.Presets
                 { "data", "WorksheetUpdateData.json" }
             };
             return new RequestPreset("POST Worksheet Update", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "action", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "action", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetPeakSuspendLevel(ClientType clientType)
         {
             var param = new JObject();
             return new RequestPreset("GET peakSuspendMode", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "peak_suspend_level/get", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "peak_suspend_level/get", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateClearPeakSuspendLevel(ClientType clientType)
         {
             var param = new JObject();
             return new RequestPreset("POST peakSuspendMode Clear", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "peak_suspend_level/clear", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "peak_suspend_level/clear", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetParse(ClientType clientType)
@@ -565,7 +565,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "path", "Tool[2].Input.Region.Shape.Height" },
             };
             return new RequestPreset("GET parse", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "parse", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "parse", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetMembers(ClientType clientType)
@@ -580,14 +580,14 @@ namespace VisionApiDotNet.Operation.Presets
                 { "revisionNumber", Int64.MaxValue },
             };
             return new RequestPreset("GET members", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "members", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "members", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetPackageMembers(ClientType clientType)
         {
             var param = new JObject();
             return new RequestPreset("GET package_members", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "package_members", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "package_members", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
 
@@ -595,7 +595,7 @@ namespace VisionApiDotNet.Operation.Presets
         {
             var param = new JObject();
             return new RequestPreset("GET package_capability", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "package_capability", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "package_capability", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
 
@@ -613,7 +613,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "directoryIndex", -1 }
             };
             return new RequestPreset("PATCH package", clientType, CommMethod.PATCH, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "package", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "package", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
         private RequestPreset CreatePatchLocalPackage(ClientType clientType)
@@ -626,7 +626,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "directoryIndex", -1 }
             };
             return new RequestPreset("PATCH local_package", clientType, CommMethod.PATCH, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "local_package", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "local_package", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateDeletePackage(ClientType clientType)
@@ -637,7 +637,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "package", "Tool[2]" },
             };
             return new RequestPreset("DELETE package", clientType, CommMethod.DELETE, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "package", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "package", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
 
@@ -653,7 +653,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "eventArg3",  6 },
             };
             return new RequestPreset("POST echo", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               TestService, "echo", Presets.ContentType.JSON, Agent,
+                               TestService, "echo", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
 
@@ -689,7 +689,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "settings", settings }
             };
             return new RequestPreset("GET graphic", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "graphic", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "graphic", ContentType.JSON, Agent,
                                param.ToString(Formatting.Indented));
         }
 
@@ -703,7 +703,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "externalId", "qwerty12345" }
             };
             return new RequestPreset("GET graphics", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "graphics", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "graphics", ContentType.JSON, Agent,
                                param.ToString(Formatting.Indented));
         }
         
@@ -733,7 +733,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "packages", packages }
             };
             return new RequestPreset("GET graphic_multiple_packages", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "graphic_multiple_packages", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "graphic_multiple_packages", ContentType.JSON, Agent,
                                param.ToString(Formatting.Indented));
         }
 
@@ -765,7 +765,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "packages", packages }
             };
             return new RequestPreset("GET graphic_multiple_packages_ver2", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "graphic_multiple_packages_ver2", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "graphic_multiple_packages_ver2", ContentType.JSON, Agent,
                                param.ToString(Formatting.Indented));
         }
 
@@ -780,7 +780,7 @@ namespace VisionApiDotNet.Operation.Presets
             // Reads through the system domain and service, while keeping the same
             // GetValueDefinition schema as the vision value read.
             return new RequestPreset("GET value (system)", clientType, CommMethod.GET, Scheme, NodeId, SystemDomain,
-                               SystemApiService, "value", Presets.ContentType.JSON, Agent,
+                               SystemApiService, "value", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreatePatchSystemValue(ClientType clientType)
@@ -793,7 +793,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "value", "100" },
             };
             return new RequestPreset("PATCH value (system)", clientType, CommMethod.PATCH, Scheme, NodeId, SystemDomain,
-                               SystemApiService, "value", Presets.ContentType.JSON, Agent,
+                               SystemApiService, "value", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetBinary(ClientType clientType)
@@ -805,7 +805,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "revisionNumber", Int64.MaxValue },
             };
             return new RequestPreset("GET binary", clientType, CommMethod.GET, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "binary", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "binary", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreatePostCheck(ClientType clientType)
@@ -818,14 +818,14 @@ namespace VisionApiDotNet.Operation.Presets
                 { "version", "1.0" },
             };
             return new RequestPreset("POST check", clientType, CommMethod.POST, Scheme, NodeId, VisionDomain,
-                               VisionApiService, "check", Presets.ContentType.JSON, Agent,
+                               VisionApiService, "check", ContentType.JSON, Agent,
                              param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetSystemErrorInfo(ClientType clientType)
         {
             var param = new JObject();
             return new RequestPreset("GET error_info", clientType, CommMethod.GET, Scheme, NodeId, SystemDomain,
-                               SystemApiService, "error_info", Presets.ContentType.JSON, Agent,
+                               SystemApiService, "error_info", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateClearSystemErrorInfo(ClientType clientType)
@@ -839,7 +839,7 @@ namespace VisionApiDotNet.Operation.Presets
                 { "errorIndex", "0" }
             };
             return new RequestPreset("DELETE error_info", clientType, CommMethod.DELETE, Scheme, NodeId, SystemDomain,
-                               SystemApiService, "error_info", Presets.ContentType.JSON, Agent,
+                               SystemApiService, "error_info", ContentType.JSON, Agent,
                               param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateRaiseSystemError(ClientType clientType)
@@ -853,14 +853,14 @@ namespace VisionApiDotNet.Operation.Presets
                 {"param", new JArray(0, 0, 0)}
             };
             return new RequestPreset("POST raise_system_error", clientType, CommMethod.POST, Scheme, NodeId, SystemDomain,
-                SystemApiService, "raise_system_error", Presets.ContentType.JSON, Agent,
+                SystemApiService, "raise_system_error", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetHighTemperatureInfo(ClientType clientType)
         {
             var param = new JObject();
             return new RequestPreset("GET high_temperature_info", clientType, CommMethod.GET, Scheme, NodeId, SystemDomain,
-                SystemApiService, "high_temperature_info", Presets.ContentType.JSON, Agent,
+                SystemApiService, "high_temperature_info", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateResolveHighTemperature(ClientType clientType)
@@ -872,7 +872,7 @@ namespace VisionApiDotNet.Operation.Presets
                 {"isHighTemperature", 0}
             };
             return new RequestPreset("POST resolve_high_temperature", clientType, CommMethod.POST, Scheme, NodeId,
-                SystemDomain, SystemApiService, "resolve_high_temperature", Presets.ContentType.JSON, Agent,
+                SystemDomain, SystemApiService, "resolve_high_temperature", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateGetDeviceFileList(ClientType clientType)
@@ -888,7 +888,7 @@ namespace VisionApiDotNet.Operation.Presets
             };
             // The listing body mixes string fields with the integer 30000 for maxNumPerLevel.
             return new RequestPreset("GET /file/list", clientType, CommMethod.GET, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "file/list", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "file/list", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateDeleteFile(ClientType clientType)
@@ -899,7 +899,7 @@ namespace VisionApiDotNet.Operation.Presets
                 ["filePath"] = "tmp.bmp",
             };
             return new RequestPreset("DELETE /file", clientType, CommMethod.DELETE, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "file", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "file", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateMoveDirectory(ClientType clientType)
@@ -921,7 +921,7 @@ namespace VisionApiDotNet.Operation.Presets
                 ["option"] = "Fail",
             };
             return new RequestPreset("POST /directory/move", clientType, CommMethod.POST, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "directory/move", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "directory/move", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateRenameDirectory(ClientType clientType)
@@ -936,7 +936,7 @@ namespace VisionApiDotNet.Operation.Presets
             // Renaming uses PATCH on "directory" with old and new paths on one drive, unlike the
             // move preset, which nests a separate drive for each end.
             return new RequestPreset("PATCH /directory", clientType, CommMethod.PATCH, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "directory", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "directory", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         
@@ -950,7 +950,7 @@ namespace VisionApiDotNet.Operation.Presets
                 ["option"] = "Fail",
             };
             return new RequestPreset("POST /directory/upload", clientType, CommMethod.POST, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "directory/upload", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "directory/upload", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateDownloadDirectory(ClientType clientType)
@@ -963,7 +963,7 @@ namespace VisionApiDotNet.Operation.Presets
                 ["option"] = "Fail",
             };
             return new RequestPreset("POST /directory/download", clientType, CommMethod.POST, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "directory/download", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "directory/download", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
 
@@ -977,7 +977,7 @@ namespace VisionApiDotNet.Operation.Presets
                 ["option"] = "Fail",
             };
             return new RequestPreset("POST /file/upload", clientType, CommMethod.POST, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "file/upload", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "file/upload", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
         private RequestPreset CreateDownloadFile(ClientType clientType)
@@ -990,7 +990,7 @@ namespace VisionApiDotNet.Operation.Presets
                 ["option"] = "Fail",
             };
             return new RequestPreset("POST /file/download", clientType, CommMethod.POST, Scheme, NodeId, DeviceDomain,
-                DeviceApiService, "file/download", Presets.ContentType.JSON, Agent,
+                DeviceApiService, "file/download", ContentType.JSON, Agent,
                 param.ToString(Formatting.Indented));
         }
     }

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using CoreToolKit.Com.Mqtt.Abstractions;
 using CoreToolKit.Logging;
 using MQTTnet;
-using MQTTnet.Client;
+using CoreToolKit.Com.Mqtt.Runtime;
 using MQTTnet.Formatter;
 using MQTTnet.Packets;
 using MQTTnet.Protocol;
@@ -44,7 +44,7 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
         /// replayed.
         /// </summary>
         private readonly ConcurrentDictionary<string, MqttSubscriptionRequest> _subscriptions = new ConcurrentDictionary<string, MqttSubscriptionRequest>(StringComparer.OrdinalIgnoreCase);
-        private readonly MqttFactory _factory = new MqttFactory();
+        private readonly MqttClientFactory _factory = new MqttClientFactory();
 
         /// <summary>
         /// Created once by EnsureClient and reused, so its handlers are attached only once.
@@ -279,6 +279,11 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
 
         private Task OnDisconnectedAsync(MqttClientDisconnectedEventArgs args)
         {
+            // A connect attempt that failed is not a dropped link: ConnectAsync and the running
+            // loop handle it.
+            if (!args.ClientWasConnected)
+                return Task.CompletedTask;
+
             if (_currentOptions != null)
                 UpdateInfo(_currentOptions, null, args.ReasonString ?? args.Exception?.Message);
 
@@ -301,7 +306,7 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
             var message = new MqttReceivedMessage
             {
                 Topic = args.ApplicationMessage.Topic ?? string.Empty,
-                Payload = ToReadOnlyMemory(args.ApplicationMessage.PayloadSegment),
+                Payload = args.ApplicationMessage.Payload.ToArray(),
                 QoS = MapQoS(args.ApplicationMessage.QualityOfServiceLevel),
                 Retain = args.ApplicationMessage.Retain,
                 PacketId = args.PacketIdentifier != 0 ? (int?)args.PacketIdentifier : null,
@@ -421,7 +426,7 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
             // With TLS the plain TCP channel options set above are replaced completely.
             if (options.TlsOptions?.UseTls == true)
             {
-                var tlsOptions = BuildTlsOptions(options.TlsOptions, options.Host);
+                var tlsOptions = BuildTlsOptions(options.TlsOptions, options.Host, options.Port);
                 clientOptions.ChannelOptions = tlsOptions;
             }
 
@@ -442,11 +447,11 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
                 clientOptions.WillUserProperties = properties;
         }
 
-        private static MqttClientTcpOptions BuildTlsOptions(MqttTlsOptions options, string host)
+        private static MqttClientTcpOptions BuildTlsOptions(MqttTlsOptions options, string host, int port)
         {
             var tlsOptions = new MqttClientTcpOptions
             {
-                RemoteEndpoint = new DnsEndPoint(string.IsNullOrWhiteSpace(options.TargetHost) ? host : options.TargetHost, 8883)
+                RemoteEndpoint = new DnsEndPoint(string.IsNullOrWhiteSpace(options.TargetHost) ? host : options.TargetHost, port)
             };
 
             if (!options.UseTls)

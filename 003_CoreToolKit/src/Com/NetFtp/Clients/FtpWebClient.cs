@@ -243,10 +243,10 @@ namespace CoreToolKit.Com.NetFtp.Clients
                 ct.ThrowIfCancellationRequested();
 
                 FtpWebRequest request = CreateRequest(remoteFrom, WebRequestMethods.Ftp.Rename);
-                // The target is placed under the same base folder as the source and sent without
-                // its leading slash.
+                // The target is placed under the same base folder as the source and sent as an
+                // absolute path; .NET prefixes a relative RenameTo with the source's folder.
                 string target = PathUtils.CombineRemotePath(_config.RemoteBasePath, remoteTo);
-                request.RenameTo = target.TrimStart('/');
+                request.RenameTo = target;
 
                 using (CancellationTokenRegistration registration = ct.Register(request.Abort))
                 using (request.GetResponse())

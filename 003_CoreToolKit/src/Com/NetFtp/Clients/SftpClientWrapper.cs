@@ -360,7 +360,20 @@ namespace CoreToolKit.Com.NetFtp.Clients
             {
                 if (_disposed)
                     throw new ObjectDisposedException(nameof(SftpClientWrapper));
-                return await Task.Run(() => action(_client), ct).ConfigureAwait(false);
+                return await Task.Run(() =>
+                {
+                    // The client is built and connected on first use, and again after the link
+                    // dropped.
+                    if (_client == null || !_client.IsConnected)
+                    {
+                        _client?.Dispose();
+                        _keyFile?.Dispose();
+                        _client = CreateClient();
+                        AttachHostKeyValidation(_client);
+                        _client.Connect();
+                    }
+                    return action(_client);
+                }, ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (ct.IsCancellationRequested && !(ex is OperationCanceledException))
             {

@@ -1,0 +1,16 @@
+using System.Globalization;
+using System.Windows.Data;
+
+namespace Valrolor.Converters;
+
+/// <summary>
+/// true when the value, as text, equals the converter parameter; back, true gives the parameter.
+/// </summary>
+public sealed class IsEqualValueToParameterConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        string.Equals(System.Convert.ToString(value, culture), System.Convert.ToString(parameter, culture), StringComparison.Ordinal);
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is true ? parameter : Binding.DoNothing;
+}

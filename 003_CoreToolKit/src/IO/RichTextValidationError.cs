@@ -1,0 +1,12 @@
+namespace CoreToolKit.IO
+{
+    public enum RichTextValidationError
+    {
+        UnsupportedFormat,
+        InvalidStructure,
+        TextTooLong,
+        TooManyParagraphs,
+        TooManyRuns,
+        InvalidCharacter
+    }
+}

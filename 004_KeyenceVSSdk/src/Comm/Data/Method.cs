@@ -1,0 +1,11 @@
+namespace Keyence.VSSdk.Comm.Data
+{
+    internal enum Method
+    {
+        GET,
+        POST,
+        PUT,
+        PATCH,
+        DELETE,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Keyence.VSSdk.Comm.Search.Data
+{
+    internal enum SearchDeviceStatus
+    {
+        Success,
+        Failed,
+    }
+}

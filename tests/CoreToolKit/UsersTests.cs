@@ -1,0 +1,133 @@
+using CoreToolKit.UsersManagement;
+using CoreToolKit.Utilities;
+using static CoreToolKit.UsersManagement.ManageUsers;
+
+namespace Program.Tests.CoreToolKit;
+
+[Collection(TimingCollection.Name)]
+public class UsersTests
+{
+    const string Password = "Vert!Soleil9";
+
+    static (string Key, string IV) Keys() => Encryption.GenerateAESKeyAndIV();
+
+    [Fact] // C24 file mode: users, groups, login, persistence (BinaryFormatter + AES)
+    public void FileMode_UsersAndGroupsPersistAndLogIn()
+    {
+        using var dir = new TempDir();
+        var (key, iv) = Keys();
+        var users = new ManageUsers(dir.Path, key, iv);
+        users.AddUser("alice", new UserInfos { Password = Password, Group = new List<string> { "ops" } }); // default rules on a new store
+        Assert.Equal(Status.IsAdded, users.UserStatus);
+        users.AddUser("bob", new UserInfos { Password = "short" });
+        Assert.Equal(Status.PasswordDenied, users.UserStatus);
+        Assert.Equal(EnumPasswordCheck.TooShort, users.ResultCheckPassword);
+        users.AddGroup("ops", new GroupSettings { Privileges = new List<string> { "write" } });
+        Assert.True(File.Exists(Path.Combine(dir.Path, "Bin", "AppData_U.bin")));
+
+        var reloaded = new ManageUsers(dir.Path, key, iv);
+        Assert.Equal("alice", Assert.Single(reloaded.get_UsersList("ops")).Id);
+        Assert.Single(reloaded.GroupsList);
+        Assert.False(reloaded.Connect("alice", "Wrong!Pass9"));
+        Assert.True(reloaded.Connect("alice", Password));
+        Assert.Equal("alice", reloaded.CurrentUser.Id);
+        reloaded.ChangePassword("alice", "Neuf#Mot2passe");
+        Assert.Equal(Status.Completed, reloaded.UserStatus);
+        Assert.True(new ManageUsers(dir.Path, key, iv).Connect("alice", "Neuf#Mot2passe"));
+    }
+
+    [Fact] // C24 lockout
+    public void Login_LocksAfterTooManyAttemptsUntilUnlocked()
+    {
+        using var dir = new TempDir();
+        var (key, iv) = Keys();
+        var users = new ManageUsers(dir.Path, key, iv) { EnableCheckLoginAttemps = true, MaxLoginAttempts = 1 };
+        users.AddUser("alice", new UserInfos { Password = Password });
+        for (int i = 0; i < 3; i++) Assert.False(users.Connect("alice", "Bad!Guess42"));
+        Assert.False(users.Connect("alice", Password));
+        Assert.True(users.get_UsersList().Single().Infos.AccountLocked);
+        users.UnlockUser("alice");
+        Assert.True(users.Connect("alice", Password));
+    }
+
+    [Fact] // C24 auto-disconnect, also after a second login (timer restarts from zero)
+    public void AutoDisconnect_FiresAfterDelayOnEveryLogin()
+    {
+        using var dir = new TempDir();
+        var (key, iv) = Keys();
+        var users = new ManageUsers(dir.Path, key, iv);
+        users.AddUser("alice", new UserInfos { Password = Password, TimeBeforeDisconnect = TimeSpan.FromMilliseconds(400) });
+        using var disconnected = new SemaphoreSlim(0);
+        users.UserDisconnected += (_, _) => disconnected.Release();
+        Assert.True(users.Connect("alice", Password));
+        Assert.True(disconnected.Wait(5000));
+        Assert.True(users.Connect("alice", Password));
+        Assert.False(disconnected.Wait(150));
+        Assert.Equal("alice", users.CurrentUser.Id);
+        Assert.True(disconnected.Wait(5000));
+        Assert.Equal("", users.CurrentUser.Id);
+    }
+
+    [Fact] // C24 export / import
+    public void ExportImport_RestoresUserData()
+    {
+        using var dir = new TempDir();
+        var (key, iv) = Keys();
+        string store = dir.Sub("store"), export = dir.Sub("export");
+        var users = new ManageUsers(store, key, iv);
+        users.AddUser("alice", new UserInfos { Password = Password });
+        users.SetRulesPassword(new PasswordRules { MinSize = 10 });
+        Assert.Equal(ResultImportExportData.Success, users.ExportUserData(export, "zip!pw"));
+        string archive = Path.Combine(export, "Export_UserData.zip");
+        Assert.True(new FileInfo(archive).Length > 0);
+        users.RemoveUser("alice");
+        Assert.Empty(users.get_UsersList());
+        Assert.Equal(ResultImportExportData.BadPassword, users.ImportUserData(archive, ""));
+        Assert.Equal(ResultImportExportData.Success, users.ImportUserData(archive, "zip!pw"));
+        Assert.Equal("alice", users.get_UsersList().Single().Id);
+        Assert.Equal(10, users.GlobalPasswordRules.MinSize);
+    }
+
+    [Fact] // C24 DataContract mode with host-held data
+    public void DataContractMode_HostStoresDataAndResetsPassword()
+    {
+        var (key, iv) = Keys();
+        var host = new Dictionary<TypeOfData, string>();
+        ManageUsers Open() => new ManageUsers(m =>
+        {
+            m.DataToRestore += (TypeOfData type, out string data) => data = host.GetValueOrDefault(type, "");
+            m.DataToSave += (type, data) => host[type] = data;
+        }, key, iv, UserDataSerializationFormat.DataContract);
+        var users = Open();
+        users.AddUser("alice", new UserInfos { Password = Password });
+        Assert.StartsWith("CTKDC1|users|", host[TypeOfData.User]);
+        var again = Open();
+        Assert.True(again.Connect("alice", Password));
+        Assert.True(again.ResetExternalPassword("alice", "Autre#Secret7"));
+        Assert.True(Open().Connect("alice", "Autre#Secret7"));
+        using var dir = new TempDir();
+        Assert.Throws<InvalidOperationException>(() => new ManageUsers(dir.Path, key, iv).ResetExternalPassword("alice", "x")); // file mode refuses it
+    }
+
+    [Fact] // C24 password hash
+    public void PasswordHash_VerifiesOnlyTheRightPassword()
+    {
+        string record = PasswordHash.Create("s3cret!");
+        Assert.True(PasswordHash.Verify("s3cret!", record));
+        Assert.False(PasswordHash.Verify("S3cret!", record));
+        Assert.False(PasswordHash.Verify("s3cret!", record.Replace("$600000$", "$1000$")));
+        Assert.Throws<ArgumentException>(() => PasswordHash.Create(""));
+    }
+
+    [Fact] // C24 resource access policy
+    public void ResourceAccessPolicy_KeepsHighestMatchingGrantBySegment()
+    {
+        var grants = new Dictionary<string, ResourceAccessLevel> { ["plant"] = ResourceAccessLevel.Read, ["plant/line1"] = ResourceAccessLevel.Write };
+        Assert.Equal(ResourceAccessLevel.Write, ResourceAccessPolicy.Resolve(grants, "plant/line1/press"));
+        Assert.Equal(ResourceAccessLevel.Read, ResourceAccessPolicy.Resolve(grants, "plant/line10"));
+        Assert.Equal(ResourceAccessLevel.None, ResourceAccessPolicy.Resolve(grants, "office"));
+        Assert.Throws<ArgumentException>(() => ResourceAccessPolicy.Resolve(grants, "/plant"));
+        grants["x"] = (ResourceAccessLevel)42;
+        Assert.Throws<ArgumentOutOfRangeException>(() => ResourceAccessPolicy.Resolve(grants, "plant"));
+    }
+}
