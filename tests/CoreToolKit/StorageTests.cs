@@ -17,13 +17,13 @@ public sealed class TempDir : IDisposable
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class TimingCollection { public const string Name = "CoreToolKit timing"; }
 
-public abstract class Shape { public string Name { get; set; } = ""; }
-[Discriminator("circle")] public sealed class Circle : Shape { public double Radius { get; set; } }
-[Discriminator("square")] public sealed class Square : Shape { public double Side { get; set; } }
-public sealed class Settings { public string Host { get; set; } = ""; public int Port { get; set; } }
-
 public class StorageTests
 {
+    public abstract class Shape { public string Name { get; set; } = ""; }
+    [Discriminator("circle")] public sealed class Circle : Shape { public double Radius { get; set; } }
+    [Discriminator("square")] public sealed class Square : Shape { public double Side { get; set; } }
+    public sealed class Settings { public string Host { get; set; } = ""; public int Port { get; set; } }
+
     [Fact] // C16
     public void Serializer_JsonXmlAndAtomicFilesRoundTrip()
     {

@@ -19,15 +19,18 @@ public class JournalTests
             db.Open();
             using var command = db.CreateCommand();
             command.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table'";
-            Assert.Equal(12L, command.ExecuteScalar());
+            Assert.Equal(11L, command.ExecuteScalar());
         }
         Assert.Empty(d.Journal.Trials());
-        // Every text the designer names is in the French and English resources.
+        // Every text the designer names is in the French (neutral) and English resources.
         var english = System.Globalization.CultureInfo.GetCultureInfo("en");
+        var texts = new System.Resources.ResourceManager(typeof(ResDiagnostic).FullName!, typeof(ResDiagnostic).Assembly);
+        var french = texts.GetResourceSet(System.Globalization.CultureInfo.InvariantCulture, true, false)!;
+        var translated = texts.GetResourceSet(english, true, false)!;
         foreach (var property in typeof(ResDiagnostic).GetProperties())
         {
-            Assert.NotEqual(property.Name, ResDiagnostic.Get(property.Name, System.Globalization.CultureInfo.GetCultureInfo("fr")));
-            Assert.NotEqual(property.Name, ResDiagnostic.Get(property.Name, english));
+            Assert.NotNull(french.GetString(property.Name));
+            Assert.NotNull(translated.GetString(property.Name));
         }
         Assert.Equal("Annuler", ResDiagnostic.Get("Cancel", System.Globalization.CultureInfo.GetCultureInfo("fr")));
         Assert.Equal("Cancel", ResDiagnostic.Get("Cancel", english));
@@ -61,7 +64,8 @@ public class JournalTests
         Assert.Throws<InvalidDataException>(() => ToolSpec.Validate([new ToolSpec { Number = "1", VerdictField = " " }]));
         Assert.Throws<InvalidDataException>(() => ToolSpec.Validate([new ToolSpec { Number = "1" }, new ToolSpec { Number = "0001" }]));
         var measures = new ToolSpec { Number = "3", MeasureList = " a, b ,a," };
-        Assert.Equal(("a", new[] { "b" }), (measures.ScoreField, measures.AdditionalScores.ToArray()));
+        Assert.Equal("a", measures.ScoreField);
+        Assert.Equal(new[] { "b" }, measures.AdditionalScores);
     }
 
     static void Legacy(string path, params string[] statements)

@@ -162,8 +162,10 @@ sealed class UiLanguage : INotifyPropertyChanged
     }
     internal static Binding CreateBinding(string key) =>
         new($"[{key}]") { Source = Current, Mode = BindingMode.OneWay };
-    internal static T Bind<T>(T target, DependencyProperty property, string key) where T : DependencyObject
-    { BindingOperations.SetBinding(target, property, CreateBinding(key)); return target; }
+    // A class constraint, not DependencyObject: a constraint's type loads with UiLanguage, and
+    // ResDiagnostic.Get must run where WPF is absent (the Domain and Services tests).
+    internal static T Bind<T>(T target, DependencyProperty property, string key) where T : class
+    { BindingOperations.SetBinding((DependencyObject)(object)target, property, CreateBinding(key)); return target; }
 }
 
 /// <summary>XAML syntax: Text="{localize:Localize KeyName}".</summary>

@@ -68,7 +68,8 @@ namespace CoreToolKit.Com.NetFtp {
         }
 
         private void TransferService_LogProduced(object sender, LogEventArgs e) {
-            if (e.Level == LogLevel.Error) {
+            // An error logged without an exception, such as a host key mismatch, is an event.
+            if (e.Level == LogLevel.Error && e.Exception != null) {
                 ExceptionLogger.LogException(e.Exception, 0, e.Message);
             }
             else {

@@ -161,9 +161,11 @@ namespace CoreToolKit.Com.NetFtp.Clients
                 {
                     ct.ThrowIfCancellationRequested();
 
-                    // Existence is tested with SIZE. A 550 reply means absent, and any other
-                    // failure, including an abort, is rethrown.
-                    FtpWebRequest request = CreateRequest(remotePath, WebRequestMethods.Ftp.GetFileSize);
+                    // Existence is tested with MDTM, which servers answer in any transfer type
+                    // (SIZE is refused in ASCII mode, and FtpWebRequest sends no TYPE before it).
+                    // A 550 reply means absent, and any other failure, including an abort, is
+                    // rethrown.
+                    FtpWebRequest request = CreateRequest(remotePath, WebRequestMethods.Ftp.GetDateTimestamp);
                     using (CancellationTokenRegistration registration = ct.Register(request.Abort))
                     using (request.GetResponse())
                     {
