@@ -47,6 +47,8 @@ public sealed class MqttServiceTests
         Assert.Equal(MqttQualityOfService.AtLeastOnce, message.QoS);
         Assert.Equal("plant/l1/temp", (await routed.Task.WaitAsync(TimeSpan.FromSeconds(10))).Topic);
         Assert.Equal(ConnectionState.Connected, subscriber.State);
+        Assert.Equal(false, subscriber.Info.SessionPresent);
+        Assert.Equal("127.0.0.1", subscriber.Info.Server);
 
         await subscriber.DisconnectAsync(CancellationToken.None);
         await publisher.DisconnectAsync(CancellationToken.None);
@@ -94,15 +96,21 @@ public sealed class MqttServiceTests
     }
 
     [Fact]
-    public async Task TlsConnectsOnTheConfiguredPort()
+    public async Task TlsConnectsOnTheConfiguredPortTrustingTheGivenCa()
     {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Plant CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(2));
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
-        names.AddDnsName("localhost");
         request.CertificateExtensions.Add(names.Build());
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
+        using var issued = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1), new byte[] { 1, 2, 3, 4 });
+        using var certificate = issued.CopyWithPrivateKey(key);
         int port = Loopback.FreePort();
         var factory = new MqttServerFactory();
         var options = factory.CreateServerOptionsBuilder().WithoutDefaultEndpoint().WithEncryptedEndpoint()
@@ -113,7 +121,7 @@ public sealed class MqttServiceTests
 
         var service = new MqttService();
         var connection = Options(port, "tls");
-        connection.TlsOptions = new MqttTlsOptions { UseTls = true, AllowUntrusted = true, SslProtocol = MqttSslProtocol.Tls12 };
+        connection.TlsOptions = new MqttTlsOptions { UseTls = true, CaCert = ca.Export(X509ContentType.Cert), SslProtocol = MqttSslProtocol.Tls12 };
         await service.ConnectAsync(connection, CancellationToken.None);
 
         Assert.True(service.IsConnected);

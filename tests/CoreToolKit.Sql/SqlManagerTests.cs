@@ -207,8 +207,9 @@ public sealed class SqlManagerTests : IDisposable
 
         // Once dropped, the login can be created again with another password.
         Assert.True(await admin.DeleteUserAsync("bob"));
-        Assert.True(await admin.CreateLoginAndUserAsync("bob", "Other1", "shop"));
-        Assert.True(await LogsIn("Other1"));
+        // A password that failed before would meet the pool's blocking period, so another one is used.
+        Assert.True(await admin.CreateLoginAndUserAsync("bob", "Again2", "shop"));
+        Assert.True(await LogsIn("Again2"));
         Assert.False(await LogsIn("N3w'pw"));
         Assert.False(await admin.ChangeUserPasswordAsync("nobody", "x"));
     }

@@ -1,15 +1,15 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using static CoreToolKit.Com.OpcUa.OpcUaClient;
+using CoreToolKit.Com.OpcUa;
 using static Valrolor.UI.AccessControl;
 
 namespace Valrolor.UI
 {
     public class AccessDeniedEventArgs:RoutedEventArgs
     {
-        public OpcItem Item { get; }
-        public AccessDeniedEventArgs(RoutedEvent routedEvent,object source,OpcItem item) : base(routedEvent,source)
+        public OpcUaClient.OpcItem Item { get; }
+        public AccessDeniedEventArgs(RoutedEvent routedEvent,object source,OpcUaClient.OpcItem item) : base(routedEvent,source)
         {
             Item=item;
         }
@@ -21,7 +21,7 @@ namespace Valrolor.UI
     /// </summary>
     public static class AccessControl
     {
-        public delegate bool AccessControlDelegate(object sender,OpcItem item);
+        public delegate bool AccessControlDelegate(object sender,OpcUaClient.OpcItem item);
 
         public static readonly DependencyProperty UserCanAccessProperty=DependencyProperty.RegisterAttached("UserCanAccess",typeof(AccessControlDelegate),typeof(AccessControl),new PropertyMetadata(null));
 

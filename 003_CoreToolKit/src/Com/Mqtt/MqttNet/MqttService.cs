@@ -104,12 +104,13 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
 
                 EnsureClient();
                 var clientOptions = BuildClientOptions(options);
+                MqttClientConnectResult connectResult;
 
                 try
                 {
                     // On failure the state stays Faulted and no reconnect loop is started. The
                     // caller gets the error wrapped in MqttServiceException.
-                    await _client!.ConnectAsync(clientOptions, ct).ConfigureAwait(false);
+                    connectResult = await _client!.ConnectAsync(clientOptions, ct).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -118,7 +119,7 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
                     throw new MqttServiceException("Failed to connect to MQTT broker.", ex);
                 }
 
-                UpdateInfo(options);
+                UpdateInfo(options, connectResult.IsSessionPresent);
                 // OnConnectedAsync may already have set Connected. UpdateState ignores repeats, so
                 // StateChanged fires only once.
                 UpdateState(ConnectionState.Connected);
@@ -269,7 +270,7 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
         private Task OnConnectedAsync(MqttClientConnectedEventArgs args)
         {
             if (_currentOptions != null)
-                UpdateInfo(_currentOptions);
+                UpdateInfo(_currentOptions, args.ConnectResult.IsSessionPresent);
 
             UpdateState(ConnectionState.Connected);
             _reconnectPolicy.Reset();
@@ -464,7 +465,9 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
                 IgnoreCertificateChainErrors = options.AllowUntrusted,
                 IgnoreCertificateRevocationErrors = options.AllowUntrusted,
                 TargetHost = options.TargetHost,
-                SslProtocol = MapSslProtocol(options.SslProtocol)
+                SslProtocol = MapSslProtocol(options.SslProtocol),
+                // The CA certificate is what the broker's certificate is checked against.
+                TrustChain = options.CaCert == null ? null : new System.Security.Cryptography.X509Certificates.X509Certificate2Collection(System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(options.CaCert))
             };
 
             var certificates = BuildCertificates(options);
@@ -480,15 +483,12 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
         }
 
         /// <summary>
-        /// Returns null rather than an empty list, so no certificate provider is set when neither
+        /// Returns null rather than an empty list, so no certificate provider is set when no client
         /// certificate is given.
         /// </summary>
         private static IList<System.Security.Cryptography.X509Certificates.X509Certificate>? BuildCertificates(MqttTlsOptions options)
         {
             var certificates = new List<System.Security.Cryptography.X509Certificates.X509Certificate>();
-
-            if (options.CaCert != null)
-                certificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(options.CaCert));
 
             if (options.ClientCert != null)
                 certificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(options.ClientCert));

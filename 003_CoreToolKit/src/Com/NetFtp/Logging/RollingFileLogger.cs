@@ -96,14 +96,15 @@ namespace CoreToolKit.Com.NetFtp.Logging
 
             String line = sb.ToString();
 
-            _lock.EnterReadLock();
+            // The write lock, because two appends to one file at once can collide.
+            _lock.EnterWriteLock();
             try
             {
                 File.AppendAllText(_currentFilePath!, line + Environment.NewLine, Encoding.UTF8);
             }
             finally
             {
-                _lock.ExitReadLock();
+                _lock.ExitWriteLock();
             }
 
             // Subscribers run after the write, outside the lock, on the logging thread, so an
