@@ -35,7 +35,8 @@ public sealed class TdsServer : IDisposable
             TcpClient client;
             try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
             catch (Exception) { return; }
-            _ = Task.Run(() => Serve(client));
+            // A session blocks on its socket, so it gets its own thread rather than one of the pool's.
+            new Thread(() => Serve(client)) { IsBackground = true }.Start();
         }
     }
 

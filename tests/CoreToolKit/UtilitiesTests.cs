@@ -79,10 +79,13 @@ public class UtilitiesTests
         timer.Start();
         Assert.True(ticks.Wait(5000));
         SpinWait.SpinUntil(() => !timer.IsRunning, 2000);
+        Thread.Sleep(50); // lets the finished run loop end before the restart
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         timer.Start();
-        Assert.False(ticks.Wait(100));
         Assert.True(ticks.Wait(5000));
+        Assert.True(clock.ElapsedMilliseconds >= 250, "a reused timer waits a full interval again");
         SpinWait.SpinUntil(() => !timer.IsRunning, 2000);
+        Thread.Sleep(50);
         timer.Start();
         timer.Abort();
         Assert.False(ticks.Wait(600));

@@ -282,6 +282,8 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
         {
             // A connect attempt that failed is not a dropped link: ConnectAsync and the running
             // loop handle it.
+            if (!args.ClientWasConnected)
+                return Task.CompletedTask;
 
             if (_currentOptions != null)
                 UpdateInfo(_currentOptions, null, args.ReasonString ?? args.Exception?.Message);
