@@ -23,6 +23,7 @@ namespace Valrolor
             try
             {
                 ResourceLoader.Load();
+                Logger.InitializeLogDirectory();
             }
             catch (System.Exception ex)
             {

@@ -68,7 +68,7 @@ public sealed class OpcUaClientTests
     {
         int port = Loopback.FreePort();
         Plc(port);
-        string path = Path.Combine(Path.GetTempPath(), "cc-opc-" + Guid.NewGuid().ToString("N") + ".xml");
+        string path = Path.Combine(Path.GetTempPath(), "cc-opc-" + Guid.NewGuid().ToString("N")); // saved as path + ".xml"
         try
         {
             using (var client = new OpcUaClient(new ConnectionSettings { Ip = "127.0.0.1", Port = port }, "save-" + port, 4000))
@@ -87,7 +87,7 @@ public sealed class OpcUaClientTests
         }
         finally
         {
-            File.Delete(path);
+            File.Delete(path + ".xml");
         }
     }
 

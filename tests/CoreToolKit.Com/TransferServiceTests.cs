@@ -63,6 +63,7 @@ public sealed class TransferServiceTests : IDisposable
         Assert.False(File.Exists(Path.Combine(root, "report.csv")));
         Assert.Equal(new[] { ServiceState.Starting, ServiceState.Active, ServiceState.Connected }, states);
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(_dir, "logs")));
+        Assert.NotEmpty(service.EventLogger.GetDataLogsSnapshot());
     }
 
     [Fact]

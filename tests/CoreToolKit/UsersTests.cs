@@ -86,6 +86,10 @@ public class UsersTests
         Assert.Equal(ResultImportExportData.Success, users.ImportUserData(archive, "zip!pw"));
         Assert.Equal("alice", users.get_UsersList().Single().Id);
         Assert.Equal(10, users.GlobalPasswordRules.MinSize);
+        int changes = 0;
+        users.UserChanged += (_, _) => changes++;
+        users.AddUser("bob", new UserInfos { Password = Password });
+        Assert.Equal(1, changes); // forwarded once, although the import initialised the store again
     }
 
     [Fact] // C24 DataContract mode with host-held data

@@ -95,7 +95,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
             Assert.True(answers.TryTake(out var second, 5000));   // reconnected after the loss
             Assert.Equal(VSConnectStatus.Success, second.Status);
             Assert.False(first.Device!.IsConnected);
-            Assert.True(second.Device!.ParamAccess.GetValue<double>(Threshold).Status == VSGetStatus.Success);
+            Assert.Equal(VSGetStatus.Success, second.Device!.ParamAccess.GetValue<double>(Threshold).Status);
             second.Device.Disconnect();
             Thread.Sleep(500);
             Assert.Empty(cancelled);

@@ -47,6 +47,22 @@ public class ComparisonTests
     }
 
     [Fact]
+    public void ReferencesAndLabelsSetInTheJournalReachTheirImages()
+    {
+        using var d = new DiagFolder();
+        List<SourceImage> lot = [new("a.png", "H1", null), new("b.png", "H2", null)];
+        d.Journal.SetReferences("1 · P", ["H1", "H2"], "", "NG");
+        d.Journal.SetReferences("1 · P", ["H2"], "", "Effacer");
+        d.Journal.SetImageLabels(["H1", "H2"], " Rayure ", true);
+        d.Journal.SetImageLabels(["H2"], "RAYURE", false);
+
+        var c = new Comparison(lot, "", null, null, [], d.Journal.Tags("1 · P"), null, d.Journal.ImageLabels());
+        Assert.Equal(new[] { "NG", null }, c.Rows.Select(r => r.Expected));
+        Assert.Equal(new[] { "Rayure", "" }, c.Rows.Select(r => r.LabelText));
+        Assert.Empty(d.Journal.Tags("2 · Q"));
+    }
+
+    [Fact]
     public void SameOpticalConditionTwiceStaysTwoRows()
     {
         List<SourceImage> lot = [new("a.png", "H", "OK"), new("b.png", "H", "NG")];

@@ -47,6 +47,12 @@ public class SimulatorClientTests(VsCreatorFixture fixture)
         Assert.Contains("Answer[0].Index[1]", tools[3].Scores);
         Assert.Contains("Condition1.Pass", tools[3].Verdicts);
         Assert.DoesNotContain(tools[3].Scores.Concat(tools[3].Others), f => f.StartsWith("Answer[1]"));
+        // The inventory kept in the journal reopens the tool picker without reading the simulator.
+        using var d = new DiagFolder();
+        d.Journal.SaveInventory("127.0.0.1", "0 · Demo", tools);
+        var cached = d.Journal.Inventory("127.0.0.1", "0 · Demo");
+        Assert.Equal(tools.Select(t => (t.Package, t.Number, t.Type, t.Name)), cached.Select(t => (t.Package, t.Number, t.Type, t.Name)));
+        Assert.Equal(level.Verdicts, cached[1].Verdicts);
     }
 
     [Fact]

@@ -143,7 +143,7 @@ namespace Valrolor.Data
 		/// </summary>
 		public IReadOnlyList<TraceabilityRecord> Values
 		{
-			get { return _records.AsReadOnly(); }
+			get { lock (recordsSync) return _records.ToArray(); }
 		}
 
 		/// <summary>

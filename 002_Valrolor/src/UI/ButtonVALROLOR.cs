@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static CoreToolKit.Com.OpcUa.OpcUaClient;
+using CoreToolKit.Com.OpcUa;
 
 namespace Valrolor.UI
 {
@@ -30,7 +30,7 @@ namespace Valrolor.UI
             public MouseButtonEventHandler IsPressed { get; set; }
             public RoutedEventHandler IsClicked { get; set; }
             public MouseButtonEventHandler IsReleased { get; set; }
-            public OpcItem Item { get; set; }
+            public OpcUaClient.OpcItem Item { get; set; }
             public object ValueToSet { get; set; }
             public object PreviousValue { get; set; }
             public void SetTagOpc(Action customAction = null)
@@ -82,7 +82,7 @@ namespace Valrolor.UI
             }
         }
 
-        public void OnPush(OpcItem tagOpc, object valueToSet = null, Action customAction = null)
+        public void OnPush(OpcUaClient.OpcItem tagOpc, object valueToSet = null, Action customAction = null)
         {
             OperationClick operation = new();
             // Without a value, the tag is set to true.
@@ -103,7 +103,7 @@ namespace Valrolor.UI
             // press.
             PreviewMouseDown += operation.IsPressed;
         }
-        public void OnRelease(OpcItem tagOpc, object valueToSet = null, Action customAction = null)
+        public void OnRelease(OpcUaClient.OpcItem tagOpc, object valueToSet = null, Action customAction = null)
         {
             OperationClick operation = new();
             valueToSet ??= StateResult.SetTrue;
@@ -120,7 +120,7 @@ namespace Valrolor.UI
             // Fires for any mouse button, not only the left one.
             PreviewMouseUp += operation.IsReleased;
         }
-        public void OnClick(OpcItem tagOpc, object valueToSet = null, Action customAction = null)
+        public void OnClick(OpcUaClient.OpcItem tagOpc, object valueToSet = null, Action customAction = null)
         {
             OperationClick operation = new();
             valueToSet ??= StateResult.SetTrue;
@@ -138,7 +138,7 @@ namespace Valrolor.UI
             // do not.
             Click += operation.IsClicked;
         }
-        public void RemoveOnRelease(OpcItem tagOpc)
+        public void RemoveOnRelease(OpcUaClient.OpcItem tagOpc)
         {
             // Matched by Name only; a name with no registration is ignored.
             if (listOnRelease.TryGetValue(tagOpc.Name, out OperationClick btnTagOPC))
@@ -147,7 +147,7 @@ namespace Valrolor.UI
                 listOnRelease.Remove(tagOpc.Name);
             }
         }
-        public void RemoveOnPush(OpcItem tagOpc)
+        public void RemoveOnPush(OpcUaClient.OpcItem tagOpc)
         {
             if (listOnPush.TryGetValue(tagOpc.Name, out OperationClick btnTagOPC))
             {
@@ -155,7 +155,7 @@ namespace Valrolor.UI
                 listOnPush.Remove(tagOpc.Name);
             }
         }
-        public void RemoveOnClick(OpcItem tagOpc)
+        public void RemoveOnClick(OpcUaClient.OpcItem tagOpc)
         {
             if (listOnClick.TryGetValue(tagOpc.Name, out OperationClick btnTagOPC))
             {

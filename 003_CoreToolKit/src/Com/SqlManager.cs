@@ -217,7 +217,6 @@ namespace CoreToolKit.Com
             // Init Pending querys
             if (File.Exists(pendingQueriesFilePath)) { LoadPendingQueries(); }
 
-            if (watchConnection) { StartConnectionMonitoring(); } // Start connection h-b
             WatchConnection = watchConnection;
 
             // The connection is created closed and without UpdateStatus. Connect and
@@ -885,7 +884,7 @@ namespace CoreToolKit.Com
         {
             try
             {
-                if (!Directory.Exists(Path.GetDirectoryName(_pendingQueriesFilePath))) { Directory.CreateDirectory(Path.GetDirectoryName(_pendingQueriesFilePath)); }
+                if (!string.IsNullOrEmpty(Path.GetDirectoryName(_pendingQueriesFilePath)) && !Directory.Exists(Path.GetDirectoryName(_pendingQueriesFilePath))) { Directory.CreateDirectory(Path.GetDirectoryName(_pendingQueriesFilePath)); }
 
                 // Overwrites the file with the whole current queue. After ClearPendingQueries it
                 // holds an empty queue.
@@ -912,6 +911,8 @@ namespace CoreToolKit.Com
 
         private void StartConnectionMonitoring()
         {
+            // A monitor stopped before gets a fresh token, or it would end at once.
+            if (_cancellationTokenSource.IsCancellationRequested) { _cancellationTokenSource = new(); }
             Task.Run(async () =>
             {
                 // Polls every 5 seconds. A Closed or missing connection triggers Connect, and any

@@ -70,6 +70,7 @@ namespace CoreToolKit.UsersManagement
         const string FileNamePasswordRule = "AppData_P.bin";
         static readonly string PathData = Path.DirectorySeparatorChar + "Bin" + Path.DirectorySeparatorChar;
         readonly bool _externalData;
+        bool _eventsForwarded;
 
         const string ErrMessBinarise = "Save data failure.";
         const string ErrMessDebinarise = "Restore data failure.";
@@ -199,6 +200,14 @@ namespace CoreToolKit.UsersManagement
             foreach (var U in Users.Values)
                 U.OwningGroups = UsersGroups;
 
+            MUserStatus = Status.None;
+            mCurrentUser.Infos = new UserInfos();
+            mCurrentUser.Id = string.Empty;
+
+            // ImportUserData initialise à nouveau : les abonnements ne sont faits qu'une fois
+            if (_eventsForwarded) return;
+            _eventsForwarded = true;
+
             DisconnectUser.Tick += new CoreToolKit.Utilities.Timer.TickEventHandler(Disconnect);
 
             // Abonnements à ses propres évènement UserChanged => Permet de renvoyer les évènements de modifications
@@ -208,10 +217,6 @@ namespace CoreToolKit.UsersManagement
             UserRulesChanged += new UserRulesChangedEventHandler((ManageUsers sender, User e) => { UserChanged?.Invoke(sender, e); });
             UserRemoved += new UserRemovedEventHandler((ManageUsers sender, User e) => { UserChanged?.Invoke(sender, e); });
             UserDisconnected += new UserDisconnectedEventHandler((ManageUsers sender, User e) => { UserChanged?.Invoke(sender, e); });
-
-            MUserStatus = Status.None;
-            mCurrentUser.Infos = new UserInfos();
-            mCurrentUser.Id = string.Empty;
         }
         /// <summary>
         /// On tente de restaurer les données

@@ -41,6 +41,11 @@ namespace VisionApiDotNet.Operation
             }
             set
             {
+                // History rows without a request (messages) hand in null and keep the defaults.
+                if (value == null)
+                {
+                    return;
+                }
                 RequestClientTypeComboBox.SelectedIndex = (int)value.ClientType;
                 RequestMethodComboBox.SelectedIndex = (int)value.Method;
                 RequestUriTextBox.Text = value.Uri;

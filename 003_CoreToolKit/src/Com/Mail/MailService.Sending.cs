@@ -207,7 +207,7 @@ namespace CoreToolKit.Com.Mail
                 {
                     return string.Format(
                         ResMailService.ErrorAttachmentTooLarge,
-                        Config.MaxAttachmentSizeBytes);
+                        path);
                 }
 
                 message.Attachments.Add(new Attachment(path));

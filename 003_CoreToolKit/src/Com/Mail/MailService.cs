@@ -174,7 +174,7 @@ namespace CoreToolKit.Com.Mail
                     Config.SenderPassword = encryptedPassword;
                 }
 
-                _logger?.LogEvent(ResMailService.InfoConfigSaved, LogLevel.Information);
+                _logger?.LogEvent(string.Format(ResMailService.InfoConfigSaved, directoryPath), LogLevel.Information);
             }
             catch (Exception ex)
             {
@@ -238,7 +238,7 @@ namespace CoreToolKit.Com.Mail
                 }
 
                 logger?.LogEvent(
-                    ResMailService.InfoConfigLoaded,
+                    string.Format(ResMailService.InfoConfigLoaded, directoryPath),
                     LogLevel.Information);
 
                 // The encryptor and decryptor are assigned after construction. The constructor

@@ -114,10 +114,10 @@ namespace CoreToolKit.Com.NetFtp {
         #region Logger
 
         /// <summary>
-        /// Each access creates a new logger instance.
+        /// One logger of each kind for the service's lifetime; the relayed logs stay in them.
         /// </summary>
-        public EventLogger EventLogger => new EventLogger();
-        public ExceptionLogger ExceptionLogger => new ExceptionLogger();
+        public EventLogger EventLogger { get; } = new EventLogger();
+        public ExceptionLogger ExceptionLogger { get; } = new ExceptionLogger();
 
         #endregion
 

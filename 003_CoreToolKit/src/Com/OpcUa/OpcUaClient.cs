@@ -249,8 +249,8 @@ namespace CoreToolKit.Com.OpcUa
 
         public void LoadSettings(string path)
         {
-            // A missing file leaves the current settings unchanged.
-            if (!File.Exists(path))
+            // A missing file leaves the current settings unchanged. SaveSettings wrote it with ".xml".
+            if (!File.Exists(path.EndsWith(".xml") ? path : path + ".xml"))
                 return;
 
             var settings = Serializer.DeserializeXmlFromFile<Settings>(path);
@@ -261,8 +261,8 @@ namespace CoreToolKit.Com.OpcUa
 
         public static ConnectionSettings LoadConnectionSettings(string path)
         {
-            // Returns the default value when the file does not exist.
-            if (!File.Exists(path))
+            // Returns the default value when the file does not exist. SaveSettings wrote it with ".xml".
+            if (!File.Exists(path.EndsWith(".xml") ? path : path + ".xml"))
                 return default;
 
             var settings = Serializer.DeserializeXmlFromFile<Settings>(path);
