@@ -1,6 +1,6 @@
 // Stand-in for the DependencyPropertyGenerator package (source generator, not served): only the
 // attribute that Valrolor's RectLighting is tagged with. Nothing is generated from it; the
-// dependency properties it names are written by hand in RectLighting.GeneratedDependencyProperties.cs.
+// dependency properties it names are written by hand in RectLighting.xaml.GeneratedDependencyProperties.cs.
 using System;
 
 namespace DependencyPropertyGenerator;

@@ -61,11 +61,15 @@ public class UsersTests
         users.UserDisconnected += (_, _) => disconnected.Release();
         Assert.True(users.Connect("alice", Password));
         Assert.True(disconnected.Wait(5000));
+        // UserDisconnected is raised on the timer's thread just before the user is cleared and the
+        // tick returns: the next login waits for both.
+        Assert.True(SpinWait.SpinUntil(() => users.CurrentUser.Id == "", 5000));
+        Thread.Sleep(50);
         Assert.True(users.Connect("alice", Password));
         Assert.False(disconnected.Wait(150));
         Assert.Equal("alice", users.CurrentUser.Id);
         Assert.True(disconnected.Wait(5000));
-        Assert.Equal("", users.CurrentUser.Id);
+        Assert.True(SpinWait.SpinUntil(() => users.CurrentUser.Id == "", 5000));
     }
 
     [Fact] // C24 export / import
