@@ -109,6 +109,9 @@ namespace Keyence.VSSdk
         internal void MarkDisconnected()
         {
             IsConnected = false;
+            // The lost link's slot may go to the next connection, so the connector lets go of it
+            // and a later Disconnect cannot close that connection.
+            _connector.Disconnect();
             // The notification is sent before completion, so LostEvent fires at most once per
             // connection.
             _lostSubject.OnNext(this);

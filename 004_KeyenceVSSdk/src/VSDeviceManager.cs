@@ -57,6 +57,11 @@ public static class VSDeviceManager
             return status;
         }
         capturedDevice = new VSDevice(connector);
+        if (autoReconnect)
+        {
+            // As in ConnectAuto, an explicit disconnect cancels a reconnection under way.
+            capturedDevice.SetExplicitDisconnectAction(() => CommunicationService.CancelAutoConnect(deviceParam.IPAddress));
+        }
         device = capturedDevice;
         return VSConnectStatus.Success;
     }

@@ -87,6 +87,16 @@ public sealed class HttpClientsTests
         Assert.True(reply.Executed);
         Assert.Equal(new[] { "https://example.org/a" }, reply.Sources);
 
+        provider.Reply = _ => """{"status":"completed","output":[{"type":"code_interpreter_call","status":"completed"},{"type":"message","content":[{"type":"output_text","text":"{\"lot\":7}"}]}]}""";
+        var xlsx = new AiInputDocument { Name = "lots.xlsx", MediaType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", Content = new byte[] { 80, 75, 3, 4 } };
+        json = await client.GenerateWithWorkbookAsync(provider.Connection(AiTextProtocol.OpenAIResponses), "i", "x", xlsx, new AiJsonOutputFormat { Name = "lot", SchemaJson = """{"type":"object"}""" });
+        Assert.Equal(7, JsonDocument.Parse(json).RootElement.GetProperty("lot").GetInt32());
+        Assert.Equal("code_interpreter", JsonDocument.Parse(provider.Body).RootElement.GetProperty("tools")[0].GetProperty("type").GetString());
+
+        provider.Reply = _ => """{"textResponse":"Anything"}""";
+        Assert.Equal("Anything", await client.GenerateAsync(provider.Connection(AiTextProtocol.AnythingLLM), "i", "x"));
+        Assert.Equal("/v1/api/v1/workspace/local-model/chat", provider.Path);
+
         provider.Reply = _ => """{"status":"completed","output":[{"type":"function_call","call_id":"c1","name":"read_counter","arguments":"{\"line\":1}"}]}""";
         var function = new AiFunctionDefinition { Name = "read_counter", Description = "d", Parameters = JsonDocument.Parse("""{"type":"object"}""").RootElement };
         var turn = await client.GenerateFunctionTurnAsync(provider.Connection(AiTextProtocol.OpenAIResponses), "i", """[{"role":"user","content":"Compteur ?"}]""", new[] { function });

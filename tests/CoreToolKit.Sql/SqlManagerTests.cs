@@ -98,6 +98,19 @@ public sealed class SqlManagerTests : IDisposable
     }
 
     [Fact]
+    public async Task WatchedConnectionIsOpenedAgainAfterTheWatchWasStopped()
+    {
+        using var server = new TdsServer(0, _dir);
+        var manager = Manager(server.Port);
+        manager.WatchConnection = true;
+        await Loopback.Until(() => manager.IsConnected);
+        manager.WatchConnection = false;
+        manager.Disconnect();
+        manager.WatchConnection = true;
+        await Loopback.Until(() => manager.IsConnected);
+    }
+
+    [Fact]
     public async Task PendingWritesAreSavedAndReplayedAfterReconnect()
     {
         int port = Loopback.FreePort();

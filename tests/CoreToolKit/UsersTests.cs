@@ -80,6 +80,7 @@ public class UsersTests
         string store = dir.Sub("store"), export = dir.Sub("export");
         var users = new ManageUsers(store, key, iv);
         users.AddUser("alice", new UserInfos { Password = Password });
+        Assert.Equal(ResultImportExportData.Success, users.ExportUserData(dir.Sub("early"), "zip!pw")); // no rules nor groups saved yet
         users.SetRulesPassword(new PasswordRules { MinSize = 10 });
         Assert.Equal(ResultImportExportData.Success, users.ExportUserData(export, "zip!pw"));
         string archive = Path.Combine(export, "Export_UserData.zip");

@@ -109,4 +109,32 @@ public class DeviceRulesTests(VsCreatorFixture fixture)
         Assert.Equal(VSFileStatus.NotFound, files.DeleteDirectory(Remote(VSDrive.InternalStorage, "no-such-folder")));
         Assert.Equal(VSFileStatus.Error, files.GetFileList(Remote(VSDrive.InternalStorage, "no-such-folder"), VSSearchTarget.All).Status);
     }
+
+    [Fact]
+    public void AClosedOrLostDeviceLeavesTheNextConnectionOnItsSlotAlone()
+    {
+        using var relay = new Relay();
+        var closed = Connect(Relay.Address);
+        bool lost = false;
+        var stale = new ConcurrentQueue<VSResult>();
+        using var a = closed.LostEvent.Subscribe(_ => lost = true);
+        using var b = closed.ResultAccess.ResultStream.Subscribe(stale.Enqueue);
+        closed.Dispose();
+        Assert.Equal(VSEditStatus.Failed, closed.ParamAccess.SetValue(Threshold, 60));
+
+        using var device = Connect(Relay.Address);
+        var results = new ConcurrentQueue<VSResult>();
+        using var c = device.ResultAccess.ResultStream.Subscribe(results.Enqueue);
+        Assert.Equal(VSOperationStatus.Success, device.ParamAccess.EnterRunMode());
+        device.Execution.Trigger();
+        WaitFor(() => !results.IsEmpty);
+        device.ParamAccess.EnterSetupMode();
+        relay.Drop();
+        WaitFor(() => !device.IsConnected);
+        Assert.Empty(stale);
+        Assert.False(lost);
+        using var next = Connect();
+        device.Dispose();
+        Assert.Equal(VSGetStatus.Success, next.ParamAccess.GetValue<double>(Threshold).Status);
+    }
 }

@@ -982,6 +982,10 @@ namespace CoreToolKit.UsersManagement
             // Création d'un dossier temp pour isoler le fichier binaire
             string tempDirectory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
             System.IO.Directory.CreateDirectory(tempDirectory);
+            // Les trois fichiers existent même si aucune règle ni aucun groupe n'a encore été enregistré
+            Binarise(Users, UsersDataFile, this.PrivateKey, this.PrivateIV);
+            Binarise(UsersGroups, UsersGroupsDataFile, this.PrivateKey, this.PrivateIV);
+            Binarise(MyRulesPassword, PasswordRulesDataFile, this.PrivateKey, this.PrivateIV);
             System.IO.File.Copy(UsersDataFile, System.IO.Path.Combine(tempDirectory, "File1"));
             System.IO.File.Copy(UsersGroupsDataFile, System.IO.Path.Combine(tempDirectory, "File2"));
             System.IO.File.Copy(PasswordRulesDataFile, System.IO.Path.Combine(tempDirectory, "File3"));

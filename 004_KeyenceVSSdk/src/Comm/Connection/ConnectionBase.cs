@@ -58,6 +58,7 @@ namespace Keyence.VSSdk.Comm.Connection
 
         public void Disconnect()
         {
+            Detach();
             // A connection that never connected successfully sends nothing.
             if (_connectRequest != null)
             {
@@ -194,7 +195,21 @@ namespace Keyence.VSSdk.Comm.Connection
             // Session losses arrive for any index; only this connection's index is acted on.
             if (e.ConnectionIndex == _connectionId.Value)
             {
+                Detach();
                 _onSessionLost?.Invoke(_connectionId);
+            }
+        }
+
+        /// <summary>
+        /// A closed or lost connection stops listening, so a later connection that reuses its
+        /// index does not hand it its events or its session loss.
+        /// </summary>
+        private void Detach()
+        {
+            if (_commMarshalObject is CommMarshalObject commMarshalObjectImpl)
+            {
+                commMarshalObjectImpl.EventRaised -= EventRaised;
+                commMarshalObjectImpl.SessionLostRaised -= OnSessionLostRaised;
             }
         }
     }

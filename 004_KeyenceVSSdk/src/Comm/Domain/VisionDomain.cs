@@ -435,7 +435,7 @@ namespace Keyence.VSSdk.Comm.Domain
             // The header status is absent when no reply arrived; it then reads as -1 before the
             // cast to CommResponseCode.
             CommResponseCode resultCode = (CommResponseCode)(int)(response?.Header?.ResponseStatus ?? -1L);
-            if (string.IsNullOrEmpty(response.Body?.JSON))
+            if (string.IsNullOrEmpty(response?.Body?.JSON))
             {
                 return (resultCode, false, null);
             }
@@ -628,7 +628,7 @@ namespace Keyence.VSSdk.Comm.Domain
             CommResponseObject response = new CommResponseObject();
             this.Process(request, out response);
             CommResponseCode resultCode = (CommResponseCode)(int)(response?.Header?.ResponseStatus ?? -1L);
-            if (string.IsNullOrEmpty(response.Body?.JSON))
+            if (string.IsNullOrEmpty(response?.Body?.JSON))
             {
                 return (resultCode, null);
             }
