@@ -36,7 +36,7 @@ public sealed class TdsServer : IDisposable
             try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
             catch (Exception) { return; }
             // A session blocks on its socket, so it gets its own thread rather than one of the pool's.
-            new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            new Thread(() => { try { Serve(client); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
     }
 
@@ -52,15 +52,24 @@ public sealed class TdsServer : IDisposable
                 {
                     var (type, payload) = ReadMessage(stream);
                     var reply = new TokenWriter();
-                    switch (type)
+                    try
                     {
-                        case 0x12: PreLogin(reply); break;
-                        case 0x10: Login(payload, engine, reply); break;
-                        case 0x01: Batch(payload, engine, reply); break;
-                        case 0x03: Rpc(payload, engine, reply); break;
-                        case 0x0E: Transaction(payload, engine, reply); break;
-                        case 0x06: reply.Done(0xFD, 0x20, 0, 0); break;
-                        default: reply.Error(0, "Unsupported message type " + type); reply.Done(0xFD, 0x02, 0, 0); break;
+                        switch (type)
+                        {
+                            case 0x12: PreLogin(reply); break;
+                            case 0x10: Login(payload, engine, reply); break;
+                            case 0x01: Batch(payload, engine, reply); break;
+                            case 0x03: Rpc(payload, engine, reply); break;
+                            case 0x0E: Transaction(payload, engine, reply); break;
+                            case 0x06: reply.Done(0xFD, 0x20, 0, 0); break;
+                            default: reply.Error(0, "Unsupported message type " + type); reply.Done(0xFD, 0x02, 0, 0); break;
+                        }
+                    }
+                    catch (Exception ex) when (ex is Microsoft.Data.Sqlite.SqliteException || ex is SqlEngineException)
+                    {
+                        reply = new TokenWriter();
+                        reply.Error(ex is SqlEngineException own ? own.Number : 50000, ex.Message);
+                        reply.Done(0xFD, 0x02, 0, 0);
                     }
                     WriteMessage(stream, reply.ToArray());
                 }

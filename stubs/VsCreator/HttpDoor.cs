@@ -62,7 +62,7 @@ internal sealed class HttpDoor : IDisposable
         catch (Exception e)
         {
             Console.Error.WriteLine($"VsCreator HTTP {context.Request.Url?.AbsolutePath}: {e.Message}");
-            try { response.StatusCode = 400; } catch (ObjectDisposedException) { }
+            try { response.StatusCode = 400; } catch (Exception) { }
         }
         finally
         {

@@ -71,8 +71,7 @@ internal sealed class LiteCommDoor : IDisposable
                     break;
             }
         }
-        catch (IOException) { }
-        catch (ObjectDisposedException) { }
+        catch (Exception) { } // a broken line or link ends the session, as a closed socket does
         lock (_sessions)
             _sessions.Remove(session);
         if (session.Client != null)
