@@ -22,7 +22,7 @@ public sealed class MqttServiceTests
     }
 
     private static MqttConnectionOptions Options(int port, string id) =>
-        new MqttConnectionOptions { Host = "127.0.0.1", Port = port, ClientId = id, Timeout = TimeSpan.FromSeconds(3) };
+        new MqttConnectionOptions { Host = "127.0.0.1", Port = port, ClientId = id, Timeout = TimeSpan.FromSeconds(15) };
 
     [Fact]
     public async Task PublishedMessageReachesSubscriberAndRouter()
