@@ -32,7 +32,8 @@ public sealed partial class SqlEngine : IDisposable
     public SqlEngine(string folder)
     {
         _folder = folder;
-        _connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(folder, "master.db"), DefaultTimeout = 30 }.ToString());
+        // Not pooled: a pooled connection would come back with another session's databases attached.
+        _connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(folder, "master.db"), DefaultTimeout = 30, Pooling = false }.ToString());
         _connection.Open();
         NonQuery("CREATE TABLE IF NOT EXISTS server_principals (name TEXT PRIMARY KEY COLLATE NOCASE, password TEXT);" +
                  "CREATE TABLE IF NOT EXISTS database_principals (db TEXT COLLATE NOCASE, name TEXT COLLATE NOCASE, login TEXT, PRIMARY KEY (db, name));" +

@@ -20,6 +20,8 @@ public sealed class OpcUaClientTests
         int port = Loopback.FreePort();
         var space = Plc(port);
         using var client = new OpcUaClient(new ConnectionSettings { Ip = "127.0.0.1", Port = port }, "plc-" + port, 1000);
+        var speed = new OpcUaClient.OpcItem<double>(client.DefaultBinding, true) { Name = "DB1.Speed" };
+        var count = new OpcUaClient.OpcItem<int>(client.DefaultBinding, true) { Name = "DB1.Count" };
         client.Connect();
         Assert.Equal(ConnectionState.Connected, client.State);
 
@@ -28,8 +30,6 @@ public sealed class OpcUaClientTests
         Assert.Equal(2, client.NodeList.Single().Children.Single().Children.Count);
         Assert.Equal(7, client.ReadNode("ns=3;s=\"DB1\".\"Count\"").Value);
 
-        var speed = new OpcUaClient.OpcItem<double>(client.DefaultBinding, true) { Name = "DB1.Speed" };
-        var count = new OpcUaClient.OpcItem<int>(client.DefaultBinding, true) { Name = "DB1.Count" };
         await Loopback.Until(() => speed.FirstReadExecuted && count.FirstReadExecuted);
         Assert.Equal(12.5, speed.Value);
 
@@ -51,8 +51,8 @@ public sealed class OpcUaClientTests
         using var client = new OpcUaClient(new ConnectionSettings { Ip = "127.0.0.1", Port = port }, "plc-" + port, 1000);
         var states = new List<ConnectionState>();
         client.ConnectionStateChanged += (_, s) => { lock (states) states.Add(s); };
-        client.Connect();
         using var item = new OpcUaClient.OpcItem<double>(client.DefaultBinding, true) { Name = "DB1.Speed" };
+        client.Connect();
         await Loopback.Until(() => item.FirstReadExecuted);
 
         space.Stop();
@@ -106,8 +106,9 @@ public sealed class OpcUaClientTests
         var space = Plc(port);
         space.AddVariable("ns=3;s=\"DB1\".\"Label\"", "abc", "ns=3;s=\"DB1\"");
         using var client = new OpcUaClient(new ConnectionSettings { Ip = "127.0.0.1", Port = port }, "cast-" + port, 1000);
-        client.Connect();
+        // Made before Connect starts the binding: an item read before its Name is set gets an error and is never read again.
         using var item = new OpcUaClient.OpcItem<int>(client.DefaultBinding, true) { Name = "DB1.Label" };
+        client.Connect();
         Loopback.Until(() => item.FirstReadExecuted).GetAwaiter().GetResult();
 
         var error = Assert.Throws<InvalidCastException>(() => item.Value);

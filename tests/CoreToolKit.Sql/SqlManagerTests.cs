@@ -202,7 +202,8 @@ public sealed class SqlManagerTests : IDisposable
         {
             // Without clearing, SqlClient's pool would hand back a recent login failure, or a connection already logged in.
             SqlConnection.ClearAllPools();
-            return await new SqlManager(Options(server.Port, "bob", password), Path.Combine(_dir, "bob.json")).ConnectAsync();
+            try { return await new SqlManager(Options(server.Port, "bob", password), Path.Combine(_dir, "bob.json")).ConnectOrThrowAsync(); }
+            catch (SqlException e) when (e.Number == 18456) { return false; }
         }
 
         Assert.True(await admin.CreateLoginAndUserAsync("bob", "S3cret!", "shop"));
