@@ -36,18 +36,18 @@ public sealed class TdsServer : IDisposable
             try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
             catch (Exception) { return; }
             // A session blocks on its socket, so it gets its own thread rather than one of the pool's.
-            new Thread(() => { try { Serve(client); } catch (Exception) { } }) { IsBackground = true }.Start();
+            new Thread(() => Serve(client)) { IsBackground = true }.Start();
         }
     }
 
     private void Serve(TcpClient client)
     {
-        using (client)
-        using (var engine = new SqlEngine(_dataFolder))
+        try
         {
-            var stream = client.GetStream();
-            try
+            using (client)
+            using (var engine = new SqlEngine(_dataFolder))
             {
+                var stream = client.GetStream();
                 while (!_stop.IsCancellationRequested)
                 {
                     var (type, payload) = ReadMessage(stream);
@@ -74,10 +74,8 @@ public sealed class TdsServer : IDisposable
                     WriteMessage(stream, reply.ToArray());
                 }
             }
-            catch (EndOfStreamException) { }
-            catch (IOException) { }
-            catch (ObjectDisposedException) { }
         }
+        catch (Exception) { } // a closed or broken link, or any other failure, ends the session only
     }
 
     private static (byte Type, byte[] Payload) ReadMessage(NetworkStream stream)
