@@ -91,6 +91,7 @@ namespace Keyence.VSSdk
             _onExplicitDisconnect = null;
             action?.Invoke();
             _connector.Disconnect();
+            IsConnected = false;
         }
 
         internal void SetExplicitDisconnectAction(Action action)

@@ -27,13 +27,7 @@ namespace System.ServiceModel
     {
         public ServiceHost(Type serviceType, params Uri[] baseAddresses)
         {
-            this.ServiceType = serviceType;
-            this.BaseAddresses = baseAddresses;
         }
-
-        public Type ServiceType { get; }
-
-        public Uri[] BaseAddresses { get; }
 
         public CommunicationState State { get; } = CommunicationState.Created;
     }

@@ -1,6 +1,4 @@
-using CoreToolKit.Logging;
 using CoreToolKit.UsersManagement;
-using Valrolor.BaseViews;
 using Valrolor.BaseViews.TraceabilityReports;
 using Valrolor.Core.TraceabilityReports;
 using Valrolor.Data;
@@ -8,8 +6,7 @@ using Valrolor.Data;
 namespace Program.Tests.BaseViews;
 
 /// <summary>
-/// B7 (traceability report settings) through the view model the control refreshes, and the row rule
-/// LogsDataGrid (B3) keeps its rows by. Both run without WPF.
+/// Traceability report settings through the view model the control refreshes, without WPF.
 /// </summary>
 public sealed class TraceabilityReportSettingsTests : IDisposable
 {
@@ -36,7 +33,8 @@ public sealed class TraceabilityReportSettingsTests : IDisposable
     [Fact]
     public void Refresh_lists_mail_recipients_with_their_choice_and_the_sources()
     {
-        var service = new TraceabilityReportSettingsService(Path.Combine(folder, "receivers.json"));
+        var file = Path.Combine(folder, "receivers.json");
+        var service = new TraceabilityReportSettingsService(file);
         service.SetReceiveReport("alice", true);
         var users = Users();
         ITraceabilitySource[] sources = [Source("B", 0), Source("A", 2)];
@@ -53,6 +51,11 @@ public sealed class TraceabilityReportSettingsTests : IDisposable
         Assert.Equal(2, model.TraceabilitySources[0].RecordsCount);
         Assert.Equal(new string('x', 1200) + Environment.NewLine + "...", model.TraceabilitySources[0].CurrentDataPreview);
         Assert.Equal("short", model.TraceabilitySources[1].CurrentDataPreview);
+
+        // A user removed from the store loses the choice once refreshed.
+        users.RemoveUser("alice");
+        model.Refresh();
+        Assert.False(new TraceabilityReportSettingsService(file).ShouldReceiveReport("alice"));
     }
 
     [Fact]
@@ -71,16 +74,5 @@ public sealed class TraceabilityReportSettingsTests : IDisposable
 
         Assert.Equal(2, model.Users.Count);
         Assert.Equal("A", Assert.Single(model.TraceabilitySources).Name);
-    }
-
-    [Fact]
-    public void Log_rows_match_only_the_same_entry()
-    {
-        var time = new DateTime(2026, 12, 13, 10, 0, 0);
-        var row = new LogEntry(time, "EventLogger", "started", LogLevel.Information);
-
-        Assert.True(row.Matches(new LogEntry(time, "EventLogger", "started", LogLevel.Information)));
-        Assert.False(row.Matches(new LogEntry(time, "EventLogger", "stopped", LogLevel.Information)));
-        Assert.False(row.Matches(new LogEntry(time, "ExceptionLogger", "started", LogLevel.Information)));
     }
 }

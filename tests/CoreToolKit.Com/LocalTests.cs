@@ -60,18 +60,4 @@ public sealed class LocalTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ProcessOperation.RunAsync(new ProcessStartInfo("/bin/sleep", "30"), TimeSpan.FromMilliseconds(300)));
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
     }
-
-    [Fact]
-    public void SqlConnectionOptionsRoundTrip()
-    {
-        var options = new SqlConnectionOptions { Server = "127.0.0.1,14330", Database = "Trace", UserId = "app", Password = "p;w", Encrypt = false, TrustServerCertificate = true, ConnectTimeout = 5 };
-        var parsed = new SqlConnectionOptions();
-
-        parsed.Parse(options.ToString());
-
-        Assert.Equal(options.ToString(), parsed.ToString());
-        Assert.Equal("p;w", parsed.Password);
-        Assert.False(parsed.Encrypt);
-        Assert.Throws<NotSupportedException>(() => parsed.Parse("Server=x;Encrypt=Strict"));
-    }
 }

@@ -5,6 +5,7 @@ using System.Text;
 using CoreToolKit.Com.Mqtt.Abstractions;
 using CoreToolKit.Com.Mqtt.MqttNet;
 using CoreToolKit.Com.Mqtt.Runtime;
+using MQTTnet.Protocol;
 using MQTTnet.Server;
 
 namespace Program.Tests.CoreToolKitCom;
@@ -93,6 +94,22 @@ public sealed class MqttServiceTests
 
         Assert.Equal(ConnectionState.Faulted, service.State);
         Assert.Equal(1, Volatile.Read(ref errors));
+
+        // A broker that refuses the login answers instead of dropping the link: the same way.
+        int port = Loopback.FreePort();
+        using var broker = await StartBroker(port);
+        broker.ValidatingConnectionAsync += e =>
+        {
+            if (e.Password != "right")
+                e.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
+            return Task.CompletedTask;
+        };
+        var refused = Options(port, "refused");
+        refused.Username = "user";
+        refused.Password = "wrong";
+        await Assert.ThrowsAsync<MqttServiceException>(() => service.ConnectAsync(refused, CancellationToken.None));
+        Assert.Equal(ConnectionState.Faulted, service.State);
+        Assert.Equal(2, Volatile.Read(ref errors));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public class DocumentTests
             + "<w:p><w:r><w:t>Client: </w:t></w:r><w:bookmarkStart w:id=\"1\" w:name=\"Client\"/><w:r><w:t>X</w:t></w:r><w:bookmarkEnd w:id=\"1\"/></w:p>"
             + "<w:p><w:bookmarkStart w:id=\"2\" w:name=\"Lines\"/><w:bookmarkEnd w:id=\"2\"/></w:p></w:body></w:document>"));
 
-    [Fact] // C12
+    [Fact]
     public void WordBookmarks_AreFilledWithTextAndFormattedTable()
     {
         var docx = Docx();
@@ -72,7 +72,7 @@ public class DocumentTests
         Assert.Throws<InvalidDataException>(() => WordBookmarkDocument.Fill(docx, new Dictionary<string, WordBookmarkContent> { ["Nope"] = new WordBookmarkContent { Text = "a" } }));
     }
 
-    [Fact] // C13 + C14 (PDF text read back)
+    [Fact] // PDF text read back
     public void TextPdf_IsReadBackByTabularReader()
     {
         var pdf = TextPdfDocument.Create("Rapport", new[] { "Ligne un", "Ligne deux" });
@@ -82,7 +82,7 @@ public class DocumentTests
         Assert.False(pages[0].RequiresRecognition);
     }
 
-    [Fact] // C13
+    [Fact]
     public void PdfLayout_DrawsWrappedTextAndEnforcesPageLimit()
     {
         const string fonts = "/usr/share/fonts/truetype/dejavu/";
@@ -99,7 +99,7 @@ public class DocumentTests
         Assert.Contains("Total", page.Text);
     }
 
-    [Fact] // C14
+    [Fact]
     public void Spreadsheet_RowsAreReadWithNumberFormats()
     {
         var xlsx = Zip(
@@ -116,7 +116,7 @@ public class DocumentTests
         Assert.Equal("1,234.50", row.Cells[1].DisplayText);
     }
 
-    [Fact] // C14
+    [Fact]
     public void DelimitedText_ParsesQuotesAndRejectsBadSeparator()
     {
         var rows = DelimitedTextTable.Parse("a;\"b;c\"\r\n\"d\"\"e\";f", ';');
@@ -125,7 +125,7 @@ public class DocumentTests
         Assert.Throws<ArgumentException>(() => DelimitedTextTable.Parse("a|b", '|'));
     }
 
-    [Fact] // C14 bank statements
+    [Fact] // bank statements
     public void BankStatements_CsvAndOfxAreRead()
     {
         var csv = BankStatementReader.ReadCsv(new StringReader("Date;Libellé;Montant\n01/02/2024;Loyer;-750,00\n"), new BankCsvProfile()).Single();
@@ -139,7 +139,7 @@ public class DocumentTests
         Assert.Throws<FormatException>(() => BankStatementReader.ReadOfx(new StringReader(ofx), "999", "EUR"));
     }
 
-    [Fact] // C15
+    [Fact]
     public void RichText_ValidatesAndReportsLocalizedErrors()
     {
         var content = RichTextContent.FromText("Bonjour");

@@ -11,7 +11,7 @@ namespace Program.Tests.CoreToolKit;
 [Collection(TimingCollection.Name)]
 public class OperationsTests
 {
-    [Fact] // C20
+    [Fact]
     public void EventAndExceptionLoggers_WriteFileKeepLimitAndSnapshot()
     {
         using var dir = new TempDir();
@@ -39,7 +39,7 @@ public class OperationsTests
         Assert.Contains("boom", exceptions.ParseLogToException(exceptions.LastLogEntry).Message);
     }
 
-    [Fact] // C20 diagnostic trace
+    [Fact] // diagnostic trace
     public void DiagnosticTrace_WritesOnlyWhileInitialized()
     {
         using var dir = new TempDir();
@@ -56,7 +56,7 @@ public class OperationsTests
         Assert.Contains("inner", text);
     }
 
-    [Fact] // C21
+    [Fact]
     public void Math_ScaleAndExactDecimals()
     {
         Assert.Equal(50, Converters.Scale(5, 0, 10, 0, 100));
@@ -70,7 +70,7 @@ public class OperationsTests
         Assert.Throws<ArgumentException>(() => ExactDecimalMath.RoundSumOfProducts(new[] { Enumerable.Repeat(1m, 17) }, 2, MidpointRounding.ToEven));
     }
 
-    [Fact] // C22
+    [Fact]
     public void NetworkTools_ProbeLoopbackPortAndCheckAddresses()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -84,7 +84,7 @@ public class OperationsTests
         Assert.Throws<ArgumentException>(() => NetworkTools.Ping("host.example"));
     }
 
-    [Fact] // C22
+    [Fact]
     public void PublicWebContent_RulesAndTextExtraction()
     {
         Assert.True(PublicWebContent.IsAllowedUri(new Uri("https://example.org/page")));
@@ -119,7 +119,7 @@ public class OperationsTests
         { Calls.Add((step.Payload, mayAlreadyHaveRun)); return Task.FromResult(run(step, mayAlreadyHaveRun)); }
     }
 
-    [Fact] // C23
+    [Fact]
     public async Task ExactBatch_RunsInOrderBlocksDependentsAndResumesUnknown()
     {
         Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();

@@ -24,7 +24,7 @@ public class StorageTests
     [Discriminator("square")] public sealed class Square : Shape { public double Side { get; set; } }
     public sealed class Settings { public string Host { get; set; } = ""; public int Port { get; set; } }
 
-    [Fact] // C16
+    [Fact]
     public void Serializer_JsonXmlAndAtomicFilesRoundTrip()
     {
         using var dir = new TempDir();
@@ -43,7 +43,7 @@ public class StorageTests
         Assert.Null(Serializer.DeserializeJsonFromFile<Settings>(System.IO.Path.Combine(dir.Path, "missing")));
     }
 
-    [Fact] // C16 JSON lines
+    [Fact] // JSON lines
     public void Serializer_JsonLinesInsertAndReadByIndex()
     {
         using var dir = new TempDir();
@@ -58,7 +58,7 @@ public class StorageTests
         Assert.Throws<ArgumentOutOfRangeException>(() => Serializer.DeserializeJsonValueAtIndexFromFile<Settings>(file, -1));
     }
 
-    [Fact] // C16 polymorphic
+    [Fact] // polymorphic
     public void Polymorphism_DiscoveredTypesRoundTripByDiscriminator()
     {
         var registrations = PolymorphicDiscovery.Discover<Shape>(new[] { typeof(Shape).Assembly }, "kind", null, null);
@@ -72,7 +72,7 @@ public class StorageTests
         Assert.ThrowsAny<Exception>(() => JsonConvert.DeserializeObject<Shape>("{\"kind\":\"triangle\"}", settings));
     }
 
-    [Fact] // C17
+    [Fact]
     public async Task SqliteStateStore_WritesPagesAndComparesBeforeDelete()
     {
         using var dir = new TempDir();
@@ -94,7 +94,7 @@ public class StorageTests
         Assert.Throws<InvalidDataException>(() => new SqliteStateStore(dir.Path, "state.db", "other"));
     }
 
-    [Fact] // C18 storage path rules
+    [Fact] // storage path rules
     public void StoragePathPolicy_RefusesEscapesLinksAndOverlaps()
     {
         using var dir = new TempDir();
@@ -108,7 +108,7 @@ public class StorageTests
         StoragePathPolicy.RequireSeparateRoots(root, dir.Sub("root2"));
     }
 
-    [Fact] // C18 workspace template
+    [Fact] // workspace template
     public async Task WorkspaceTemplate_IsEditedMaterializedAndInventoried()
     {
         using var dir = new TempDir();
@@ -130,7 +130,7 @@ public class StorageTests
         Assert.Equal("hello", File.ReadAllText(System.IO.Path.Combine(dir.Path, "Docs", "readme.txt")));
     }
 
-    [Fact] // C18 stable directory inventory
+    [Fact] // stable directory inventory
     public async Task StableInventory_KeepsIdsAcrossScansAndFlagsMissingFiles()
     {
         using var dir = new TempDir();
@@ -158,7 +158,7 @@ public class StorageTests
         Assert.Throws<InvalidDataException>(() => new StableDirectoryInventory(user, System.IO.Path.Combine(user)));
     }
 
-    [Fact] // C19
+    [Fact]
     public void Zip_FolderRoundTripsWithPassword()
     {
         using var dir = new TempDir();

@@ -11,7 +11,7 @@ public class UsersTests
 
     static (string Key, string IV) Keys() => Encryption.GenerateAESKeyAndIV();
 
-    [Fact] // C24 file mode: users, groups, login, persistence (BinaryFormatter + AES)
+    [Fact] // file mode: users, groups, login, persistence (BinaryFormatter + AES)
     public void FileMode_UsersAndGroupsPersistAndLogIn()
     {
         using var dir = new TempDir();
@@ -36,7 +36,7 @@ public class UsersTests
         Assert.True(new ManageUsers(dir.Path, key, iv).Connect("alice", "Neuf#Mot2passe"));
     }
 
-    [Fact] // C24 lockout
+    [Fact] // lockout
     public void Login_LocksAfterTooManyAttemptsUntilUnlocked()
     {
         using var dir = new TempDir();
@@ -50,7 +50,7 @@ public class UsersTests
         Assert.True(users.Connect("alice", Password));
     }
 
-    [Fact] // C24 auto-disconnect, also after a second login (timer restarts from zero)
+    [Fact] // auto-disconnect, also after a second login (timer restarts from zero)
     public void AutoDisconnect_FiresAfterDelayOnEveryLogin()
     {
         using var dir = new TempDir();
@@ -72,7 +72,7 @@ public class UsersTests
         Assert.True(SpinWait.SpinUntil(() => users.CurrentUser.Id == "", 5000));
     }
 
-    [Fact] // C24 export / import
+    [Fact] // export / import
     public void ExportImport_RestoresUserData()
     {
         using var dir = new TempDir();
@@ -97,7 +97,7 @@ public class UsersTests
         Assert.Equal(1, changes); // forwarded once, although the import initialised the store again
     }
 
-    [Fact] // C24 DataContract mode with host-held data
+    [Fact] // DataContract mode with host-held data
     public void DataContractMode_HostStoresDataAndResetsPassword()
     {
         var (key, iv) = Keys();
@@ -109,16 +109,20 @@ public class UsersTests
         }, key, iv, UserDataSerializationFormat.DataContract);
         var users = Open();
         users.AddUser("alice", new UserInfos { Password = Password });
+        users.AddUser("bob", new UserInfos { Password = Password });
         Assert.StartsWith("CTKDC1|users|", host[TypeOfData.User]);
-        var again = Open();
+        var again = Open(); // the host holds the whole table: every change hands it whole
         Assert.True(again.Connect("alice", Password));
+        again.SaveUser(again.get_UsersList().Single(u => u.Id == "bob"));
+        Assert.True(Open().Connect("alice", Password));
         Assert.True(again.ResetExternalPassword("alice", "Autre#Secret7"));
         Assert.True(Open().Connect("alice", "Autre#Secret7"));
+        Assert.True(Open().Connect("bob", Password));
         using var dir = new TempDir();
         Assert.Throws<InvalidOperationException>(() => new ManageUsers(dir.Path, key, iv).ResetExternalPassword("alice", "x")); // file mode refuses it
     }
 
-    [Fact] // C24 password hash
+    [Fact] // password hash
     public void PasswordHash_VerifiesOnlyTheRightPassword()
     {
         string record = PasswordHash.Create("s3cret!");
@@ -128,7 +132,7 @@ public class UsersTests
         Assert.Throws<ArgumentException>(() => PasswordHash.Create(""));
     }
 
-    [Fact] // C24 resource access policy
+    [Fact] // resource access policy
     public void ResourceAccessPolicy_KeepsHighestMatchingGrantBySegment()
     {
         var grants = new Dictionary<string, ResourceAccessLevel> { ["plant"] = ResourceAccessLevel.Read, ["plant/line1"] = ResourceAccessLevel.Write };

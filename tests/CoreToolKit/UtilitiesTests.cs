@@ -9,7 +9,7 @@ namespace Program.Tests.CoreToolKit;
 [Collection(TimingCollection.Name)]
 public class UtilitiesTests
 {
-    [Fact] // C25 config files (AES + DSA), on disk and in memory
+    [Fact] // config files (AES + DSA), on disk and in memory
     public void Security_ConfigFilesDecryptBackToTheirValues()
     {
         using var dir = new TempDir();
@@ -23,7 +23,7 @@ public class UtilitiesTests
         Assert.Throws<InvalidDataException>(() => Security.DecryptConfigBytes(bytes.ConfigFileBytes, Array.Empty<byte>()));
     }
 
-    [Fact] // C25 AES + DSA signature, ciphertexts of 100 bytes and more included
+    [Fact] // AES + DSA signature, ciphertexts of 100 bytes and more included
     public void Encryption_SignedAesRoundTripsAndRejectsOtherKey()
     {
         var (privateKey, publicKey) = Encryption.GenerateNewDSAKeys();
@@ -35,7 +35,7 @@ public class UtilitiesTests
         Assert.Equal("p@ss", Encryption.DecryptString(Encryption.CryptString("p@ss", key, iv), key, iv));
     }
 
-    [Fact] // C25 RSA signature
+    [Fact] // RSA signature
     public void RsaContentSignature_VerifiesSignedContentOnly()
     {
         using var rsa = RSA.Create(3072);
@@ -50,7 +50,7 @@ public class UtilitiesTests
 
     public sealed class Node { public string Name { get; set; } = ""; public List<Node> Children { get; set; } = new(); public Node? Parent { get; set; } }
 
-    [Fact] // C25 deep clone and snapshot history
+    [Fact] // deep clone and snapshot history
     public void DeepCloneAndSnapshotHistory()
     {
         var root = new Node { Name = "root" };
@@ -70,7 +70,7 @@ public class UtilitiesTests
         Assert.Throws<InvalidOperationException>(() => new ThreeWayValue<string>("b", "l", "r").ProposedValue);
     }
 
-    [Fact] // C25 timer: a reused timer waits a full interval again; Abort cancels the tick
+    [Fact] // timer: a reused timer waits a full interval again; Abort cancels the tick
     public void Timer_RestartsOnEveryStartAndAbortCancels()
     {
         var timer = new Timer { Interval = TimeSpan.FromMilliseconds(300) };
@@ -91,7 +91,7 @@ public class UtilitiesTests
         Assert.False(ticks.Wait(600));
     }
 
-    [Fact] // C25 checks
+    [Fact] // checks
     public void Check_NumbersEmailsAndDirectories()
     {
         Assert.True(Check.IsNumeric("42"));
@@ -103,7 +103,7 @@ public class UtilitiesTests
         Assert.False(Check.IsValidDirectoryPath(""));
     }
 
-    [Fact] // C26
+    [Fact]
     public void PhoneNumbersAndBarcodes()
     {
         Assert.True(PhoneNumberService.TryNormalize("01 42 68 53 00", "FR", out var e164, out var region));

@@ -8,7 +8,7 @@ using VisionApiDotNet;
 
 namespace Program.Tests.KeyenceVSSdk;
 
-// The slot rules that Connect (K1) and the connection limit (K3) rest on.
+// The slot rules that Connect and the connection limit rest on.
 public class ConnectionPoolTests
 {
     sealed class Answering(NegotiationStatus answer) : IConnection

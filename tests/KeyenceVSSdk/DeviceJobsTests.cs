@@ -10,8 +10,8 @@ using VsCreator;
 
 namespace Program.Tests.KeyenceVSSdk;
 
-// K1-K3, K5-K12, K14, K15 through VSDeviceManager and VSDevice against the stand-in VS Creator on
-// 127.0.0.1:8502. K13 (the result image through named shared memory) is Windows only: no test.
+// The SDK's jobs through VSDeviceManager and VSDevice against the stand-in VS Creator on
+// 127.0.0.1:8502. The result image through named shared memory is Windows only: no test.
 // Every test leaves the stand-in in Setup mode with its inputs, cells and drives as it found them.
 [Collection("VsCreator")]
 public class DeviceJobsTests(VsCreatorFixture fixture)
@@ -55,6 +55,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
         Assert.True(device.IsConnected);
         Assert.Equal("Demo", device.ParamAccess.GetValue<string>(new VSMnemonic("SystemProperty.Output.ProgramName")).Value);
         device.Disconnect();
+        Assert.False(device.IsConnected);
         Assert.Equal(VSGetStatus.Failed, device.ParamAccess.GetValue<string>(new VSMnemonic("SystemProperty.Output.ProgramName")).Status);
     }
 
@@ -127,7 +128,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
         ((IDisposable)second[1]!).Dispose();
     }
 
-    sealed class FreshSdk() : AssemblyLoadContext("K3")
+    sealed class FreshSdk() : AssemblyLoadContext("ConnectionLimit")
     {
         protected override Assembly? Load(AssemblyName name) => name.Name is "Keyence.VSSdk" or "ControllerDotNet" or "VisionApiDotNet"
             ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;

@@ -5,7 +5,7 @@ using Program.Tests.VsCreator;
 
 namespace Program.Tests.KeyenceVSSdk;
 
-// K4: device search over UDP, aimed at loopback by VSSDK_SEARCH_ENDPOINT.
+// Device search over UDP, aimed at loopback by VSSDK_SEARCH_ENDPOINT.
 [Collection("VsCreator")]
 public class DeviceSearchTests(VsCreatorFixture fixture)
 {

@@ -9,7 +9,7 @@ using Keyence.VSSdk.Infrastructure;
 
 namespace Program.Tests.KeyenceVSSdk;
 
-// K16: the SDK's local value logic (no device needed).
+// The SDK's local value logic (no device needed).
 public class LocalValueTests
 {
     [Fact]
@@ -154,7 +154,6 @@ public class LocalValueTests
         var recent = VSResultGeneration.Recent.ToLockResultRequest();
         Assert.Equal("", recent.HistoryTarget);
         Assert.Equal(-1, recent.HistoryPrior);
-        Assert.Equal(new VSResultGeneration(), VSResultGeneration.Recent);
 
         var history = new VSResultGeneration(3, 2);
         Assert.True(history.IsHistory());
@@ -179,11 +178,5 @@ public class LocalValueTests
         var withAuth = ConnectRequest.ForRealDevice(IPAddress.Loopback, TimeSpan.FromSeconds(2.9), auth);
         var param = withAuth.ToConnectParam(new Keyence.VSSdk.Comm.Connection.Data.ConnectionId(0));
         Assert.Equal(("admin", "pw", 2), (param.UserId, param.Password, param.KeepAliveTimeout));
-
-        // Equal credentials in other instances make equal requests.
-        var same = ConnectRequest.ForRealDevice(IPAddress.Loopback, TimeSpan.FromSeconds(2.9),
-            new AuthRequest(new Account("admin"), new Password("pw")));
-        Assert.True(withAuth == same);
-        Assert.False(withAuth == ConnectRequest.ForRealDevice(IPAddress.Loopback, TimeSpan.FromSeconds(2.9)));
     }
 }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using Newtonsoft.Json;
 using Valrolor.Data;
 
@@ -23,8 +24,17 @@ public sealed class TraceabilityTests : IDisposable
         var measure = new Measure();
         var trace = new Traceability<Measure>(Path.Combine(dir, "trace.ndjson")) { Name = "Line1", Mode = TraceabilityMode.Event };
         trace.Value = measure;
-        measure.Level = 1.5;
-        measure.Level = 2.5;
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH"); // another calendar: the daily file keeps its name
+        try
+        {
+            measure.Level = 1.5;
+            measure.Level = 2.5;
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         trace.Dispose();
 
         // Each record is a copy, not the live object.
@@ -32,7 +42,7 @@ public sealed class TraceabilityTests : IDisposable
 
         var history = await trace.ReadHistoryAsync(DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1), 10);
         Assert.Equal([1.5, 2.5], history.Select(snapshot => ((Measure)snapshot.Value).Level));
-        Assert.True(File.Exists(Path.Combine(dir, "Line1_" + DateTime.Now.ToString("yyyyMMdd") + ".ndjson")));
+        Assert.True(File.Exists(Path.Combine(dir, "Line1_" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".ndjson")));
 
         var export = Path.Combine(dir, "export", "all.ndjson");
         Directory.CreateDirectory(Path.GetDirectoryName(export));

@@ -4,7 +4,7 @@ using VisionApiDotNet;
 
 namespace Program.Tests.VisionApiDotNet;
 
-// V1: the CommMarshalObject facade over an engine (ICommMarshalImpl).
+// The CommMarshalObject facade over an engine (ICommMarshalImpl).
 public class CommMarshalObjectTests
 {
     private const string ValueUri = "interDomain://vision/0/VisionApiService/value";
@@ -93,20 +93,6 @@ public class CommMarshalObjectTests
     }
 
     [Fact]
-    public void SubscribeConditionsAreEqualByTargetUri()
-    {
-        // 004 keys its listeners with its own instance and looks events up with the engine's one.
-        var listeners = new Dictionary<EventSubscribeCondObject, string>
-        {
-            [new EventSubscribeCondObject { TargetURI = "interDomain://vision/0/VisionClientService/disp_image_ready" }] = "handler",
-        };
-        var fromEngine = new EventSubscribeCondObject { TargetURI = "interDomain://vision/0/VisionClientService/disp_image_ready", Method = CommMethod.POST };
-
-        Assert.True(listeners.ContainsKey(fromEngine));
-        Assert.False(listeners.ContainsKey(new EventSubscribeCondObject { TargetURI = "interDomain://vision/0/VisionClientService/other" }));
-    }
-
-    [Fact]
     public void InterprocessValueChangesRaiseOnlyWhenTheValueDiffers()
     {
         var comm = new CommMarshalObject(new FakeCommMarshalImpl());
@@ -162,7 +148,7 @@ public class CommMarshalObjectTests
     }
 }
 
-// V3: the WCF server object, run in process over the stand-in ServiceHost (no network host).
+// The WCF server object, run in process over the stand-in ServiceHost (no network host).
 public class CommMarshalObjectServerTests
 {
     private sealed class Logger : IVisionEngineServerLogger

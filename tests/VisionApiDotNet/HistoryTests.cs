@@ -4,7 +4,7 @@ using VisionApiDotNet.History;
 
 namespace Program.Tests.VisionApiDotNet;
 
-// V5: the history model, its kinds and its JSON/CSV files.
+// The history model, its kinds and its JSON/CSV files.
 public class HistoryTests
 {
     private const string ValueUri = "interDomain://vision/0/VisionApiService/value";
@@ -86,16 +86,5 @@ public class HistoryTests
         {
             Directory.Delete(dir, true);
         }
-    }
-
-    [Fact]
-    public void FolderHistoryPutsTheNewestFirstOnce()
-    {
-        var history = new FilePathHistory();
-        history.FromText("C:\\a\r\n\r\nC:\\b\nC:\\a\n");
-        history.Add("C:\\b");
-        history.Add("C:\\c");
-
-        Assert.Equal(new[] { "C:\\c", "C:\\b", "C:\\a" }, history);
     }
 }

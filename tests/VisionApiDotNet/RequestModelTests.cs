@@ -5,7 +5,7 @@ using VisionApiDotNet.Operation.Presets;
 
 namespace Program.Tests.VisionApiDotNet;
 
-// V4: URI split and join, request header, presets; V6: JsonFormatter.
+// URI split and join, request header, presets; JsonFormatter.
 public class RequestModelTests
 {
     [Theory]

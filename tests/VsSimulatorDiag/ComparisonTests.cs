@@ -4,7 +4,7 @@ using VsSimulatorDiag.Domain;
 
 namespace Program.Tests.VsSimulatorDiag;
 
-// D7: trial B judged against the references and tags, the statistics, and the CSV report.
+// Trial B judged against the references and tags, the statistics, and the CSV report.
 public class ComparisonTests
 {
     static readonly List<ToolSpec> Profile = [new ToolSpec { Number = "0001", Criterion = "Niveau", ScoreField = "Level" }];

@@ -27,7 +27,7 @@ public sealed class DiagFolder : IDisposable
     }
 }
 
-// D2: a lot folder indexed with fingerprints kept in the journal, its numbered copy, and the
+// A lot folder indexed with fingerprints kept in the journal, its numbered copy, and the
 // transfer of a selection (export or move through the journal).
 public class ImageLotTests
 {

@@ -7,7 +7,7 @@ using VsSimulatorDiag.Services;
 
 namespace Program.Tests.VsSimulatorDiag;
 
-// D1 (journal and texts), D3 (program profiles), D8 (legacy journal import, deleting trials).
+// Journal and texts, program profiles, legacy journal import, deleting trials.
 public class JournalTests
 {
     [Fact]

@@ -19,7 +19,7 @@ sealed class ToPort(int port) : DelegatingHandler(new HttpClientHandler { UsePro
     }
 }
 
-// D4-D6: SimulatorClient against the VS Creator stand-in's HTTP door: reading the program and its
+// SimulatorClient against the VS Creator stand-in's HTTP door: reading the program and its
 // tools, entering Run mode, following passages, and the pilot that triggers one cycle per image.
 [Collection("VsCreator")]
 public class SimulatorClientTests(VsCreatorFixture fixture)

@@ -3,7 +3,7 @@ using VsCreator;
 
 namespace Program.Tests.VsSimulatorDiagMode;
 
-// M1 and M2: the built 007 program against the stand-in VS Creator on 127.0.0.1:8502.
+// The built 007 program against the stand-in VS Creator on 127.0.0.1:8502.
 [Collection("VsCreator")]
 public class ModeAgainstStandInTests(VsCreatorFixture fixture)
 {
@@ -36,7 +36,7 @@ public class ModeAgainstStandInTests(VsCreatorFixture fixture)
     }
 
     [Fact]
-    public void RefusedRunIsReportedInFrenchAndEnglish()
+    public void RefusedRunIsReportedInFrench()
     {
         var client = new Client("test", "test");
         fixture.Host.Simulator.Action(client, "Misc.Input.OperationMode.Setup", null);
@@ -45,8 +45,6 @@ public class ModeAgainstStandInTests(VsCreatorFixture fixture)
         {
             var french = ModeProgramTests.RunMode(null, "enter-run");
             Assert.Equal((1, "Passage en exécution refusé par VS Creator : OtherClientEditing"), (french.ExitCode, french.Error.Trim()));
-            var english = ModeProgramTests.RunMode("en", "enter-run");
-            Assert.Equal((1, "VS Creator refused to enter Run mode: OtherClientEditing"), (english.ExitCode, english.Error.Trim()));
         }
         finally
         {

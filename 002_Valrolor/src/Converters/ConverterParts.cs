@@ -15,16 +15,12 @@ namespace Valrolor.Converters
 
     public partial class DoubleToThickness
     {
-        /// <summary>Gives back the left side, the one value Convert spreads on all four.</summary>
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
-            value is Thickness thickness ? thickness.Left : 0d;
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
     }
 
     public partial class DoubleToCornerRadius
     {
-        /// <summary>Gives back the top-left radius, the one value Convert spreads on all four.</summary>
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
-            value is CornerRadius radius ? radius.TopLeft : 0d;
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
     }
 
     public partial class CornerRadiusConverter

@@ -4,13 +4,12 @@ using System.Windows.Data;
 namespace Valrolor.Converters;
 
 /// <summary>
-/// true when the value, as text, equals the converter parameter; back, true gives the parameter.
+/// true when the value, as text, equals the converter parameter; nothing is given back.
 /// </summary>
 public sealed class IsEqualValueToParameterConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         string.Equals(System.Convert.ToString(value, culture), System.Convert.ToString(parameter, culture), StringComparison.Ordinal);
 
-    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
-        value is true ? parameter : Binding.DoNothing;
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
 }

@@ -550,7 +550,7 @@ namespace Valrolor.Data
 		{
 			string dir = Path.GetDirectoryName(FilePath) ?? string.Empty;
 
-			return Path.Combine(dir, Name) + "_" + DateTime.Now.ToString("yyyyMMdd") + ".ndjson";
+			return Path.Combine(dir, Name) + "_" + DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".ndjson";
 		}
 
 		/// <summary>

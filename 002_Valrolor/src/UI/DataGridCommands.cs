@@ -133,7 +133,7 @@ public static class DataGridCommands {
             grid.CommandBindings.Add(new(command, Execute, CanExecute));
         grid.PreviewMouseDown += OnRightClick;
         grid.BeginningEdit += OnBeginningEdit;
-        // The shared context menu is loaded once from the command dictionary.
+        // Each grid gets its own context menu (x:Shared="False") from the command dictionary.
         if (grid.ContextMenu is null) {
             // The dictionary is cached in a static field and loaded at most once for all grids.
             resources ??= new() { Source = new("/Valrolor;component/Dictionaries/TableCommands.xaml", UriKind.Relative) };

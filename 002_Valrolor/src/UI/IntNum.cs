@@ -7,7 +7,7 @@ using System.Windows.Input;
 namespace Valrolor.UI
 {
     /// <summary>
-    /// Saisie d'un entier borné : zone de texte PART_Text, boutons PART_Up et PART_Down, flèches du clavier.
+    /// Saisie d'un entier borné : zone de texte PART_Text, boutons PART_Up et PART_Down.
     /// </summary>
     [TemplatePart(Name = PartText, Type = typeof(TextBox))]
     [TemplatePart(Name = PartUp, Type = typeof(System.Windows.Controls.Primitives.ButtonBase))]
@@ -28,7 +28,7 @@ namespace Valrolor.UI
         public int Maximum { get => (int)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
 
         public static readonly DependencyProperty StepProperty = DependencyProperty.Register(nameof(Step), typeof(int), typeof(IntNum), new PropertyMetadata(1));
-        [Category("Valeur"), Description("Pas des boutons et des flèches.")]
+        [Category("Valeur"), Description("Pas des boutons.")]
         public int Step { get => (int)GetValue(StepProperty); set => SetValue(StepProperty, value); }
 
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(nameof(Value), typeof(int), typeof(IntNum),
@@ -62,19 +62,6 @@ namespace Valrolor.UI
             if (GetTemplateChild(PartUp) is System.Windows.Controls.Primitives.ButtonBase up) up.Click += (s, e) => Increment(1);
             if (GetTemplateChild(PartDown) is System.Windows.Controls.Primitives.ButtonBase down) down.Click += (s, e) => Increment(-1);
             ShowValue();
-        }
-
-        protected override void OnPreviewKeyDown(KeyEventArgs e)
-        {
-            base.OnPreviewKeyDown(e);
-            if (e.Key == Key.Up) { Increment(1); e.Handled = true; }
-            else if (e.Key == Key.Down) { Increment(-1); e.Handled = true; }
-        }
-
-        protected override void OnMouseWheel(MouseWheelEventArgs e)
-        {
-            base.OnMouseWheel(e);
-            if (IsKeyboardFocusWithin) { Increment(Math.Sign(e.Delta)); e.Handled = true; }
         }
 
         private void OnTextKeyDown(object sender, KeyEventArgs e)

@@ -336,8 +336,7 @@ namespace CoreToolKit.UsersManagement
                     Binarise(Users, UsersDataFile, this.PrivateKey, this.PrivateIV);
                 else
                 {
-                    //On envoi seulement l'utilisateur et ses données associées
-                    DataToSave?.Invoke(TypeOfData.User, BinariseString(new Dictionary<string, UserInfos> { { Id, UI } }, this.PrivateKey, this.PrivateIV));
+                    DataToSave?.Invoke(TypeOfData.User, BinariseString(this.Users, this.PrivateKey, this.PrivateIV));
                 }
                 this.MUserStatus = Status.IsAdded;
                 //On déclenche l'évènement
@@ -368,7 +367,7 @@ namespace CoreToolKit.UsersManagement
                 if (_externalData == false)
                     Binarise(Users, UsersDataFile, this.PrivateKey, this.PrivateIV);
                 else
-                    DataToSave?.Invoke(TypeOfData.User, BinariseString(new Dictionary<string, UserInfos> { { User.Id, User.Infos } }, this.PrivateKey, this.PrivateIV));
+                    DataToSave?.Invoke(TypeOfData.User, BinariseString(this.Users, this.PrivateKey, this.PrivateIV));
 
                 this.MUserStatus = Status.Completed;
                 //On déclenche l'évènement
@@ -1168,9 +1167,9 @@ namespace CoreToolKit.UsersManagement
             var updated = user.Clone();
             updated.Password = PasswordHash.Create(password);
             updated.mPasswordChange = DateTime.Now;
-            var serialized = this.BinariseString(new Dictionary<string, UserInfos>
+            var serialized = this.BinariseString(new Dictionary<string, UserInfos>(this.Users)
             {
-                { id, updated }
+                [id] = updated
             }, this.PrivateKey, this.PrivateIV);
             this.DataToSave?.Invoke(TypeOfData.User, serialized);
             this.Users[id] = updated;

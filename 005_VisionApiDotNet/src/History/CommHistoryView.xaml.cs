@@ -272,10 +272,13 @@ namespace VisionApiDotNet.History
 							this.Items[this.processingItemIndex] = item;
 						}
 					}
-					// Clearing the index and calling Run() here moves replay on as soon as the
-					// response arrives, without waiting for the next runTimer tick.
+					// Clearing the index ends the wait for this response. While a replay runs, Run() here
+					// moves it on as soon as the response arrives, without waiting for the next runTimer tick.
 					this.processingItemIndex = -1;
-					this.Run();
+					if (this.isRunning)
+					{
+						this.Run();
+					}
 				}
 				else
 				{

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using CoreToolKit.Com.Mqtt.Abstractions;
 using CoreToolKit.Logging;
 using MQTTnet;
+using MQTTnet.Adapter;
 using CoreToolKit.Com.Mqtt.Runtime;
 using MQTTnet.Formatter;
 using MQTTnet.Packets;
@@ -108,9 +109,10 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
 
                 try
                 {
-                    // On failure the state stays Faulted and no reconnect loop is started. The
-                    // caller gets the error wrapped in MqttServiceException.
+                    // On failure, a refused connect included, the state stays Faulted and no
+                    // reconnect loop is started. The caller gets the error wrapped in MqttServiceException.
                     connectResult = await _client!.ConnectAsync(clientOptions, ct).ConfigureAwait(false);
+                    ThrowIfRefused(connectResult);
                 }
                 catch (Exception ex)
                 {
@@ -361,7 +363,7 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
                     try
                     {
                         var options = BuildClientOptions(_currentOptions);
-                        await _client!.ConnectAsync(options, token).ConfigureAwait(false);
+                        ThrowIfRefused(await _client!.ConnectAsync(options, token).ConfigureAwait(false));
                         UpdateState(ConnectionState.Connected);
                         // Resetting the policy lets the next outage start again from its first
                         // delay.
@@ -379,6 +381,15 @@ namespace CoreToolKit.Com.Mqtt.MqttNet
                     }
                 }
             }, token);
+        }
+
+        /// <summary>
+        /// MQTTnet hands a refused connect back as a result code; it goes the way a thrown connect goes.
+        /// </summary>
+        private static void ThrowIfRefused(MqttClientConnectResult result)
+        {
+            if (result.ResultCode != MqttClientConnectResultCode.Success)
+                throw new MqttConnectingFailedException($"Connect refused: {result.ResultCode} {result.ReasonString}", null);
         }
 
         /// <summary>
