@@ -233,6 +233,7 @@ public sealed class AnalysisChart : Control
         // Takes focus so arrow keys reach this control.
         base.OnMouseLeftButtonDown(e); Focus();
         var hit = hits.LastOrDefault(hit => hit.Area.FillContains(e.GetPosition(this)));
+        keyboardIndex = hits.FindLastIndex(h => h.Area.FillContains(e.GetPosition(this)));
         // A click on empty space clears the selection and leaves the event unhandled.
         SetCurrentValue(SelectedPointProperty, hit.Point); e.Handled = hit.Point is not null;
     }
