@@ -473,9 +473,9 @@ namespace Valrolor.ChartsView
         }
         private void OnShowOnlyValueChanged(bool value)
         {
-            // Turning ShowOnlyValue off also hides the indicator, and that raises
+            // Turning ShowOnlyValue on also hides the indicator, and that raises
             // OnIndicatorIsVisibleChanged in turn.
-            if (!value)
+            if (value)
             {
                 IndicatorIsVisible = false;
             }
@@ -522,9 +522,10 @@ namespace Valrolor.ChartsView
             _BackgroundBar.StrokeThickness = Math.Max(0, ContainerBar.ActualHeight - BorderThicknessBar * 2);
             _FrontBar.StrokeThickness = Math.Max(0, ContainerBar.ActualHeight - BorderThicknessBar * 2);
 
-            // A collapsed or unmeasured bar has no pixel span to map onto, so positioning stops
-            // here.
+            // A collapsed or unmeasured bar, or a range where Maximum is below Minimum, has no
+            // pixel span to map onto, so positioning stops here. Equal bounds map to the start.
             if (ContainerBar.ActualWidth <= 0 || ContainerBar.ActualHeight <= 0) return;
+            if (Maximum < Minimum) return;
 
             // Centre vertical
             double centerY = ContainerBar.ActualHeight / 2;
