@@ -123,7 +123,17 @@ namespace Valrolor.ChartsView
         public Reporting()
         {
             InitializeComponent();
+            this.Loaded += Reporting_Loaded;
             this.Unloaded += Reporting_Unloaded;
+        }
+
+        private void Reporting_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (prodDataTraceability is not null)
+            {
+                prodDataTraceability.RecordAdded -= ProdDataTraceability_RecordAdded;
+                prodDataTraceability.RecordAdded += ProdDataTraceability_RecordAdded;
+            }
         }
 
         /// <summary>
@@ -226,22 +236,23 @@ namespace Valrolor.ChartsView
                 return;
             }
 
-            // Both ends of the window are inclusive. With no record in the window, the bars and
-            // TotalPeriod keep their previous values.
+            // Both ends of the window are inclusive. With no record in the window, the bars are
+            // cleared and TotalPeriod shows zero.
             var datedTraceability = ProdDataTraceability?.Values
                 .Where(record => record.Timestamp >= parsedStartDate && record.Timestamp <= parsedEndDate)
                 .ToList();
-
-            if (datedTraceability is null || datedTraceability.Count == 0)
-            {
-                return;
-            }
 
             foreach (var chartBar in chartBars)
             {
                 chartBar.MaximumValue = 0;
                 chartBar.ProgressValue = 0;
                 chartBar.Label = "";
+            }
+
+            if (datedTraceability is null || datedTraceability.Count == 0)
+            {
+                TotalPeriod = "0 conformes / 0";
+                return;
             }
 
             int max = 0;
