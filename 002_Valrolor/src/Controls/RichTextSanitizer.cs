@@ -211,9 +211,14 @@ internal static class RichTextSanitizer
             }
         }
 
-        // This second pass sees the unwrapped children, so they are cleaned and recursed too.
+        // This second pass sees the unwrapped children, so they are filtered, cleaned and recursed too.
         foreach (var inline in inlines.Cast<System.Windows.Documents.Inline>().ToList())
         {
+            if (inline is System.Windows.Documents.InlineUIContainer or System.Windows.Documents.AnchoredBlock)
+            {
+                inlines.Remove(inline);
+                continue;
+            }
             SanitizeElement(inline);
             if (inline is System.Windows.Documents.Span span)
             {
