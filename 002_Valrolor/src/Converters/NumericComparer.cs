@@ -33,7 +33,7 @@ public class NumericComparer : IMultiValueConverter
 
             // Any of these characters separates operators, including '-' and '+'. "<->" splits
             // into "<" and ">".
-            var escapedChars = Regex.Escape(",;:/\\|-'+\"");
+            var escapedChars = Regex.Escape(",;:/\\|-'+\"").Replace("-", "\\-");
             var reltionshipOperator = Regex.Replace(operandStr, $"[{escapedChars}]", ";");
             var operatorArray = reltionshipOperator.Split([";"], StringSplitOptions.RemoveEmptyEntries);
 
