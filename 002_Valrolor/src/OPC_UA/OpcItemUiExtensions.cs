@@ -598,8 +598,8 @@ namespace Valrolor.OPC_UA
 			// récupère le séparateur décimal de la culture (ex : "," ou ".")
 			string decimalSep = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
 
-			// regex : un ou plusieurs chiffres, suivi optionnellement d'un séparateur + chiffres
-			string pattern = $@"(\d+({Regex.Escape(decimalSep)}\d+)?)";
+			// regex : signe négatif optionnel (celui de la culture ou '-'), un ou plusieurs chiffres, suivi optionnellement d'un séparateur + chiffres
+			string pattern = $@"((?:{Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NegativeSign)}|-)?\d+({Regex.Escape(decimalSep)}\d+)?)";
 
 			var match = Regex.Match(input, pattern);
 
