@@ -481,7 +481,8 @@ namespace Valrolor.UI
                 // The value maps linearly onto 0–360° past StartAngle. For example, Min 0, Max 100
                 // and Value 25 give 90°. A full value is capped at 359.9 for the same
                 // coincident-point reason, and values below the minimum give 0.
-                angle = ((Value - MinValue) * 360) / Range;
+                // An inverted range is drawn from its lower bound, as the clamp in CoerceValueInRange uses it.
+                angle = ((Value - Math.Min(MinValue, MaxValue)) * 360) / Range;
                 if (angle >= 360) angle = 359.9;
                 if (angle < 0) angle = 0;
 
@@ -554,7 +555,7 @@ namespace Valrolor.UI
 
         /// <summary>
         /// This clamps Value into [MinValue, MaxValue]. If MaxValue is below MinValue, the two are
-        /// swapped first. Writing them there raises OnRangePropertyChanged again.
+        /// used swapped for the clamp, and the properties themselves are left as set.
         /// </summary>
         private static object CoerceValueInRange(DependencyObject d, object baseValue)
         {
@@ -562,15 +563,17 @@ namespace Valrolor.UI
             double value = Convert.ToDouble(baseValue);
 
             // Auto-correct inverted range
-            if (arc.MaxValue < arc.MinValue)
+            double min = arc.MinValue;
+            double max = arc.MaxValue;
+            if (max < min)
             {
-                double temp = arc.MinValue;
-                arc.MinValue = arc.MaxValue;
-                arc.MaxValue = temp;
+                double temp = min;
+                min = max;
+                max = temp;
             }
 
-            if (value < arc.MinValue) value = arc.MinValue;
-            if (value > arc.MaxValue) value = arc.MaxValue;
+            if (value < min) value = min;
+            if (value > max) value = max;
             return value;
         }
 
