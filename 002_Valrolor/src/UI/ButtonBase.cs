@@ -65,6 +65,11 @@ namespace Valrolor.UI
             public object PreviousValue { get; set; }
 
             /// <summary>
+            /// Whether PreviousValue was captured by a press that has not been restored yet
+            /// </summary>
+            public bool IsPreviousCaptured { get; set; }
+
+            /// <summary>
             /// Sets the value of the OPC item associated with the operation
             /// </summary>
             /// <param name="result">Method to set</param>
@@ -126,8 +131,10 @@ namespace Valrolor.UI
                 }
 
                 // Only a press that passed the access check sets PreviousValue. A release with no
-                // such press writes the value from the last accepted press, or null if there was
-                // none.
+                // such press writes nothing, and each captured value is restored once.
+                if (!IsPreviousCaptured)
+                    return;
+                IsPreviousCaptured = false;
                 Item.Value = PreviousValue;
             }
         }
@@ -172,6 +179,16 @@ namespace Valrolor.UI
                 // Exceptions from unsubscribing are ignored so that the Unloaded cleanup can
                 // continue.
                 try { _tagOpc.ValueChanged -= _onValueChanged; } catch { }
+            }
+
+            /// <summary>
+            /// Attach the internal value-changed handler to the opc item again after Detach.
+            /// </summary>
+            public void Attach()
+            {
+                // Removing first keeps a trigger added while unloaded from being subscribed twice.
+                _tagOpc.ValueChanged -= _onValueChanged;
+                _tagOpc.ValueChanged += _onValueChanged;
             }
 
             /// <summary>
@@ -344,6 +361,11 @@ namespace Valrolor.UI
             public bool IsCleanupHooked { get; set; }
 
             /// <summary>
+            /// Whether the handlers were detached by Unloaded and wait for Loaded to attach them again
+            /// </summary>
+            public bool IsDetached { get; set; }
+
+            /// <summary>
             /// OnRelease operations by tag name
             /// </summary>
             public Dictionary<string, OperationClick> ListOnRelease { get; } = new Dictionary<string, OperationClick>(StringComparer.Ordinal);
@@ -432,9 +454,9 @@ namespace Valrolor.UI
         {
             if (operations.IsCleanupHooked) return;
 
-            // The flag is never cleared, so the Unloaded/Initialized pair is attached at most once
-            // per button instance.
+            // The flag is never cleared, so this runs at most once per button instance.
             operations.IsCleanupHooked = true;
+            button.Loaded += OnButtonLoaded;
             button.Unloaded += OnButtonUnloaded;
             button.Initialized += OnButtonInitialized;
         }
@@ -469,22 +491,45 @@ namespace Valrolor.UI
             StoreOriginalVisualsIfNeeded(button, operations);
         }
 
+        private void OnButtonLoaded(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is ButtonBase button)) return;
+            if (!(buttonOperations is ButtonOperations operations)) return;
+            if (!operations.IsDetached) return;
+            operations.IsDetached = false;
+
+            // The button's own mouse and click handlers stay attached while unloaded; only the
+            // tags' tracking and value-changed handlers are released, so they are restored here.
+            foreach (var op in operations.ListOnPush.Values) op.Item?.AddControl(button);
+            foreach (var op in operations.ListOnRelease.Values) op.Item?.AddControl(button);
+            foreach (var op in operations.ListOnClick.Values) op.Item?.AddControl(button);
+            foreach (var op in operations.ListWhileIsPush.Values) op.Item?.AddControl(button);
+            foreach (var trig in operations.TriggersCollectionBackground.Values)
+            {
+                trig.Attach();
+                trig.EvaluateAndApply(operations.OriginalBackground, operations.OriginalOpacityMask);
+            }
+
+            button.Unloaded += OnButtonUnloaded;
+            button.Initialized += OnButtonInitialized;
+        }
+
         private void OnButtonUnloaded(object sender, RoutedEventArgs e)
         {
             if (!(sender is Button button)) return;
             if (!(buttonOperations is ButtonOperations operations)) return;
 
-            // An exception in any step skips the remaining detaches and clears, but the finally
+            // An exception in any step skips the remaining detaches, but the finally
             // block still unhooks the lifecycle handlers.
             try
             {
+                operations.IsDetached = true;
                 // Remove handlers from all tracked operation collections
                 foreach (var kv in operations.ListOnPush)
                 {
                     var op = kv.Value;
-                    // Removing a handler that is not subscribed has no effect, so a repeated
-                    // removal changes nothing.
-                    if (op.IsPressed != null) button.PreviewMouseDown -= op.IsPressed;
+                    // The button's own handlers hold no reference from the tag to the button, so
+                    // they stay attached for the next Loaded.
                     var tag = op.Item;
                     if (tag is null) continue;
                     // This balances the AddControl made when this operation was registered.
@@ -493,7 +538,6 @@ namespace Valrolor.UI
                 foreach (var kv in operations.ListOnRelease)
                 {
                     var op = kv.Value;
-                    if (op.IsReleased != null) button.PreviewMouseUp -= op.IsReleased;
                     var tag = op.Item;
                     if (tag is null) continue;
                     tag.RemoveControl(button);
@@ -501,7 +545,6 @@ namespace Valrolor.UI
                 foreach (var kv in operations.ListOnClick)
                 {
                     var op = kv.Value;
-                    if (op.IsClicked != null) button.Click -= op.IsClicked;
                     var tag = op.Item;
                     if (tag is null) continue;
                     tag.RemoveControl(button);
@@ -509,8 +552,6 @@ namespace Valrolor.UI
                 foreach (var kv in operations.ListWhileIsPush)
                 {
                     var op = kv.Value;
-                    if (op.IsPressed != null) button.PreviewMouseDown -= op.IsPressed;
-                    if (op.IsReleased != null) button.PreviewMouseUp -= op.IsReleased;
                     var tag = op.Item;
                     if (tag is null) continue;
                     tag.RemoveControl(button);
@@ -524,12 +565,7 @@ namespace Valrolor.UI
                     kv.Value.Detach();
                 }
 
-                // Clear internal storages
-                operations.ListOnPush.Clear();
-                operations.ListOnRelease.Clear();
-                operations.ListOnClick.Clear();
-                operations.ListWhileIsPush.Clear();
-                operations.TriggersCollectionBackground.Clear();
+                // Internal storages are kept so that OnButtonLoaded can attach them again
             }
             catch
             {
@@ -537,7 +573,7 @@ namespace Valrolor.UI
             }
             finally
             {
-                // Unsubscribe lifecycle handlers to avoid leaking references to button/operations
+                // Unsubscribe lifecycle handlers until OnButtonLoaded attaches them again
                 button.Unloaded -= OnButtonUnloaded;
                 button.Initialized -= OnButtonInitialized;
             }
@@ -835,6 +871,7 @@ namespace Valrolor.UI
                     // from before this press. For example, false, then a press with SetInvr writes
                     // true, then release writes false again.
                     opClick.PreviousValue = tagOpc.Value; // Get the previous value of the item (for situations from "ValueToSet" as StateResult)
+                    opClick.IsPreviousCaptured = true;
                     opClick.SetTagOpc(result);            // Set variable
                 }
                 catch (Exception ex) { ExceptionLogger?.LogException(ex); }
@@ -985,7 +1022,7 @@ namespace Valrolor.UI
             if (opc is null)
                 throw new ArgumentNullException(nameof(opc));
 
-            var operations = buttonOperations;
+            var operations = GetOrCreateOperations(this);
 
             // If a previous trigger exists for the same OPC name, properly detach and remove it
             if (operations.TriggersCollectionBackground.TryGetValue(opc.Name, out var prevTrig))
