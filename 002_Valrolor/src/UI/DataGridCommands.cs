@@ -200,6 +200,10 @@ public static class DataGridCommands {
     private static bool Ordered(DataGrid grid)
         => grid.Items.SortDescriptions.Count == 0 && grid.Items.GroupDescriptions.Count == 0 && grid.Items.Filter is null;
 
+    // Number of data rows, without the new-item placeholder.
+    private static int RowCount(DataGrid grid)
+        => grid.Items.Count - (grid.Items.Contains(CollectionView.NewItemPlaceholder) ? 1 : 0);
+
     private static bool Editable(DataGrid grid) {
         // Avoids prematurely creating a cell editor from a keyboard-shortcut CanExecute.
         if (!grid.CurrentCell.IsValid || grid.CurrentColumn is DataGridCheckBoxColumn) return false;
@@ -230,7 +234,7 @@ public static class DataGridCommands {
         else if (e.Command == CutRows) e.CanExecute = !grid.IsReadOnly && editor is not null && rows.Length > 0 && editor.CanRemove(rows);
         else e.CanExecute = !grid.IsReadOnly && Ordered(grid) && rows.Length > 0 && editor is not null && editor.CanMove(rows)
             && (e.Command != MoveUp || grid.Items.IndexOf(rows[0]) > 0)
-            && (e.Command != MoveDown || grid.Items.IndexOf(rows[^1]) < grid.Items.Count - 1);
+            && (e.Command != MoveDown || grid.Items.IndexOf(rows[^1]) < RowCount(grid) - 1);
         e.Handled = true;
     }
 
@@ -276,7 +280,7 @@ public static class DataGridCommands {
                 // command is checked again before deleting.
                 if (!DeleteRows.CanExecute(null, grid)) return;
                 // CommitEdit can leave no selected row while the edited row remains CurrentItem.
-                grid.SelectedItem = grid.CurrentCell.IsValid ? grid.CurrentCell.Item : grid.SelectedItem;
+                if (grid.SelectedItems.Count == 0 && grid.CurrentCell.IsValid) grid.SelectedItem = grid.CurrentCell.Item;
                 // The business removal button carries the actual deletion.
                 var button = RemovalButton(grid)!;
                 // Buttons without a command still get their Click handler.
@@ -346,8 +350,9 @@ public static class DataGridCommands {
                     box.SelectedText = text;
                 }
             } else if (e.Command == PasteRows) {
-                // The snapshot goes below the selection, or at the top without one.
-                editor!.Paste(clipboardSnapshot, Math.Max(0, grid.Items.IndexOf(grid.SelectedItem) + 1));
+                // The snapshot goes below the selection, or at the top without one; a selected
+                // new-item placeholder puts it after the last real row.
+                editor!.Paste(clipboardSnapshot, Math.Min(RowCount(grid), Math.Max(0, grid.Items.IndexOf(grid.SelectedItem) + 1)));
             } else {
                 // rows follows display order, so rows[0] is the topmost moved row, and its index
                 // is the block's starting position.
@@ -356,7 +361,7 @@ public static class DataGridCommands {
                 else if (e.Command == MoveDown) position++;
                 else {
                     // The dialog offers every position the moved block can take.
-                    var window = new TableRowMoveWindow(grid.Items.Count - rows.Length + 1, position + 1) { Owner = Window.GetWindow(grid) };
+                    var window = new TableRowMoveWindow(RowCount(grid) - rows.Length + 1, position + 1) { Owner = Window.GetWindow(grid) };
                     // A cancelled dialog leaves the rows where they were.
                     if (window.ShowDialog() != true) return;
                     position = window.Position - 1;
