@@ -155,7 +155,7 @@ namespace Valrolor.UI
                 {
                     // GetCurrentState throws when the storyboard has no clock for this control,
                     // for example before the first Begin. Nothing needs stopping in that case.
-                    ClockState currentState = blinkStoryboard.GetCurrentState();
+                    ClockState currentState = blinkStoryboard.GetCurrentState(this);
                     if (currentState == ClockState.Active)
                     {
                         blinkStoryboard.Stop(this);
