@@ -288,7 +288,7 @@ namespace Valrolor.UI
             }
 
             DropShadowEffect mutable = effect.CloneCurrentValue();
-            if (solidArc != null)
+            if (solidArc != null && arcShadowEffect == effect)
             {
                 solidArc.DataEffect = mutable;
             }
