@@ -27,7 +27,7 @@ namespace Valrolor.UI
         /// <summary>
         /// Uses the entry assembly's product name, or "Message" when it has none.
         /// </summary>
-        private static readonly string TitleByDefault = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly()?.Location ?? string.Empty).ProductName ?? "Message";
+        private static readonly string TitleByDefault = Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entryLocation ? FileVersionInfo.GetVersionInfo(entryLocation).ProductName ?? "Message" : "Message";
         #endregion
 
         #region Propriété DependencyProperty
