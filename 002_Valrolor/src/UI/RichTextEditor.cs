@@ -75,9 +75,9 @@ public sealed class RichTextEditor : UserControl
             // The handler can fire before the editor exists. UpdateToolbar sets index -1 when a
             // colour matches no entry.
             if (editor is null || synchronizing || colors.SelectedIndex < 0) return;
-            // Index 0 uses the control's own foreground, so its empty string is never converted.
+            // Index 0 uses the editor's own foreground, so its empty string is never converted.
             // The hex order follows ItemsSource and must match the keys in UpdateToolbar.
-            Brush brush = colors.SelectedIndex == 0 ? Foreground : (Brush)new BrushConverter().ConvertFromString(new[] { "", "#1565C0", "#B71C1C", "#2E7D32" }[colors.SelectedIndex])!;
+            Brush brush = colors.SelectedIndex == 0 ? editor.Foreground : (Brush)new BrushConverter().ConvertFromString(new[] { "", "#1565C0", "#B71C1C", "#2E7D32" }[colors.SelectedIndex])!;
             editor.Selection.ApplyPropertyValue(TextElement.ForegroundProperty, brush);
             editor.Focus();
         };
