@@ -456,12 +456,13 @@ public class TextBoxNumeric: TextBox
 
         // Once the caret reaches the unit suffix, or on Delete, it is parked just before the unit.
         // Editing keys are swallowed there so the unit cannot be erased.
+        var caretInUnit = this.CaretIndex > (currentText.Length - this.Unit.Length);
         if(this.CaretIndex >= (currentText.Length - this.Unit.Length) || e.Key == Key.Delete)
         {
             this.CaretIndex = (currentText.Length >= this.Unit.Length)
                               ? (currentText.Length - this.Unit.Length) : 0;
 
-            e.Handled = e.Key == Key.Back
+            e.Handled = (e.Key == Key.Back && caretInUnit)
                         || e.Key == Key.Left
                         || e.Key == Key.Right
                         || e.Key == Key.Delete;
@@ -504,6 +505,11 @@ public class TextBoxNumeric: TextBox
             return;
         }
         // validate keyboard characters
+        if(e.Text.Length != 1)
+        {
+            e.Handled = true;
+            return;
+        }
         var carInput = char.Parse(e.Text);
 
         var separateurPointDeVirgule = NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator;
@@ -554,9 +560,11 @@ public class TextBoxNumeric: TextBox
         // parsing and validating a second time.
         if(textControlLockEvent) return;
         this.textControlLockEvent = true;        // lock event
-        // The parse result is ignored. Text that fails to parse leaves 0, and that 0 is what gets
-        // range-checked and stored in Value.
-        double.TryParse(this.CleanText(this.Text),out newInputnumericValue);
+        // Non-empty text that fails to parse becomes NaN and is flagged as invalid. Empty text
+        // reads as 0, and that 0 is what gets range-checked and stored in Value.
+        if(!double.TryParse(this.CleanText(this.Text),out newInputnumericValue)
+           && !string.IsNullOrEmpty(this.CleanText(this.Text)))
+            newInputnumericValue = double.NaN;
 
         if((!string.IsNullOrEmpty(this.CleanText(this.Text)) && double.IsNaN(newInputnumericValue)) ||
            ((this.LowerBound != this.UpperBound) && (newInputnumericValue < this.LowerBound || newInputnumericValue > this.UpperBound)))
@@ -753,7 +761,7 @@ public class TextBoxNumeric: TextBox
                 {
                     Interval = TimeSpan.FromSeconds(5)
                 };
-        this.timerTickHandler = (s,e) => this.ResetHighlight();
+        this.timerTickHandler = (s,e) => { this.StopTimer(); this.ResetHighlight(); };
         timer.Tick += this.timerTickHandler;
         timer.Start();
     }
@@ -831,9 +839,9 @@ public class TextBoxNumeric: TextBox
     /// </summary>
     private void AdjustValueToThreshold()
     {
-        // The snap looks at Value, not at the text. Anything that is not above UpperBound goes to
+        // The snap looks at the entered text. Anything that is not above UpperBound goes to
         // LowerBound. Setting Text re-enters OnTextChanged, which updates Value and appends the
         // unit.
-        this.Text = this.Value > this.UpperBound ? this.UpperBound.ToString() : this.LowerBound.ToString();
+        this.Text = double.TryParse(this.CleanText(this.Text),out var entered) && entered > this.UpperBound ? this.UpperBound.ToString() : this.LowerBound.ToString();
     }
 }
