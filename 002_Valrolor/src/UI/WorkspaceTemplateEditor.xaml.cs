@@ -598,7 +598,7 @@ public partial class WorkspaceTemplateEditor
         if(Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
             action = e.Key == Key.C ? "copy" : e.Key == Key.X ? "cut" : e.Key == Key.V ? "paste" : action;
         if(Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
-            action = e.Key == Key.Up ? "up" : e.Key == Key.Down ? "down" : action;
+            action = (e.Key == Key.System ? e.SystemKey : e.Key) switch { Key.Up => "up", Key.Down => "down", _ => action };
         if(action is not null) { Dispatch(action); e.Handled = true; }
     }
 
