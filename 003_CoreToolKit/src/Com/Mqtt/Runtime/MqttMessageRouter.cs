@@ -82,7 +82,13 @@ namespace CoreToolKit.Com.Mqtt.Runtime
             // both match "a/b".
             var targetHandlers = _routes
                 .Where(route => IsMatch(route.Key, message.Topic))
-                .SelectMany(route => route.Value)
+                .SelectMany(route =>
+                {
+                    lock (route.Value)
+                    {
+                        return route.Value.ToArray();
+                    }
+                })
                 .ToArray();
 
             // Handlers run one after another. An exception from one propagates and skips the rest.
