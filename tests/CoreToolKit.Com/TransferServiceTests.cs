@@ -157,6 +157,8 @@ public sealed class TransferServiceTests : IDisposable
             await VerifiedFileTransfer.UploadAsync(client, local, "out/day/v.txt", content.Length, hash);
             Assert.Equal("second", File.ReadAllText(Path.Combine(root, "base", "out", "day", "v.txt")));
             Assert.True(await client.ExistsAsync("out/day/v.txt", CancellationToken.None));
+            await Assert.ThrowsAsync<FileNotFoundException>(() => client.UploadAsync(Path.Combine(_dir, "none.txt"), "out/day/v.txt", CancellationToken.None));
+            Assert.Equal("second", File.ReadAllText(Path.Combine(root, "base", "out", "day", "v.txt")));
             await Assert.ThrowsAsync<InvalidDataException>(() => VerifiedFileTransfer.DownloadAsync(client, "out/day/v.txt", Path.Combine(_dir, "v.txt"), content.Length, new string('0', 64)));
             Assert.False(File.Exists(Path.Combine(_dir, "v.txt")));
         }

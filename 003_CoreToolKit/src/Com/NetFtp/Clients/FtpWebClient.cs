@@ -104,8 +104,8 @@ namespace CoreToolKit.Com.NetFtp.Clients
                 {
                     // The whole body is written and the request stream closed before GetResponse.
                     // The server's final reply, and any upload failure, only arrives after that.
-                    using (Stream destination = request.GetRequestStream())
                     using (var source = File.OpenRead(localPath))
+                    using (Stream destination = request.GetRequestStream())
                     {
                         source.CopyTo(destination);
                     }
