@@ -134,7 +134,17 @@ namespace CoreToolKit.Com.NetFtp.Clients
                 using (Stream source = response.GetResponseStream())
                 using (var destination = File.Create(localPath))
                 {
-                    source.CopyTo(destination);
+                    try
+                    {
+                        source.CopyTo(destination);
+                    }
+                    catch
+                    {
+                        // The file created here is removed so that no partial copy remains.
+                        destination.Dispose();
+                        File.Delete(localPath);
+                        throw;
+                    }
                 }
             }, ct);
         }

@@ -196,27 +196,37 @@ namespace CoreToolKit.Com.NetFtp.Clients
                     FileAccess.Write,
                     FileShare.None))
                 {
-                    var buffer = new byte[81920];
-                    long received = 0;
-                    int read;
-
-                    while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                    try
                     {
-                        ct.ThrowIfCancellationRequested();
-                        // The count is checked, so an overflow throws instead of wrapping to a
-                        // small value.
-                        checked { received += read; }
+                        var buffer = new byte[81920];
+                        long received = 0;
+                        int read;
 
-                        // The limit is tested before writing, so no chunk that crosses it reaches
-                        // the file.
-                        if (received > limit)
-                            throw new InvalidDataException("TransferLimitExceeded");
+                        while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            ct.ThrowIfCancellationRequested();
+                            // The count is checked, so an overflow throws instead of wrapping to a
+                            // small value.
+                            checked { received += read; }
 
-                        destination.Write(buffer, 0, read);
+                            // The limit is tested before writing, so no chunk that crosses it reaches
+                            // the file.
+                            if (received > limit)
+                                throw new InvalidDataException("TransferLimitExceeded");
+
+                            destination.Write(buffer, 0, read);
+                        }
+
+                        // Durable (fsync) rather than merely flushing handle-buffered bytes.
+                        destination.Flush(flushToDisk: true);
                     }
-
-                    // Durable (fsync) rather than merely flushing handle-buffered bytes.
-                    destination.Flush(flushToDisk: true);
+                    catch
+                    {
+                        // The file created here is removed so that no partial copy remains.
+                        destination.Dispose();
+                        File.Delete(localPath);
+                        throw;
+                    }
                 }
 
                 return true;
