@@ -67,6 +67,20 @@ public sealed class TransferServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task StoppingMiniFtpServerClosesOpenSessions()
+    {
+        int port = Loopback.FreePort();
+        var server = new MiniFtpServer(Path.Combine(_dir, "root"), "plc", "pw");
+        await server.StartAsync(port);
+        using var client = new TcpClient("127.0.0.1", port);
+        using var reader = new StreamReader(client.GetStream());
+        Assert.StartsWith("220", await reader.ReadLineAsync());
+
+        server.Dispose();
+        Assert.Null(await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task FailedRequestIsRetriedThenStoredAndSurvivesRestart()
     {
         int port = Loopback.FreePort();

@@ -128,6 +128,7 @@ namespace CoreToolKit.Com.NetFtp.Server
             // Reader and writer leave the stream open; its own using closes it, and then the
             // client is closed.
             using (client)
+            using (ct.Register(client.Dispose))
             using (NetworkStream stream = client.GetStream())
             using (StreamReader reader = new StreamReader(stream, Encoding.ASCII, false, bufferSize: 1024, leaveOpen: true))
             using (StreamWriter writer = new StreamWriter(stream, Encoding.ASCII, bufferSize: 1024, leaveOpen: true)
@@ -326,7 +327,7 @@ namespace CoreToolKit.Com.NetFtp.Server
                 foreach (String file in Directory.GetFiles(physical))
                 {
                     FileInfo info = new FileInfo(file);
-                    await dataWriter.WriteLineAsync($"-rw-r--r-- 1 owner group {info.Length} {DateTime.Now:MMM dd HH:mm} {info.Name}")
+                    await dataWriter.WriteLineAsync($"-rw-r--r-- 1 owner group {info.Length} {info.LastWriteTime.ToString("MMM dd HH:mm", CultureInfo.InvariantCulture)} {info.Name}")
                         .ConfigureAwait(false);
                 }
             }
@@ -476,7 +477,13 @@ namespace CoreToolKit.Com.NetFtp.Server
             {
                 // Waits at most one second for all sessions together; sessions still running after
                 // that are no longer tracked.
-                Task.WaitAll(_clients.ToArray(), TimeSpan.FromSeconds(1));
+                try
+                {
+                    Task.WaitAll(_clients.ToArray(), TimeSpan.FromSeconds(1));
+                }
+                catch (AggregateException)
+                {
+                }
                 _clients.Clear();
             }
 
