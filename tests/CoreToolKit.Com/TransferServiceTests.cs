@@ -51,6 +51,10 @@ public sealed class TransferServiceTests : IDisposable
         using var service = new TransferService();
         var states = new List<ServiceState>();
         service.StateChanged += (_, e) => states.Add(e.Current);
+        var sftp = Config(port);
+        sftp.Protocol = TransferProtocol.Sftp;
+        sftp.RequireHostKeyFingerprint = true;
+        Assert.Throws<InvalidOperationException>(() => service.Start(sftp, _dir));
 
         service.Start(Config(port), _dir);
         await Run(service, new UploadFileRequest { LocalPath = local, RemotePath = "report.csv" });
@@ -99,6 +103,8 @@ public sealed class TransferServiceTests : IDisposable
 
         service.Start(Config(port), _dir);
         var reloaded = Assert.IsType<DownloadFileRequest>(Assert.Single(service.GetFailedRequestsSnapshot()));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.RetryFailedAsync(null, new CancellationToken(true)));
+        Assert.Same(reloaded, Assert.Single(service.GetFailedRequestsSnapshot()));
         Assert.Equal("missing.bin", reloaded.RemotePath);
         Assert.Equal(missing.Id, reloaded.Id);
         service.ClearFailedRequests();

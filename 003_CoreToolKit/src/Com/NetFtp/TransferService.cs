@@ -236,15 +236,26 @@ namespace CoreToolKit.Com.NetFtp {
                 return;
             }
 
-            _failedStore.Remove(r => filtered.Contains(r));
+            FailedRequestStore store = _failedStore;
+            store.Remove(r => filtered.Contains(r));
 
-            foreach (ITransferRequest request in filtered) {
+            for (int i = 0; i < filtered.Count; i++) {
+                ITransferRequest request = filtered[i];
                 if (request is TransferRequestBase baseRequest) {
                     baseRequest.MaxRetryCount = Math.Max(1, baseRequest.MaxRetryCount);
                     baseRequest.RetryDelay = baseRequest.RetryDelay ?? TimeSpan.FromSeconds(2);
                 }
 
-                await EnqueueAsync(request, ct).ConfigureAwait(false);
+                try {
+                    await EnqueueAsync(request, ct).ConfigureAwait(false);
+                }
+                catch (Exception) {
+                    for (int j = i; j < filtered.Count; j++) {
+                        store.Add(filtered[j]);
+                    }
+
+                    throw;
+                }
             }
         }
 
@@ -267,18 +278,31 @@ namespace CoreToolKit.Com.NetFtp {
             }
 
             if (_client.IsConnected) {
-                State = ServiceState.Connected;
+                SetStateUnlessStopped(ServiceState.Connected);
                 return;
             }
 
             try {
                 await _client.ConnectAsync(ct).ConfigureAwait(false);
-                State = ServiceState.Connected;
+                SetStateUnlessStopped(ServiceState.Connected);
             }
             catch (Exception) {
-                State = ServiceState.Disconnected;
+                SetStateUnlessStopped(ServiceState.Disconnected);
                 throw;
             }
+        }
+
+        private void SetStateUnlessStopped(ServiceState targetState) {
+            List<ServiceStateChangedEventArgs> pendingStateChanges;
+            lock (_sync) {
+                if (_state == ServiceState.Stopped) {
+                    return;
+                }
+
+                pendingStateChanges = QueueStateChange(null, targetState);
+            }
+
+            RaiseStateChanges(pendingStateChanges);
         }
 
         private void HandleCompleted(ITransferRequest request, TimeSpan duration) {
@@ -309,25 +333,43 @@ namespace CoreToolKit.Com.NetFtp {
 
                 pendingStateChanges = QueueStateChange(pendingStateChanges, ServiceState.Starting);
 
-                config.Validate();
-                _config = config;
-                _configDirectory = configDirectory;
+                try {
+                    config.Validate();
+                    _config = config;
+                    _configDirectory = configDirectory;
 
-                string logsPath = ResolvePath(_config.LogsPath);
-                string failedPath = ResolvePath(_config.FailedQueuePath);
+                    string logsPath = ResolvePath(_config.LogsPath);
+                    string failedPath = ResolvePath(_config.FailedQueuePath);
 
-                _logger = new RollingFileLogger(logsPath);
-                // Log entries from the file logger are re-raised through this service's
-                // LogProduced.
-                _logger.LogProduced += (_, args) => LogProduced?.Invoke(this, args);
+                    _logger = new RollingFileLogger(logsPath);
+                    // Log entries from the file logger are re-raised through this service's
+                    // LogProduced.
+                    _logger.LogProduced += (_, args) => LogProduced?.Invoke(this, args);
 
-                _client = _clientFactory.Create(_config, _logger);
-                _failedStore = new FailedRequestStore(failedPath, _registry, _logger);
-                _queue = new BlockingCollection<ITransferRequest>(new ConcurrentQueue<ITransferRequest>());
-                _cts = new CancellationTokenSource();
+                    _client = _clientFactory.Create(_config, _logger);
+                    _failedStore = new FailedRequestStore(failedPath, _registry, _logger);
+                    _queue = new BlockingCollection<ITransferRequest>(new ConcurrentQueue<ITransferRequest>());
+                    _cts = new CancellationTokenSource();
 
-                _worker = new RequestWorker(_queue, _client, _logger, EnsureConnectedAsync, HandleCompleted, HandleFailed);
-                _worker.Start();
+                    _worker = new RequestWorker(_queue, _client, _logger, EnsureConnectedAsync, HandleCompleted, HandleFailed);
+                    _worker.Start();
+                }
+                catch (Exception) {
+                    _worker?.Dispose();
+                    _queue?.Dispose();
+                    _client?.Dispose();
+                    _logger?.Dispose();
+                    _cts?.Dispose();
+                    _worker = null;
+                    _queue = null;
+                    _client = null;
+                    _logger = null;
+                    _cts = null;
+                    _failedStore = null;
+                    _config = null;
+                    _state = ServiceState.Stopped;
+                    throw;
+                }
 
                 pendingStateChanges = QueueStateChange(pendingStateChanges, ServiceState.Active);
             }
