@@ -22,6 +22,7 @@ public sealed class OpcUaClientTests
         using var client = new OpcUaClient(new ConnectionSettings { Ip = "127.0.0.1", Port = port }, "plc-" + port, 1000);
         var speed = new OpcUaClient.OpcItem<double>(client.DefaultBinding, true) { Name = "DB1.Speed" };
         var count = new OpcUaClient.OpcItem<int>(client.DefaultBinding, true) { Name = "DB1.Count" };
+        using var shownCount = new OpcUaClient.OpcItem<int>(client.DefaultBinding, true) { Name = "DB1.Count", IsReadOnly = true };
         client.Connect();
         Assert.Equal(ConnectionState.Connected, client.State);
 
@@ -30,11 +31,13 @@ public sealed class OpcUaClientTests
         Assert.Equal(2, client.NodeList.Single().Children.Single().Children.Count);
         Assert.Equal(7, client.ReadNode("ns=3;s=\"DB1\".\"Count\"").Value);
 
-        await Loopback.Until(() => speed.FirstReadExecuted && count.FirstReadExecuted);
+        await Loopback.Until(() => speed.FirstReadExecuted && count.FirstReadExecuted && shownCount.FirstReadExecuted);
         Assert.Equal(12.5, speed.Value);
 
+        shownCount.Value = 100;
         count.Value = 8;
         await Loopback.Until(() => Equals(space.GetValue("ns=3;s=\"DB1\".\"Count\""), 8));
+        await Loopback.Until(() => shownCount.Value == 8);
         space.AddVariable("ns=3;s=\"DB1\".\"Speed\"", 30.0, "ns=3;s=\"DB1\"");
         await Loopback.Until(() => speed.Value == 30.0);
         speed.Dispose();
@@ -52,15 +55,18 @@ public sealed class OpcUaClientTests
         var states = new List<ConnectionState>();
         client.ConnectionStateChanged += (_, s) => { lock (states) states.Add(s); };
         using var item = new OpcUaClient.OpcItem<double>(client.DefaultBinding, true) { Name = "DB1.Speed" };
+        using var binding = new OpcUaClient.OpcBinding(client, 100, "watched-" + port);
+        using var watched = new OpcUaClient.OpcItem<double>(binding, true) { Name = "DB1.Speed" };
         client.Connect();
-        await Loopback.Until(() => item.FirstReadExecuted);
+        binding.StartBinding();
+        await Loopback.Until(() => item.FirstReadExecuted && watched.FirstReadExecuted);
 
         space.Stop();
         await Loopback.Until(() => { lock (states) return states.Contains(ConnectionState.ConnectionLost); });
         space.Start();
         await Loopback.Until(() => client.State == ConnectionState.Connected && client.IsConnected, 15000);
         space.AddVariable("ns=3;s=\"DB1\".\"Speed\"", 99.0, "ns=3;s=\"DB1\"");
-        await Loopback.Until(() => item.Value == 99.0, 15000);
+        await Loopback.Until(() => item.Value == 99.0 && watched.Value == 99.0, 15000);
     }
 
     [Fact]

@@ -596,7 +596,6 @@ namespace CoreToolKit.Com.OpcUa
                 Parent = parent;
                 Name = string.IsNullOrWhiteSpace(name) ? Guid.NewGuid().ToString("N") : name;
                 BindingRegistry.Add(this);
-                Logs.NewEventLogged += NewLogEvent;
 
                 // A refresh of zero means no cyclic refresh.
                 if (refresh > 0)
@@ -640,7 +639,11 @@ namespace CoreToolKit.Com.OpcUa
             /// </summary>
             public event EventHandler Update;
                        
-            public event EventLogger.EventLoggedHandler NewLogEvent;
+            public event EventLogger.EventLoggedHandler NewLogEvent
+            {
+                add => Logs.NewEventLogged += value;
+                remove => Logs.NewEventLogged -= value;
+            }
 
             /// <summary>
             /// Gets the unique identifier of the binding.
@@ -779,7 +782,6 @@ namespace CoreToolKit.Com.OpcUa
                 }
 
                 isRunning = false;
-                Parent.ConnectionStateChanged -= ParentOnConnectionStateChanged;
             }
 
             /// <summary>
@@ -792,6 +794,7 @@ namespace CoreToolKit.Com.OpcUa
 
                 disposed = true;
                 StopBinding();
+                Parent.ConnectionStateChanged -= ParentOnConnectionStateChanged;
                 BindingRegistry.Remove(this);
                 bindingCancellation?.Dispose();
             }
@@ -1045,6 +1048,7 @@ namespace CoreToolKit.Com.OpcUa
             private static readonly List<OpcItem> ItemRegistry = new List<OpcItem>();
             private Type serverType;
             private object pendingWriteValue;
+            private object peekedWriteValue;
             private bool disposed;
             private bool forceUpdate;
             private bool isDisplayed;
@@ -1301,10 +1305,6 @@ namespace CoreToolKit.Com.OpcUa
                     RegisterError(ItemError.WriteError, 33, exception.Message);
                     await Binding.Parent.ReconnectAsync().ConfigureAwait(false);
                 }
-                finally
-                {
-                    ClearPendingWrite();
-                }
             }
 
             private (bool HasValue, object Value) DequeuePendingWriteValue()
@@ -1324,6 +1324,7 @@ namespace CoreToolKit.Com.OpcUa
             {
                 lock (syncRoot)
                 {
+                    peekedWriteValue = pendingWriteValue;
                     return pendingWriteValue;
                 }
             }
@@ -1452,7 +1453,11 @@ namespace CoreToolKit.Com.OpcUa
                     lastError = ItemError.None;
                 }
 
-                ClearPendingWrite();
+                lock (syncRoot)
+                {
+                    if (ReferenceEquals(pendingWriteValue, peekedWriteValue))
+                        pendingWriteValue = null;
+                }
             }
 
             /// <summary>
@@ -1533,10 +1538,10 @@ namespace CoreToolKit.Com.OpcUa
 
                 set
                 {
-                    // The snapshot is taken from the new value so that WaitingToWrite does not
+                    // The snapshot is taken from the stored value so that WaitingToWrite does not
                     // queue it a second time.
                     base.Value = value;
-                    UpdateSnapshot(value);
+                    UpdateSnapshot();
                     actionExecuted = false;
                 }
             }
@@ -1579,7 +1584,10 @@ namespace CoreToolKit.Com.OpcUa
                 if (action == null)
                     throw new ArgumentNullException(nameof(action));
 
-                synchronizedActions.Add(action);
+                lock (synchronizedActions)
+                {
+                    synchronizedActions.Add(action);
+                }
                 actionExecuted = false;
             }
 
@@ -1654,14 +1662,23 @@ namespace CoreToolKit.Com.OpcUa
 
             private void ExecuteSynchronizedActions()
             {
-                if (synchronizedActions.Count == 0)
-                    return;
+                List<Action> actions;
+                lock (synchronizedActions)
+                {
+                    if (synchronizedActions.Count == 0)
+                        return;
 
-                foreach (var a in synchronizedActions.ToList())
+                    actions = synchronizedActions.ToList();
+                }
+
+                foreach (var a in actions)
                     a();
                     
 
-                synchronizedActions.Clear();
+                lock (synchronizedActions)
+                {
+                    synchronizedActions.RemoveRange(0, actions.Count);
+                }
                 actionExecuted = true;
                 // Queued so that whatever the actions changed is sent, even when it compares equal
                 // to the snapshot.
