@@ -105,7 +105,7 @@ namespace CoreToolKit.Extensions
 
                         foreach (var prop in value.GetType().GetProperties())
                         {
-                            if (prop.CanRead && prop.CanWrite)
+                            if (prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0)
                             {
                                 prop.SetValue(clonedObject, prop.GetValue(value));
                             }
