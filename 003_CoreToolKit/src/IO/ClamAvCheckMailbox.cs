@@ -143,6 +143,8 @@ return;
 
 var temporaryPath = PathFor(_requestsRoot, name + ".request");
 
+var created = false;
+
 try
 
 {
@@ -155,6 +157,8 @@ temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
 
 {
 
+created = true;
+
 var bytes = Encoding.ASCII.GetBytes(name);
 
 output.Write(bytes, 0, bytes.Length);
@@ -165,11 +169,21 @@ output.Flush(true);
 
 }
 
-catch (IOException) when (File.Exists(temporaryPath))
+catch (IOException) when (!created && File.Exists(temporaryPath))
 
 {
 
 // Another process queued the same bounded idempotency key.
+
+}
+
+catch when (created)
+
+{
+
+File.Delete(temporaryPath);
+
+throw;
 
 }
 
