@@ -84,12 +84,12 @@ namespace CoreToolKit.IO
                 if(pair.Key.EndsWith(".rels",StringComparison.OrdinalIgnoreCase)&&document.Descendants(R+"Relationship").Any(element=>(string)element.Attribute("TargetMode")=="External"&&!((string)element.Attribute("Type")??"").EndsWith("/hyperlink",StringComparison.Ordinal)))throw new InvalidDataException("WordExternalContent");
                 var instructions=document.Descendants(W+"fldSimple").Select(element=>(string)element.Attribute(W+"instr")??"").ToList();
                 var runInstruction=new StringBuilder();
-                // Instruction text builds up between field characters. Each separate or end marker
-                // records what has built up, and a begin marker discards it.
+                // Instruction text builds up between field characters. Each begin, separate or end
+                // marker records what has built up and starts again.
                 foreach(var node in document.Descendants().Where(element=>element.Name==W+"instrText"||element.Name==W+"fldChar"))
                 {
                     if(node.Name==W+"instrText")runInstruction.Append(node.Value);
-                    else { if((string)node.Attribute(W+"fldCharType")!="begin")instructions.Add(runInstruction.ToString());runInstruction.Clear(); }
+                    else { instructions.Add(runInstruction.ToString());runInstruction.Clear(); }
                 }
                 instructions.Add(runInstruction.ToString());
                 // A keyword must come first and be a whole word, so "LINKS" does not match while
