@@ -20,8 +20,8 @@ public sealed class TimingCollection { public const string Name = "CoreToolKit t
 public class StorageTests
 {
     public abstract class Shape { public string Name { get; set; } = ""; }
-    [Discriminator("circle")] public sealed class Circle : Shape { public double Radius { get; set; } }
-    [Discriminator("square")] public sealed class Square : Shape { public double Side { get; set; } }
+    [Discriminator("circle")] public sealed class Circle : Shape { public double Radius { get; set; } public Shape? Inner { get; set; } }
+    [Discriminator("square")] public sealed class Square : Shape { public double Side { get; set; } public Circle? Hole { get; set; } }
     public sealed class Settings { public string Host { get; set; } = ""; public int Port { get; set; } }
 
     [Fact]
@@ -70,6 +70,13 @@ public class StorageTests
         Assert.Equal(2, Assert.IsType<Circle>(back[0]).Radius);
         Assert.IsType<Square>(back[1]);
         Assert.ThrowsAny<Exception>(() => JsonConvert.DeserializeObject<Shape>("{\"kind\":\"triangle\"}", settings));
+        // A shape held by a shape keeps its type; one stored without kind, as before, still reads as its declared type.
+        string nested = JsonConvert.SerializeObject(new Circle { Radius = 1, Inner = new Square { Side = 4 } }, settings);
+        Assert.Equal(4, Assert.IsType<Square>(Assert.IsType<Circle>(JsonConvert.DeserializeObject<Shape>(nested, settings)).Inner).Side);
+        Assert.Equal(1, Assert.IsType<Square>(JsonConvert.DeserializeObject<Shape>("{\"kind\":\"square\",\"Hole\":{\"Radius\":1}}", settings)).Hole!.Radius);
+        var ring = new Circle { Radius = 1 };
+        ring.Inner = new Square { Hole = ring }; // a loop through two shapes is cut, as the profile asks
+        Assert.Null(Assert.IsType<Square>(JsonConvert.DeserializeObject<Circle>(JsonConvert.SerializeObject(ring, settings), settings)!.Inner).Hole);
     }
 
     [Fact]

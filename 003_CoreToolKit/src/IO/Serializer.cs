@@ -643,11 +643,15 @@ namespace CoreToolKit.IO
             _registry = registry ?? throw new System.ArgumentNullException(nameof(registry));
         }
         private readonly ITypeDiscriminatorRegistry _registry;
+        // Valeurs en cours d'ecriture sur ce thread : chaque niveau imbrique a son propre serializer,
+        // qui ne voit pas les boucles passant par les niveaux parents.
+        [System.ThreadStatic] private static List<object> _writing;
 
         /// <summary>
         /// Cree un serializer interne reprenant les reglages du serializer fourni et tous ses
-        /// converters sauf celui-ci, pour eviter la recursion infinie lors de la
-        /// serialisation/deserialisation de la valeur concrete.
+        /// converters ; celui-ci n'est ignore que pour la valeur racine, pour eviter la recursion
+        /// infinie lors de la serialisation/deserialisation de la valeur concrete, et reste
+        /// applique aux valeurs imbriquees.
         /// </summary>
         private JsonSerializer CreateSerializerWithoutSelf(JsonSerializer baseSerializer)
         {
@@ -680,13 +684,39 @@ namespace CoreToolKit.IO
             for (int i = 0; i < baseSerializer.Converters.Count; i++)
             {
                 var conv = baseSerializer.Converters[i];
+                if (conv is SkipFirstUseConverter skipping && ReferenceEquals(skipping.Inner, this))
+                    conv = this;
                 // The comparison is by reference, so converters for other base types are kept,
                 // even other PolymorphicConverter instances.
-                if (!ReferenceEquals(conv, this)) // retirer *this* converter seulement
+                if (!ReferenceEquals(conv, this)) // seul *this* converter est ignore pour la racine
                     s.Converters.Add(conv);
+                else
+                    s.Converters.Add(new SkipFirstUseConverter(this));
             }
 
             return s;
+        }
+
+        // Delegue a ce converter, sauf lors de la premiere verification (valeur racine).
+        private sealed class SkipFirstUseConverter : JsonConverter
+        {
+            public SkipFirstUseConverter(PolymorphicConverter<TBase> inner) { Inner = inner; }
+            public PolymorphicConverter<TBase> Inner { get; }
+            private bool _used;
+            private bool Use() { var used = _used; _used = true; return used; }
+            public override bool CanRead => Use();
+            public override bool CanWrite => Use();
+            public override bool CanConvert(System.Type objectType) => Inner.CanConvert(objectType);
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => Inner.WriteJson(writer, value, serializer);
+            public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                // Une valeur imbriquee ecrite sans discriminant (fichiers anterieurs) est relue comme son type declare.
+                var token = JToken.ReadFrom(reader);
+                if (!objectType.IsAbstract && token is JObject obj && obj[Inner._registry.DiscriminatorPropertyName] == null)
+                    return obj.ToObject(objectType, Inner.CreateSerializerWithoutSelf(serializer));
+                using (var tokenReader = token.CreateReader())
+                    return tokenReader.Read() ? Inner.ReadJson(tokenReader, objectType, existingValue, serializer) : null;
+            }
         }
 
 
@@ -715,6 +745,13 @@ namespace CoreToolKit.IO
                 writer.WriteNull();
                 return;
             }
+            if (_writing != null && _writing.Any(item => ReferenceEquals(item, value)))
+            {
+                if (serializer.ReferenceLoopHandling == ReferenceLoopHandling.Error)
+                    throw new JsonSerializationException($"Boucle de reference detectee pour le type {value.GetType().Name}.");
+                writer.WriteNull();
+                return;
+            }
 
             // An unregistered type is written with its short Name as discriminator. Reading it
             // back requires that name to be registered.
@@ -728,7 +765,10 @@ namespace CoreToolKit.IO
             writer.WriteValue(discriminator);
 
             var innerSerializer = CreateSerializerWithoutSelf(serializer);
-            var subToken = JObject.FromObject(value, innerSerializer); // ⚠ PAS serializer.Serialize(writer, value)
+            JObject subToken;
+            (_writing ??= new List<object>()).Add(value);
+            try { subToken = JObject.FromObject(value, innerSerializer); } // ⚠ PAS serializer.Serialize(writer, value)
+            finally { _writing.RemoveAt(_writing.Count - 1); }
 
             foreach (var prop in subToken.Properties())
             {
