@@ -160,6 +160,9 @@ public class StorageTests
             Assert.True(second.Entries.Single(e => e.RelativePath == "b.txt").IsMissing);
             var newId = Guid.NewGuid();
             await Assert.ThrowsAsync<InvalidDataException>(() => inventory.AdoptIdentityAsync("a.txt", newId, 3, new string('0', 64)));
+            using var cancel = new CancellationTokenSource(100);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => inventory.ScanAsync(TimeSpan.FromSeconds(30), 1000, cancel.Token));
+            Assert.True(inventory.IsDirty); // nothing was saved, so the next scan is still due
         }
         Assert.Empty(Directory.GetFiles(state, "*.inventory"));
         Assert.Throws<InvalidDataException>(() => new StableDirectoryInventory(user, System.IO.Path.Combine(user)));

@@ -80,7 +80,7 @@ namespace CoreToolKit.IO
                 // that changed in that window is deferred, not hashed.
                 var paths=Enumerate(token).Select(path=>new FileInfo(path)).ToArray();
                 var initial=paths.ToDictionary(file=>file.FullName,file=>
-                    Tuple.Create(file.Length,file.LastWriteTimeUtc));
+                    Tuple.Create(file.Exists?file.Length:-1L,file.LastWriteTimeUtc));
                 await Task.Delay(stabilityDelay,token).ConfigureAwait(false);
                 var results=new List<FileInventoryEntry>();
                 var deferred=new List<string>();
@@ -174,6 +174,11 @@ namespace CoreToolKit.IO
                 if(deferred.Count>0)
                     Interlocked.Exchange(ref _dirty,1);
                 return new FileInventoryResult(results,deferred);
+            }
+            catch
+            {
+                Interlocked.Exchange(ref _dirty,1);
+                throw;
             }
             finally
             {
