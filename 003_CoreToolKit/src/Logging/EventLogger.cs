@@ -219,9 +219,11 @@ namespace CoreToolKit.Logging
             }
 
             // Conserve dans une liste en mémoire pour un accès rapide
-            _eventLogs.Add(sourceDetails);
+            lock (_eventLogs)
+                _eventLogs.Add(sourceDetails);
 
             // Si la liste dépasse la limite, supprime le premier élément
+            lock (_eventLogs)
             if (_eventLogs.Count > EntryLimit)
             {
                 // Only one entry is removed per call, so lowering EntryLimit shrinks the lists

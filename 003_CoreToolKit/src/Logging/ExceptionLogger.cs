@@ -163,21 +163,27 @@ namespace CoreToolKit.Logging
                     $"Échec d'écriture du journal principal : {logError}", exception, out _);
 
             // Conserve dans une liste en mémoire pour un accès rapide
-            _logEntries.Add(logEntry);
+            lock (_logEntries)
+                _logEntries.Add(logEntry);
 
             // Ajoute le log à la liste statique et pareil pour les logs génériques
-            _allExceptions.Add(logEntry);
+            lock (_allExceptions)
+                _allExceptions.Add(logEntry);
 
             // Si la liste dépasse la limite, supprime le premier élément
+            lock (_logEntries)
             if (_logEntries.Count > EntryLimit)
             {
                 // Only one entry is removed per call, so lowering EntryLimit shrinks the lists
                 // gradually.
                 _logEntries.RemoveAt(0);
             }
-            if (_allExceptions.Count > EntryLimit)
+            lock (_allExceptions)
             {
-                _allExceptions.RemoveAt(0);
+                if (_allExceptions.Count > EntryLimit)
+                {
+                    _allExceptions.RemoveAt(0);
+                }
             }
             lock (_dataLogs)
             if (_dataLogs.Count > EntryLimit)
