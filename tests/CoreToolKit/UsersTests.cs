@@ -139,6 +139,7 @@ public class UsersTests
         Assert.Equal(ResourceAccessLevel.Write, ResourceAccessPolicy.Resolve(grants, "plant/line1/press"));
         Assert.Equal(ResourceAccessLevel.Read, ResourceAccessPolicy.Resolve(grants, "plant/line10"));
         Assert.Equal(ResourceAccessLevel.None, ResourceAccessPolicy.Resolve(grants, "office"));
+        Assert.Equal(ResourceAccessLevel.Read, ResourceAccessPolicy.Resolve(new Dictionary<string, ResourceAccessLevel> { ["plant"] = ResourceAccessLevel.Write, ["plant/line1"] = ResourceAccessLevel.Read }, "plant/line1/press")); // the narrower grant decides
         Assert.Throws<ArgumentException>(() => ResourceAccessPolicy.Resolve(grants, "/plant"));
         grants["x"] = (ResourceAccessLevel)42;
         Assert.Throws<ArgumentOutOfRangeException>(() => ResourceAccessPolicy.Resolve(grants, "plant"));

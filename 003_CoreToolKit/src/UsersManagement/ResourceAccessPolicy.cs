@@ -14,6 +14,7 @@ namespace CoreToolKit.UsersManagement
             ValidatePath(resource);
             // A resource matched by no grant resolves to None.
             ResourceAccessLevel result = ResourceAccessLevel.None;
+            int matchedLength = -1;
             foreach (KeyValuePair<string, ResourceAccessLevel> grant in grants)
             {
                 ValidatePath(grant.Key);
@@ -22,10 +23,14 @@ namespace CoreToolKit.UsersManagement
                 if (!Enum.IsDefined(typeof(ResourceAccessLevel), grant.Value))
                     throw new ArgumentOutOfRangeException(nameof(grants));
                 // Matching is by whole segments: "a/b" covers "a/b" and "a/b/c" but not "a/bc".
-                // The highest level among all matching grants is kept, whatever the path length.
+                // The longest matching grant wins; among equal paths the highest level is kept.
                 if ((resource == grant.Key || resource.StartsWith(grant.Key + "/", StringComparison.Ordinal))
-                    && grant.Value > result)
+                    && (grant.Key.Length > matchedLength ||
+                        (grant.Key.Length == matchedLength && grant.Value > result)))
+                {
                     result = grant.Value;
+                    matchedLength = grant.Key.Length;
+                }
             }
             return result;
         }
