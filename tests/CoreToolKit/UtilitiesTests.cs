@@ -48,7 +48,7 @@ public class UtilitiesTests
         Assert.Throws<ArgumentException>(() => RsaContentSignature.Sign(content, weak));
     }
 
-    public sealed class Node { public string Name { get; set; } = ""; public List<Node> Children { get; set; } = new(); public Node? Parent { get; set; } }
+    public sealed class Node { public string Name { get; set; } = ""; public List<Node> Children { get; set; } = new(); public Node? Parent { get; set; } public Dictionary<string, int> Counts { get; } = new(StringComparer.OrdinalIgnoreCase); }
 
     [Fact] // deep clone and snapshot history
     public void DeepCloneAndSnapshotHistory()
@@ -58,6 +58,8 @@ public class UtilitiesTests
         var copy = ObjectDeepCloner.DeepClone(root);
         Assert.NotSame(root.Children[0], copy.Children[0]);
         Assert.Same(copy, copy.Children[0].Parent); // cycle kept inside the copy
+        root.Counts["Vis"] = 3;
+        Assert.Equal(3, ObjectDeepCloner.DeepClone(root).Counts["vis"]); // read-only member copied, with its comparer
 
         var history = new SnapshotHistory<string>("a", 2);
         history.Record("b");

@@ -86,6 +86,15 @@ namespace CoreToolKit.Utilities
                 prop.SetValue(resultObject, clonedValue, null);
             }
 
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                foreach (var field in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                                       .Where(f => !typeof(Delegate).IsAssignableFrom(f.FieldType)))
+                {
+                    field.SetValue(resultObject, CloneValueInternal(field.GetValue(source), visited));
+                }
+            }
+
             return resultObject;
         }
 
@@ -135,7 +144,8 @@ namespace CoreToolKit.Utilities
         {
             if (sourceDictionary == null) return null;
 
-            IDictionary newDict = (IDictionary)Activator.CreateInstance(dictionaryType);
+            object comparer = dictionaryType.GetProperty("Comparer").GetValue(sourceDictionary, null);
+            IDictionary newDict = (IDictionary)Activator.CreateInstance(dictionaryType, comparer);
             if (newDict == null) return sourceDictionary;
 
             visited[sourceDictionary] = newDict;
