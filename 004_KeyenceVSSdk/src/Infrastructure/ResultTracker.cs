@@ -169,6 +169,8 @@ namespace Keyence.VSSdk.Infrastructure
 
                 // A single request covers all tracked generations, so they are locked together.
                 var lockedResults = _visionDomain.LockResults(requests);
+                try
+                {
 
                 foreach (var entry in subscriberListMap)
                 {
@@ -202,7 +204,11 @@ namespace Keyence.VSSdk.Infrastructure
                         });
                 }
 
-                _visionDomain.UnlockResults();
+                }
+                finally
+                {
+                    _visionDomain.UnlockResults();
+                }
             }
         }
 
