@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Keyence.VSSdk
 {
@@ -96,9 +97,9 @@ namespace Keyence.VSSdk
 
             try
             {
-                // Convert.ChangeType uses the current culture. Any conversion failure yields
+                // Convert.ChangeType uses the invariant culture. Any conversion failure yields
                 // default(T), which cannot be told apart from a real zero or null result.
-                return (T)Convert.ChangeType(_fields[fieldIndex], typeof(T));
+                return (T)Convert.ChangeType(_fields[fieldIndex], typeof(T), CultureInfo.InvariantCulture);
             }
             catch
             {
