@@ -175,6 +175,10 @@ public static class VSDeviceManager
                 if (!status.IsSuccess()) return;
                 var connector = DeviceConnector.FromExistingConnection(connectionId);
                 device.Reinitialize(connector);
+                device.SetExplicitDisconnectAction(() =>
+                {
+                    CommunicationService.CancelAutoConnect(param.IPAddress);
+                });
             },
             onSessionLost: reconnectDisconnectedCallback,
             autoReconnect: option != null && option.AutoReconnect);
