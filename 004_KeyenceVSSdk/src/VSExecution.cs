@@ -142,11 +142,12 @@ public class VSExecution
             case Comm.Data.CommResponseCode.ServiceUnavailable:
                 return VSSimulationStatus.NotAvailable;
             case Comm.Data.CommResponseCode.Ok:
-                // An Ok reply with a failed step aborts the step but still reports Success and
-                // notifies subscribers.
+                // An Ok reply with a failed step aborts the step and reports Failed without
+                // notifying subscribers.
                 if (!isSucceeded)
                 {
                     _visionDomain.StepExecuteAbort();
+                    return VSSimulationStatus.Failed;
                 }
                 // Passes false, where Refresh passes true.
                 _resultTracker?.NotifySubscribers(false);
