@@ -157,7 +157,7 @@ namespace Keyence.VSSdk
                 return VSFileStatus.Error;
             }
 
-            var exists = attr["exists"]?.Value<bool>() ?? false;
+            var exists = attr["exists"]?.Value<bool?>() ?? false;
             if (!exists)
             {
                 return VSFileStatus.NotFound;
