@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 
@@ -142,9 +143,9 @@ namespace Keyence.VSSdk
 
             try
             {
-                // The device value arrives as a string and is converted with the current culture.
+                // The device value arrives as a string and is converted with the invariant culture.
                 // A value that cannot convert to T reports TypeError instead of throwing.
-                var converted = (T)Convert.ChangeType(value, typeof(T));
+                var converted = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
                 return new VSMnemonicValue<T>(VSGetStatus.Success, converted);
             }
             catch
@@ -162,7 +163,7 @@ namespace Keyence.VSSdk
         /// <returns>Processing result</returns>
         public VSEditStatus SetValue<T>(VSMnemonic mnemonic, T value)
         {
-            // The value is sent as $"{value}", which formats numbers with the current culture and
+            // The value is sent as $"{value}", formatted with the invariant culture, which
             // turns null into an empty string.
             if (_visionDomain == null)
             {
@@ -170,7 +171,7 @@ namespace Keyence.VSSdk
             }
 
             (CommResponseCode response, string editJudge) =
-                _visionDomain.SetValue(mnemonic.Value, $"{value}");
+                _visionDomain.SetValue(mnemonic.Value, FormattableString.Invariant($"{value}"));
 
             if (response == CommResponseCode.Forbidden)
             {

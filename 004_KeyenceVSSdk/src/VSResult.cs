@@ -1,6 +1,7 @@
 namespace Keyence.VSSdk;
 
 using System;
+using System.Globalization;
 using Keyence.VSSdk.Comm.Data;
 using Keyence.VSSdk.Framework;
 using Keyence.VSSdk.Infrastructure;
@@ -46,7 +47,7 @@ public class VSResult
         {
             // Any conversion failure becomes TypeError. For example, "12" converts to int 12, and
             // 300 to byte overflows.
-            var converted = (T)Convert.ChangeType(value, typeof(T));
+            var converted = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
             return new VSMnemonicValue<T>(VSGetStatus.Success, converted);
         }
         catch

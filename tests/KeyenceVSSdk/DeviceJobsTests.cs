@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -166,6 +167,36 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
         finally
         {
             access.SetValue(Threshold, 100);
+        }
+    }
+
+    [Fact]
+    public void NumbersTravelInInvariantFormWhateverTheCulture()
+    {
+        using var device = Connect();
+        var access = device.ParamAccess;
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        Assert.Equal(VSOperationStatus.Success, access.EnterRunMode());
+        try
+        {
+            Assert.Equal(VSEditStatus.Success, access.SetValue(Threshold, 50.5));
+            Assert.Equal(50.5, access.GetValue<double>(Threshold).Value);
+            // Of two images in turn, at least one is not the model image, and its likeness has decimals.
+            var results = new ConcurrentQueue<VSResult>();
+            using var subscription = device.ResultAccess.ResultStream.Subscribe(results.Enqueue);
+            device.Execution.Trigger();
+            WaitFor(() => results.Count == 1);
+            device.Execution.Trigger();
+            WaitFor(() => results.Count == 2);
+            foreach (var result in results)
+                Assert.Contains(result.GetValue<double>(new VSMnemonic("Tool[0002].Output.Match")).Value, new[] { 100.0, 64.706, 29.412 });
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            access.SetValue(Threshold, 100);
+            access.EnterSetupMode();
         }
     }
 
