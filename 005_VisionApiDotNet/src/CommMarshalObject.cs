@@ -92,7 +92,10 @@ namespace VisionApiDotNet
         {
             get
             {
-                return this.clientProcessIds.FirstOrDefault();
+                lock (this.clientProcessIds)
+                {
+                    return this.clientProcessIds.FirstOrDefault();
+                }
             }
         }
 
@@ -177,11 +180,14 @@ namespace VisionApiDotNet
         /// <param name="processId">設定するクライアントプロセスID.</param>
         public void SetClientProcessId(int processId)
         {
-            // プロセスIDを設定.
-            this.clientProcessIds.Clear();
-            // Replaces the whole list with this one id. The change event fires even when the id
-            // was already the only entry.
-            this.clientProcessIds.Add(processId);
+            lock (this.clientProcessIds)
+            {
+                // プロセスIDを設定.
+                this.clientProcessIds.Clear();
+                // Replaces the whole list with this one id. The change event fires even when the id
+                // was already the only entry.
+                this.clientProcessIds.Add(processId);
+            }
 
             // プロセスID変更イベント通知.
             this.ClientProcessChanged?.Invoke(this, EventArgs.Empty);
@@ -193,15 +199,18 @@ namespace VisionApiDotNet
         /// <param name="processId">設定するクライアントプロセスID.</param>
         public void AddClientProcessId(int processId)
         {
-            // A duplicate id is ignored without raising the change event, so each id appears in
-            // the list at most once.
-            if (this.clientProcessIds.Contains(processId))
+            lock (this.clientProcessIds)
             {
-                return;
-            }
+                // A duplicate id is ignored without raising the change event, so each id appears in
+                // the list at most once.
+                if (this.clientProcessIds.Contains(processId))
+                {
+                    return;
+                }
 
-            // プロセスIDを追加.
-            this.clientProcessIds.Add(processId);
+                // プロセスIDを追加.
+                this.clientProcessIds.Add(processId);
+            }
 
             // プロセスID変更イベント通知.
             this.ClientProcessChanged?.Invoke(this, EventArgs.Empty);
@@ -213,14 +222,17 @@ namespace VisionApiDotNet
         /// <param name="processId">設定するクライアントプロセスID.</param>
         public void RemoveClientProcessId(int processId)
         {
-            // Removing an id that is not in the list does nothing and raises no event.
-            if (!this.clientProcessIds.Contains(processId))
+            lock (this.clientProcessIds)
             {
-                return;
-            }
+                // Removing an id that is not in the list does nothing and raises no event.
+                if (!this.clientProcessIds.Contains(processId))
+                {
+                    return;
+                }
 
-            // プロセスIDを削除.
-            this.clientProcessIds.Remove(processId);
+                // プロセスIDを削除.
+                this.clientProcessIds.Remove(processId);
+            }
 
             // プロセスID変更イベント通知.
             this.ClientProcessChanged?.Invoke(this, EventArgs.Empty);
@@ -233,7 +245,10 @@ namespace VisionApiDotNet
         public int[] GetClientProcessIds()
         {
             // 取得処理.
-            return this.clientProcessIds.ToArray();
+            lock (this.clientProcessIds)
+            {
+                return this.clientProcessIds.ToArray();
+            }
         }
 
         /// <summary>
@@ -243,7 +258,10 @@ namespace VisionApiDotNet
         public int GetClientProcessCount()
         {
             // 取得処理.
-            return this.clientProcessIds.Count;
+            lock (this.clientProcessIds)
+            {
+                return this.clientProcessIds.Count;
+            }
         }
 
         /// <summary>

@@ -132,6 +132,28 @@ public class CommMarshalObjectTests
     }
 
     [Fact]
+    public void ClientProcessIdsStayConsistentUnderConcurrentClients()
+    {
+        // The WCF server runs calls of several sessions at once on the one shared object.
+        var comm = new CommMarshalObject(new FakeCommMarshalImpl());
+
+        var start = new Barrier(8);
+        var clients = Enumerable.Range(1, 8).Select(id => Task.Factory.StartNew(() =>
+        {
+            start.SignalAndWait();
+            for (int i = 0; i < 20000; i++)
+            {
+                comm.AddClientProcessId(id);
+                Assert.Contains(id, comm.GetClientProcessIds());
+                comm.RemoveClientProcessId(id);
+            }
+        }, TaskCreationOptions.LongRunning)).ToArray();
+        Task.WaitAll(clients);
+
+        Assert.Equal(0, comm.GetClientProcessCount());
+    }
+
+    [Fact]
     public void VeControllerLogCallbackIsRaisedAsControlEvent()
     {
         var impl = new FakeCommMarshalImpl();
