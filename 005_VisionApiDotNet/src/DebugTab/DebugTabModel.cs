@@ -360,10 +360,17 @@ namespace VisionApiDotNet.DebugTab
                 return;
             }
 
-            var success = GetPackageResults("D", "Results.txt", rev);
-            // Unlocks whether or not the output succeeded, so a lock taken above is always
-            // released.
-            UnlockResult(rev);
+            bool success;
+            try
+            {
+                success = GetPackageResults("D", "Results.txt", rev);
+            }
+            finally
+            {
+                // Unlocks whether or not the output succeeded, so a lock taken above is always
+                // released.
+                UnlockResult(rev);
+            }
             if (success)
             {
                 MessageBox.Show("エディタのSDフォルダにResults.txtファイルを出力しました。(多分)");
