@@ -108,8 +108,8 @@ namespace VisionApiDotNet.DebugTab
         private void ConfigTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
             var textBox = (TextBox)sender;
-            // The item comes from the list selection, not from the row that owns the text box.
-            var selectItem = ConfigListView.SelectedItem as ConfigItem;
+            // The item comes from the row that owns the text box.
+            var selectItem = textBox.DataContext as ConfigItem;
 
             if (selectItem == null) return;
 
@@ -134,11 +134,12 @@ namespace VisionApiDotNet.DebugTab
         private void ConfigConboBox_LostFocus(object sender, RoutedEventArgs e)
         {
             var comboBox = (ComboBox)sender;
-            var selectItem = ConfigListView.SelectedItem as ConfigItem;
+            var selectItem = comboBox.DataContext as ConfigItem;
 
             if (selectItem == null) return;
 
             // 値が同じ場合設定しない
+            if (comboBox.SelectedValue == null) return;
             if (comboBox.SelectedValue.ToString() == selectItem.Value) return;
 
             // 値を設定
@@ -161,7 +162,7 @@ namespace VisionApiDotNet.DebugTab
         private void ConfigCheckBox_Chenaged(object sender, RoutedEventArgs e)
         {
             var checkBox = (CheckBox)sender;
-            var selectItem = ConfigListView.SelectedItem as ConfigItem;
+            var selectItem = checkBox.DataContext as ConfigItem;
 
             if (selectItem == null) return;
 
@@ -362,6 +363,9 @@ namespace VisionApiDotNet.DebugTab
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             var parameterString = parameter as string;
+
+            if (value is bool isChecked && !isChecked)
+                return Binding.DoNothing;
 
             if (parameterString != null)
                 return Enum.Parse(targetType, parameterString);
