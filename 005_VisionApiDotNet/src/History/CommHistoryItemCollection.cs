@@ -373,8 +373,8 @@ namespace VisionApiDotNet.History
                     csvHeader += FormatString(commHistoryItem.Request?.Header.Method + " " + commHistoryItem.Request?.Header.Api) + ",";
                     // The format specifier has no effect on a string argument. The cell is an
                     // apostrophe, CallDateTime.ToString() in the current culture, a dot and the
-                    // unpadded millisecond, so 7 ms gives ".7", not ".007".
-                    csvHeader += string.Format("{0:" + "yyyy/MM/dd/ HH:mm:ss.000" + "}", "'" + commHistoryItem.CallDateTime.ToString() + "." + commHistoryItem.CallDateTime.Millisecond.ToString()) + ",";
+                    // three-digit millisecond, so 7 ms gives ".007".
+                    csvHeader += string.Format("{0:" + "yyyy/MM/dd/ HH:mm:ss.000" + "}", "'" + commHistoryItem.CallDateTime.ToString() + "." + commHistoryItem.CallDateTime.Millisecond.ToString("000")) + ",";
                     // Numbers go through FormatString like text. A culture that writes 1.5 as
                     // "1,5" gets the cell quoted.
                     csvHeader += FormatString(commHistoryItem?.DurationMilliseconds) + ",";
