@@ -113,10 +113,10 @@ namespace VisionApiDotNet.Image
         private static Bitmap CreateBitmap(byte[] bytes)
         {
             Bitmap bitmap;
-            using (var ms = new MemoryStream(bytes))
-            {
-                bitmap = new Bitmap(ms);
-            }
+            // GDI+ reads from the stream for the bitmap's lifetime, so it is left open.
+            // A MemoryStream holds no unmanaged resources and is reclaimed with the bitmap.
+            var ms = new MemoryStream(bytes);
+            bitmap = new Bitmap(ms);
             // 32bppRgb has the same 4-byte pixel layout as 32bppArgb, so one block copy of
             // Stride×Height bytes moves all the pixels. The copy can then be drawn onto the ARGB
             // canvas.
