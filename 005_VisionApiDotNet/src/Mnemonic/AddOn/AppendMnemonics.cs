@@ -300,12 +300,13 @@ namespace VisionApiDotNet.Mnemonic.AddOn
             {
                 var matchEnable = regexEnable.Match(mnemonic.Path);
                 var matchCalculation = regexCalculation.Match(mnemonic.Path);
-                if (!matchEnable.Success || !matchCalculation.Success)
+                if (!matchEnable.Success && !matchCalculation.Success)
                 {
                     continue;
                 }
 
-                string addMnemonic = $"{matchEnable.Groups[1].Value}.Output.Calculation[{matchEnable.Groups[2].Value}].Result[{matchCalculation.Value}]";
+                var matchAnswer = matchEnable.Success ? matchEnable : matchCalculation;
+                string addMnemonic = $"{matchAnswer.Groups[1].Value}.Output.Calculation[{matchAnswer.Groups[2].Value}].Result[{matchAnswer.Groups[2].Value}]";
                 if (this.OutputMnemonics.Any(m => string.Equals(m.Path, addMnemonic, StringComparison.Ordinal)))
                 {
                     continue;
