@@ -35,6 +35,11 @@ namespace VisionApiDotNet.Mnemonic
             var parameterString = parameter as string;
             if (parameterString != null)
             {
+                if (value is bool && !(bool)value)
+                {
+                    return Binding.DoNothing;
+                }
+
                 // Returns the member named by the parameter.
                 return Enum.Parse(targetType, parameterString);
             }
