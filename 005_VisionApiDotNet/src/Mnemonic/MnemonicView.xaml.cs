@@ -1980,7 +1980,7 @@ namespace VisionApiDotNet.Mnemonic
             var workRoot = root;
 
             var tokens = mnemonic.Path!.Split('.');
-            var value = mnemonic.Value.ToString();
+            var value = mnemonic.Value?.ToString();
 
             // A first token made only of capital letters and digits, such as "A1" or "BC12", is a
             // worksheet cell address. Its members go under the root["Cell"] entry whose "Address"
