@@ -149,7 +149,7 @@ namespace VisionApiDotNet.Operation
                 case ContentType.BINARY:
                     // Only replies from the thumbnail history path are unpacked. Every other
                     // binary is shown as Base64.
-                    if (ResponseUri.Contains("VisionApiService/history/thumbnails"))
+                    if (response.Body.Binary != null && ResponseUri.Contains("VisionApiService/history/thumbnails"))
                     {
                         WriteThumbnails(response.Body.Binary, out var generalFooter, out var imageBinaries, out var footers);
 
@@ -204,7 +204,7 @@ namespace VisionApiDotNet.Operation
                     }
                     else
                         //BINARYはそのままではただのデータ表示しかできないためBASE64で表示
-                        ResponseBodyText = Convert.ToBase64String(response.Body.Binary);
+                        ResponseBodyText = Convert.ToBase64String(response.Body.Binary ?? new byte[0]);
                     ResponseBodyTextBox.Visibility = Visibility.Visible;
                     ResponseBodyBitmapImage = null;
                     break;
