@@ -133,7 +133,7 @@ public class UsersTests
     }
 
     [Fact] // resource access policy
-    public void ResourceAccessPolicy_KeepsHighestMatchingGrantBySegment()
+    public void ResourceAccessPolicy_ResolvesMostSpecificGrantBySegment()
     {
         var grants = new Dictionary<string, ResourceAccessLevel> { ["plant"] = ResourceAccessLevel.Read, ["plant/line1"] = ResourceAccessLevel.Write };
         Assert.Equal(ResourceAccessLevel.Write, ResourceAccessPolicy.Resolve(grants, "plant/line1/press"));
