@@ -422,6 +422,7 @@ namespace VisionApiDotNet
         /// 通信シリアル値を採番する.
         /// </summary>
         /// <returns>通信シリアル値.</returns>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private long GetApiCallSerialNum()
         {
             // インクリメント.
