@@ -396,7 +396,7 @@ namespace VisionApiDotNet.History
             // null, including an empty ?. chain, becomes an empty cell.
             if (outputText == null)
             {
-                return ((string)"");
+                return "";
             }
 
             var returnText = outputText.ToString();
