@@ -82,8 +82,7 @@ namespace CoreToolKit.Utilities
                     aesAlg.IV = iv; // Restaure l'IV
 
                     // Déchiffrement
-                    string plainText = DecryptStringFromBytes(encrypted, aesAlg.Key, aesAlg.IV);
-                    return plainText;
+                    return DecryptStringFromBytes(encrypted, aesAlg.Key, aesAlg.IV);
                 }
             }
             catch (Exception ex)

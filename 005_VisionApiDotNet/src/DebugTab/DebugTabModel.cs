@@ -182,8 +182,7 @@ namespace VisionApiDotNet.DebugTab
                     return -1;
                 }
                 var responseJsonObj = JObject.Parse(result.Body.JSON);
-                var revision = responseJsonObj["revisionNumber"].Value<long>();
-                return revision;
+                return responseJsonObj["revisionNumber"].Value<long>();
             }
             catch 
             {
@@ -242,8 +241,7 @@ namespace VisionApiDotNet.DebugTab
                     return -1;
                 }
                 var responseJsonObj = JObject.Parse(result.Body.JSON);
-                var revision = responseJsonObj["revisionNumber"].Value<long>();
-                return revision;
+                return responseJsonObj["revisionNumber"].Value<long>();
             }
             catch
             {
@@ -632,8 +630,7 @@ namespace VisionApiDotNet.DebugTab
         public ConfigItem GetConfigItem(string key)
         {
             // Exact, case-sensitive name match. Returns the first hit, or null if none.
-            var c = vm.ConfigList.FirstOrDefault( x => x.Name == key);
-            return c;
+            return vm.ConfigList.FirstOrDefault( x => x.Name == key);
         }
         public void ExportConfigStartPgmFile(string filename)
         {
@@ -711,8 +708,7 @@ namespace VisionApiDotNet.DebugTab
                 return null;
             }
             // Same command as the client version, sent through the server redirect.
-            var result = RunServerDgCommand("DG,System,ShowApiQueue,1");
-            return result;
+            return RunServerDgCommand("DG,System,ShowApiQueue,1");
         }
         public string GetClientApiRequests()
         {
@@ -722,8 +718,7 @@ namespace VisionApiDotNet.DebugTab
                 return null;
             }
             // Runs directly on the client, with no redirect step.
-            var result = RunClientDgCommand("DG,System,ShowApiQueue,1");
-            return result;
+            return RunClientDgCommand("DG,System,ShowApiQueue,1");
         }
     }
 }

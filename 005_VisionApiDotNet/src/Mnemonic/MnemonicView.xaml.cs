@@ -2200,8 +2200,7 @@ namespace VisionApiDotNet.Mnemonic
             {
                 var jsonObj = new JObject();
                 var response = Process(CommMethod.POST, "lock_view_result", jsonObj);
-                var value = JObject.Parse(response.Body.JSON)["revisionNumber"]!.Value<long>();
-                return value;
+                return JObject.Parse(response.Body.JSON)["revisionNumber"]!.Value<long>();
             }
             catch
             {

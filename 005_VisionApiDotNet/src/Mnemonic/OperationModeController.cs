@@ -220,9 +220,7 @@ namespace VisionApiDotNet.Mnemonic
 					return -1;
 				}
 
-				var rev = JObject.Parse(res.Body.JSON)["revisionNumber"].Value<long>();
-
-				return rev;
+				return JObject.Parse(res.Body.JSON)["revisionNumber"].Value<long>();
 			}
 			catch
 			{
