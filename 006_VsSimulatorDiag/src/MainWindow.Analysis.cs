@@ -68,8 +68,8 @@ public partial class MainWindow
             .Where(r => Filter.SelectedIndex switch
             {
                 1 => r.HasGap,
-                2 => r.Comparison == "Fausse acceptation",
-                3 => r.Comparison == "Faux rejet",
+                2 => r.Comparison == Judge.FalseAccept,
+                3 => r.Comparison == Judge.FalseReject,
                 4 => r.Before is null || r.After is null,
                 5 => r.Delta is { } delta && Math.Abs(delta) >= minimum,
                 _ => true

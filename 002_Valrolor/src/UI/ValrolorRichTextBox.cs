@@ -421,7 +421,7 @@ public class ValrolorRichTextBox : Control
     {
         // NaN is tested explicitly because both range comparisons are false for NaN and it would
         // otherwise pass. The accepted range is 4 to 200 inclusive.
-        if (double.IsNaN(size) || size is < 4 or > 200) throw new ArgumentOutOfRangeException(nameof(size), size, "La taille doit être comprise entre 4 et 200.");
+        if (double.IsNaN(size) || size is < RichTextSanitizer.MinimumFontSize or > RichTextSanitizer.MaximumFontSize) throw new ArgumentOutOfRangeException(nameof(size), size, "La taille doit être comprise entre 4 et 200.");
         ApplyToSelection(TextElement.FontSizeProperty, size);
     }
     public void ToggleStrikethrough()

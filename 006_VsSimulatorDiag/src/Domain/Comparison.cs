@@ -64,7 +64,7 @@ internal sealed class Comparison
   static Dictionary<string,Passage> Index(TrialData? run, Func<SourceImage,string> key)=>run==null?new():run.Images.ToDictionary(key,i=>run.Results.LastOrDefault(p=>p.Path!=null&&string.Equals(p.Path,i.Path,StringComparison.OrdinalIgnoreCase))!,StringComparer.OrdinalIgnoreCase);
   static Statistic Count(string id,string label,IEnumerable<string> results)
   {
-    int e=0,acc=0,rej=0; foreach(var r in results){ if(r=="Non évalué") continue; e++; if(r=="Fausse acceptation") acc++; if(r=="Faux rejet") rej++; }
+    int e=0,acc=0,rej=0; foreach(var r in results){ if(r=="Non évalué") continue; e++; if(r==Judge.FalseAccept) acc++; if(r==Judge.FalseReject) rej++; }
     return new(id,label,e,acc,rej);
   }
   internal void Export(string path, TrialData? a, TrialData? b, System.Globalization.CultureInfo? language=null)
