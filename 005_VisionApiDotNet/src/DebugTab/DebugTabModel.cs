@@ -470,7 +470,7 @@ namespace VisionApiDotNet.DebugTab
         }
         public string RunServerDgCommand(string command)
         {
-            var parameter1 = new JObject()
+            var uriParameter = new JObject()
             {
                 ["schemaType"] = "TestRedirectURI",
                 ["uri"] = "interNode://system/dg_command/execute",
@@ -479,23 +479,23 @@ namespace VisionApiDotNet.DebugTab
 
             // The redirect target must be set first. The command is then sent through
             // dg_command/redirect. Either step failing returns null.
-            var result1 = Process(CommMethod.POST, "system", "dg_command/redirect_uri", parameter1);
-            if( result1.Header.ResponseStatus != 200)
+            var uriResult = Process(CommMethod.POST, "system", "dg_command/redirect_uri", uriParameter);
+            if( uriResult.Header.ResponseStatus != 200)
             {
                 return null;
             }
 
-            var parameter2 = new JObject()
+            var commandParameter = new JObject()
             {
                 ["schemaType"] = "SingleString",
                 ["string"] = command
             };
-            var result2 = Process(CommMethod.POST, "system", "dg_command/redirect", parameter2);
+            var commandResult = Process(CommMethod.POST, "system", "dg_command/redirect", commandParameter);
             try
             {
-                if (result2.Header.ResponseStatus == 200)
+                if (commandResult.Header.ResponseStatus == 200)
                 {
-                    var responseJsonObj = JObject.Parse(result2.Body.JSON);
+                    var responseJsonObj = JObject.Parse(commandResult.Body.JSON);
                     return responseJsonObj["string"].ToString();
                 }
             }
@@ -543,7 +543,7 @@ namespace VisionApiDotNet.DebugTab
         /// Code is never reset, so the first tip decides for all later ones. An all-ASCII first tip
         /// round-trips and fixes UTF8.
         /// </summary>
-        String Decord(byte[] bytes)
+        String Decode(byte[] bytes)
         {
             switch (Code)
             {
@@ -592,7 +592,7 @@ namespace VisionApiDotNet.DebugTab
                             type = ConfigType.OnOff;
                         }
                         var textBytes = Convert.FromBase64String(config["tips"].ToString());
-                        var text = Decord(textBytes);
+                        var text = Decode(textBytes);
                         var item = new ConfigItem()
                         {
                             Name = config["key"].ToString(),

@@ -1935,10 +1935,10 @@ namespace VisionApiDotNet.Mnemonic
                         ["schemaType"] = "ReferenceGetParam",
                         ["path"] = mnemonic.Path
                     };
-                    var response1 = Process(CommMethod.GET, "reference", jsonObj);
-                    var rootJson = JObject.Parse(response1.Body.JSON);
+                    var referenceResponse = Process(CommMethod.GET, "reference", jsonObj);
+                    var rootJson = JObject.Parse(referenceResponse.Body.JSON);
                     mnemonic.ReferenceStatus = rootJson["status"]?.Value<object>();
-                    if (response1.Header.ResponseStatus != 200)
+                    if (referenceResponse.Header.ResponseStatus != 200)
                     {
                         mnemonic.Reference = "";
                     }
@@ -2127,11 +2127,11 @@ namespace VisionApiDotNet.Mnemonic
                     }
                     else
                     {
-                        decimal numericValue2;
-                        if (decimal.TryParse(value, out numericValue2))
+                        decimal decimalValue;
+                        if (decimal.TryParse(value, out decimalValue))
                         {
                             // decimal
-                            workRoot[token] = numericValue2;
+                            workRoot[token] = decimalValue;
                         }
                         else if (value == "true")
                         {
@@ -2508,14 +2508,14 @@ namespace VisionApiDotNet.Mnemonic
                 jsonArray.Add(jsonObj);
             }
 
-            var jsonObj2 = new JObject
+            var unitTestsParam = new JObject
             {
                 ["schemaType"] = "VisionApiUnitTestsParam",
                 ["mode"] = "NORMAL",
                 ["targetPaths"] = jsonArray
             };
 
-            Process(CommMethod.POST, "VisionClientService", "unit_tests", jsonObj2);
+            Process(CommMethod.POST, "VisionClientService", "unit_tests", unitTestsParam);
         }
 
         private void CTButton_Click(object sender, RoutedEventArgs e)

@@ -191,15 +191,15 @@ VALUES(max(coalesce((SELECT max(id) FROM trials),0),coalesce((SELECT highest FRO
  internal void SaveProfile(string program,List<ToolSpec> tools,List<ToolChoice>? choices=null)
  {
   using var db=Open();using var tx=db.BeginTransaction();
-  using var save=Command(db,"INSERT OR REPLACE INTO profiles VALUES($p0,$p1)",program,Encode(tools));
-  save.Transaction=tx;save.ExecuteNonQuery();
+  using var saveProfile=Command(db,"INSERT OR REPLACE INTO profiles VALUES($p0,$p1)",program,Encode(tools));
+  saveProfile.Transaction=tx;saveProfile.ExecuteNonQuery();
   if(choices!=null)
   {
    // A duplicate Number throws before commit, so the profile is not saved either. Without choices,
    // stored choices stay untouched.
    var saved=choices.ToDictionary(t=>t.Number,t=>new SavedToolChoice(t.Type,t.Name,t.Alias.Trim(),t.Verdict,t.Score,t.AdditionalScores.ToList()));
-   using var save2=Command(db,"INSERT OR REPLACE INTO tool_choices VALUES($p0,$p1)",program,JsonSerializer.Serialize(saved));
-   save2.Transaction=tx;save2.ExecuteNonQuery();
+   using var saveChoices=Command(db,"INSERT OR REPLACE INTO tool_choices VALUES($p0,$p1)",program,JsonSerializer.Serialize(saved));
+   saveChoices.Transaction=tx;saveChoices.ExecuteNonQuery();
   }
   tx.Commit();
  }
