@@ -227,7 +227,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
         using var editor = Connect();
         var events = new ConcurrentQueue<VSEditEvent>();
         using var subscription = watcher.ParamAccess.EditStream.Subscribe(events.Enqueue);
-        var remote = Remote(VSDrive.SDCard, "k8.txt");
+        var remote = Remote(VSDrive.SDCard, "edits.txt");
         try
         {
             // One committed transaction of two inserts gives two events of one notification.
@@ -238,7 +238,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
             Assert.Equal(VSFileStatus.Success, editor.FileAccess.UploadFile(remote, Local(Path.Combine(fixture.ImageFolder, "image0.bmp"))));
             WaitFor(() => events.Count >= 3);
             var edits = events.ToArray();
-            Assert.Equal([("Insert", "C1"), ("Insert", "C2"), ("Upload", "D:/k8.txt")], edits.Take(3).Select(e => (e.Operation.Type, e.Operation.Target)));
+            Assert.Equal([("Insert", "C1"), ("Insert", "C2"), ("Upload", "D:/edits.txt")], edits.Take(3).Select(e => (e.Operation.Type, e.Operation.Target)));
             Assert.Equal(edits[0].Time, edits[1].Time);
             Assert.Equal(VSDrive.SDCard, edits[2].Setting.Drive);
         }
@@ -285,7 +285,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
         using var device = Connect();
         var execution = device.Execution;
         Assert.Equal([Simulator.ImageMnemonic], execution.GetSimulationImageList().Select(m => m.Value));
-        string folder = fixture.Host.Simulator.DrivePath("C", "k11")!;
+        string folder = fixture.Host.Simulator.DrivePath("C", "retest")!;
         Directory.CreateDirectory(folder);
         File.Copy(Path.Combine(fixture.ImageFolder, "image1.bmp"), Path.Combine(folder, "a.bmp"));
         var results = new ConcurrentQueue<VSResult>();
@@ -293,7 +293,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
         Assert.Equal(VSEditStatus.Success, execution.EnterRetestMode());
         try
         {
-            Assert.Equal(VSSimulationStatus.Success, execution.RunRetest(Remote(VSDrive.InternalStorage, "k11")));
+            Assert.Equal(VSSimulationStatus.Success, execution.RunRetest(Remote(VSDrive.InternalStorage, "retest")));
             WaitFor(() => !results.IsEmpty);
             Assert.Equal(130.0, results.Last().GetValue<double>(new VSMnemonic("Tool[0001].Output.Level")).Value);
         }
@@ -302,7 +302,7 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
             Assert.Equal(VSEditStatus.Success, execution.LeaveRetestMode());
             Directory.Delete(folder, true);
         }
-        Assert.Equal(VSSimulationStatus.NotAvailable, execution.RunRetest(Remote(VSDrive.InternalStorage, "k11")));
+        Assert.Equal(VSSimulationStatus.NotAvailable, execution.RunRetest(Remote(VSDrive.InternalStorage, "retest")));
     }
 
     [Fact]
@@ -345,26 +345,26 @@ public class DeviceJobsTests(VsCreatorFixture fixture)
         var files = device.FileAccess;
         string local = Path.GetTempFileName(), back = local + ".back";
         File.WriteAllText(local, "hello");
-        var source = Remote(VSDrive.InternalStorage, "k14/a.txt");
-        var copy = Remote(VSDrive.DataStorage, "k14/b.txt");
+        var source = Remote(VSDrive.InternalStorage, "files/a.txt");
+        var copy = Remote(VSDrive.DataStorage, "files/b.txt");
         try
         {
             Assert.Equal(VSFileStatus.Success, files.UploadFile(source, Local(local)));
             Assert.Equal(VSFileStatus.Success, files.CopyFile(source, copy));
             Assert.Equal(VSFileStatus.Success, files.DownloadFile(copy, Local(back)));
             Assert.Equal("hello", File.ReadAllText(back));
-            var list = files.GetFileList(Remote(VSDrive.InternalStorage, "k14"), VSSearchTarget.All);
+            var list = files.GetFileList(Remote(VSDrive.InternalStorage, "files"), VSSearchTarget.All);
             Assert.Equal(VSFileStatus.Success, list.Status);
             var entry = Assert.Single(list.Files);
-            Assert.Equal(("k14/a.txt", 5L, VSFileType.File), (entry.Path.RelativePath, entry.FileSize, entry.FileType));
+            Assert.Equal(("files/a.txt", 5L, VSFileType.File), (entry.Path.RelativePath, entry.FileSize, entry.FileType));
             Assert.Equal(VSFileStatus.Success, files.DeleteFile(source));
             Assert.Equal(VSFileStatus.NotFound, files.DeleteFile(source));
-            Assert.Empty(files.GetFileList(Remote(VSDrive.InternalStorage, "k14"), VSSearchTarget.All).Files);
+            Assert.Empty(files.GetFileList(Remote(VSDrive.InternalStorage, "files"), VSSearchTarget.All).Files);
         }
         finally
         {
-            Assert.Equal(VSFileStatus.Success, files.DeleteDirectory(Remote(VSDrive.InternalStorage, "k14")));
-            Assert.Equal(VSFileStatus.Success, files.DeleteDirectory(Remote(VSDrive.DataStorage, "k14")));
+            Assert.Equal(VSFileStatus.Success, files.DeleteDirectory(Remote(VSDrive.InternalStorage, "files")));
+            Assert.Equal(VSFileStatus.Success, files.DeleteDirectory(Remote(VSDrive.DataStorage, "files")));
             File.Delete(local);
             File.Delete(back);
         }
