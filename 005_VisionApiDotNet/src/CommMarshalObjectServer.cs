@@ -317,10 +317,10 @@ namespace VisionApiDotNet
         /// <returns>エラーコード: 詳しくはContentsCommon.DLLの戻り値を参照する.</returns>
         public int Connect(ConnectParam param)
         {
-            // The fallback is 0 when the host is faulted or the call fails.
+            // The fallback is -1 when the host is faulted or the call fails.
             return this.CallVisionEngineClient(
                 () => Comm.Connect(param),
-                0);
+                -1);
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace VisionApiDotNet
         {
             return this.CallVisionEngineClient(
                 () => Comm.Disconnect(param),
-                0);
+                -1);
         }
 
         /// <summary>
@@ -356,7 +356,7 @@ namespace VisionApiDotNet
         {
             return this.CallVisionEngineClient(
                 () => Comm.SubscribeToEvent(targetEvent),
-                0);
+                -1);
         }
 
         /// <summary>
@@ -368,7 +368,7 @@ namespace VisionApiDotNet
         {
             return this.CallVisionEngineClient(
                 () => Comm.UnsubscribeToEvent(targetEvent),
-                0);
+                -1);
         }
 
         /// <summary>

@@ -63,6 +63,18 @@ public sealed class TraceabilityTests : IDisposable
     }
 
     [Fact]
+    public void TimerMode_WritesEverySample_WhenSamplesOverlap()
+    {
+        var trace = new Traceability<int[]>(Path.Combine(dir, "fast.ndjson")) { Name = "Fast", MaxRecords = 0, Interval = TimeSpan.FromMilliseconds(1) };
+        trace.Value = new int[20000];
+        Thread.Sleep(300);
+        trace.Dispose();
+        Thread.Sleep(200);
+        var file = Path.Combine(dir, "Fast_" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".ndjson");
+        Assert.Equal(trace.Values.Count, File.ReadAllLines(file).Length);
+    }
+
+    [Fact]
     public async Task ReadHistory_FromGivenFiles_ReadsEachFileOnce_AndSkipsSamplesOutsideThePeriod()
     {
         var trace = new Traceability<int>(Path.Combine(dir, "h.ndjson")) { Name = "H" };

@@ -209,6 +209,7 @@ public class CommMarshalObjectServerTests
         Assert.Equal(-1, first.Process(FakeCommMarshalImpl.Request("interDomain://vision/0/VisionApiService/value"), out var failed));
         Assert.Null(failed);
         Assert.Equal("engine down", Assert.Single(logged).Message);
+        Assert.Equal(-1, first.Connect(null));
         first.Dispose();
         second.Dispose();
     }

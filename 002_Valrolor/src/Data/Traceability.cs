@@ -68,6 +68,9 @@ namespace Valrolor.Data
 		/// <summary>Dedicated synchronization object for access to _records.</summary>
 		private readonly object recordsSync = new object();
 
+		/// <summary>Synchronization object for the NDJSON write session, shared by timer samples and stop.</summary>
+		private readonly object sessionSync = new object();
+
 		#endregion
 
 		#region Constructor
@@ -281,21 +284,24 @@ namespace Valrolor.Data
 			_timer?.Dispose();
 			_timer = null;
 
-			try
+			lock (sessionSync)
 			{
-				_session?.Flush();
-			}
-			catch (Exception ex)
-			{
-				Logger?.LogEvent($"Erreur lors du flush de la session NDJSON ({Name}) : {ex.Message}", LogLevel.Warning);
-			}
-			finally
-			{
-				// Dispose errors are swallowed so the session reference is always reset.
-				try { _session?.Dispose(); }
-				catch { }
+				try
+				{
+					_session?.Flush();
+				}
+				catch (Exception ex)
+				{
+					Logger?.LogEvent($"Erreur lors du flush de la session NDJSON ({Name}) : {ex.Message}", LogLevel.Warning);
+				}
+				finally
+				{
+					// Dispose errors are swallowed so the session reference is always reset.
+					try { _session?.Dispose(); }
+					catch { }
 
-				_session = null;
+					_session = null;
+				}
 			}
 		}
 
@@ -346,67 +352,70 @@ namespace Valrolor.Data
 			RecordAdded?.Invoke(this, newRecord);
 			RecordAvailable?.Invoke(this, new TraceabilitySnapshot(newRecord.Timestamp, newRecord.Value));
 
-			// Rebuilt on every sample, so crossing midnight or changing Name or FilePath rotates
-			// to a new daily file.
-			string currentFile = buildFileName();
-
-			// Detect a file change against the active session path
-			if (_sessionFilePath != currentFile)
+			lock (sessionSync)
 			{
-				// The directory check runs only on rotation; its result is reused for every sample
-				// written to the same file.
-				hasAccess = CoreToolKit.IO.AccessTools.ValidateDirectory(Path.GetDirectoryName(currentFile));
-				_sessionFilePath = currentFile;
-				try
-				{
-					_session?.Flush();
-					_session?.Dispose();
-				}
-				catch (Exception ex)
-				{
-					Logger?.LogEvent($"Erreur lors de la rotation de session NDJSON ({Name}) : {ex.Message}", LogLevel.Warning);
-				}
-				finally
-				{
-					_session = null;
-				}
-			}
+				// Rebuilt on every sample, so crossing midnight or changing Name or FilePath rotates
+				// to a new daily file.
+				string currentFile = buildFileName();
 
-
-			// Prepare a new session if no active session exists
-			if (_session == null)
-			{
-				NdjsonWriteOptions options = new NdjsonWriteOptions
+				// Detect a file change against the active session path
+				if (_sessionFilePath != currentFile)
 				{
-					Indented = IndentValue,
-					ContinueOnError = false,
-					JsonSettings =Serializer.JsonSettingsProvider?.GetSettings(),
-					BufferSize = 1
-				};
-
-				_session = writer.Prepare(_sessionFilePath, options);
-			}
-
-			// Write via session, appends a single line without file rotation
-			if (hasAccess)
-			{
-				try
-				{
-					_session.Append(newRecord);
-				}
-				catch (Exception ex)
-				{
-					Logger?.LogEvent($"Erreur lors de l'écriture NDJSON ({Name}) : {ex.Message}", LogLevel.Error);
-					// The failed session is discarded; the next sample prepares a new one for the
-					// same path.
-					try { _session?.Dispose(); } catch { }
-					_session = null;
+					// The directory check runs only on rotation; its result is reused for every sample
+					// written to the same file.
+					hasAccess = CoreToolKit.IO.AccessTools.ValidateDirectory(Path.GetDirectoryName(currentFile));
+					_sessionFilePath = currentFile;
+					try
+					{
+						_session?.Flush();
+						_session?.Dispose();
+					}
+					catch (Exception ex)
+					{
+						Logger?.LogEvent($"Erreur lors de la rotation de session NDJSON ({Name}) : {ex.Message}", LogLevel.Warning);
+					}
+					finally
+					{
+						_session = null;
+					}
 				}
 
-			}
-			else
-			{
-				Logger?.LogEvent($"Impossible d'exporter l'échantillon : {Name}. Répertoire invalide : {Path.GetDirectoryName(currentFile)}", LogLevel.Error);
+
+				// Prepare a new session if no active session exists
+				if (_session == null)
+				{
+					NdjsonWriteOptions options = new NdjsonWriteOptions
+					{
+						Indented = IndentValue,
+						ContinueOnError = false,
+						JsonSettings =Serializer.JsonSettingsProvider?.GetSettings(),
+						BufferSize = 1
+					};
+
+					_session = writer.Prepare(_sessionFilePath, options);
+				}
+
+				// Write via session, appends a single line without file rotation
+				if (hasAccess)
+				{
+					try
+					{
+						_session.Append(newRecord);
+					}
+					catch (Exception ex)
+					{
+						Logger?.LogEvent($"Erreur lors de l'écriture NDJSON ({Name}) : {ex.Message}", LogLevel.Error);
+						// The failed session is discarded; the next sample prepares a new one for the
+						// same path.
+						try { _session?.Dispose(); } catch { }
+						_session = null;
+					}
+
+				}
+				else
+				{
+					Logger?.LogEvent($"Impossible d'exporter l'échantillon : {Name}. Répertoire invalide : {Path.GetDirectoryName(currentFile)}", LogLevel.Error);
+				}
 			}
 		}
 
