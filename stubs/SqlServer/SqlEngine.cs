@@ -146,7 +146,7 @@ public sealed partial class SqlEngine : IDisposable
         if ((m = LoginStatement().Match(statement)).Success)
         {
             var login = Name(m, "name");
-            var password = m.Groups["param"].Success ? Convert.ToString(Value(parameters, m.Groups["param"].Value)) : m.Groups["literal"].Value.Replace("''", "'");
+            var password = m.Groups["literal"].Value.Replace("''", "'");
             var exists = Scalar("SELECT 1 FROM server_principals WHERE name = @n", ("@n", login)) != null;
             if (m.Groups["verb"].Value.Equals("CREATE", StringComparison.OrdinalIgnoreCase))
             {
@@ -324,7 +324,7 @@ public sealed partial class SqlEngine : IDisposable
     [GeneratedRegex(@"^MERGE\s+INTO\s+(?<table>.+?)\s+AS\s+target\s+USING\s+\(\s*SELECT\s+(?<param>@\w+)\s+AS\s+(?<key>\[(?:[^\]]|\]\])+\])\s*\)\s+AS\s+source\s+ON\s+target\.\k<key>\s*=\s*source\.\k<key>\s+WHEN\s+MATCHED\s+THEN\s+UPDATE\s+SET\s+(?<set>.+?)\s+WHEN\s+NOT\s+MATCHED\s+THEN\s+INSERT\s*\((?<cols>.+?)\)\s*VALUES\s*\((?<vals>.+?)\)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex MergeStatement();
 
-    [GeneratedRegex(@"^(?<verb>CREATE|ALTER)\s+LOGIN\s+(?<name>\[(?:[^\]]|\]\])+\]|\w+)\s+WITH\s+PASSWORD\s*=\s*(?:(?<param>@\w+)|'(?<literal>(?:[^']|'')*)')$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(?<verb>CREATE|ALTER)\s+LOGIN\s+(?<name>\[(?:[^\]]|\]\])+\]|\w+)\s+WITH\s+PASSWORD\s*=\s*'(?<literal>(?:[^']|'')*)'$", RegexOptions.IgnoreCase)]
     private static partial Regex LoginStatement();
 
     [GeneratedRegex(@"^DROP\s+(?<kind>LOGIN|USER)\s+(?<ifexists>IF\s+EXISTS\s+)?(?<name>\[(?:[^\]]|\]\])+\]|\w+)$", RegexOptions.IgnoreCase)]

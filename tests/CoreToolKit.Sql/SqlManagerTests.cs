@@ -95,6 +95,11 @@ public sealed class SqlManagerTests : IDisposable
         Assert.False(manager.IsConnected);
         await Assert.ThrowsAsync<SqlException>(() => manager.ConnectOrThrowAsync());
         await Assert.ThrowsAsync<InvalidOperationException>(() => manager.ExecuteInTransactionAsync((c, t, ct) => Task.CompletedTask));
+        // Account changes report failure when nothing could run.
+        Assert.False(await manager.CreateLoginAndUserAsync("bob", "S3cret!", "shop"));
+        Assert.False(await manager.ChangeUserPasswordAsync("bob", "x"));
+        Assert.False(await manager.DeleteUserAsync("bob"));
+        Assert.False(await manager.UpdateUserRoleAsync("bob", "shop", "db_datawriter"));
     }
 
     [Fact]

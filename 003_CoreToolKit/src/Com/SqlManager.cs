@@ -627,7 +627,7 @@ namespace CoreToolKit.Com
                 // Créer le compte SQL
                 string createLoginSql = "IF NOT EXISTS (SELECT 1 FROM sys.server_principals WHERE name = @LoginName) " +
                                "BEGIN " +
-                               "CREATE LOGIN [" + EscapeIdentifier(loginName) + "] WITH PASSWORD = @Password; " +
+                               "CREATE LOGIN [" + EscapeIdentifier(loginName) + "] WITH PASSWORD = '" + EscapeLiteral(password) + "'; " +
                                "END";
 
                 if (_sqlConnection != null && _sqlConnection.State == ConnectionState.Open)
@@ -637,7 +637,6 @@ namespace CoreToolKit.Com
                         // The existence check takes the name as a parameter, while CREATE LOGIN
                         // takes it as a bracketed identifier.
                         command.Parameters.AddWithValue("@LoginName", loginName);
-                        command.Parameters.AddWithValue("@Password", password);
                         await command.ExecuteNonQueryAsync();
                     }
 
@@ -657,8 +656,10 @@ namespace CoreToolKit.Com
                         command.Parameters.AddWithValue("@LoginName", loginName);
                         await command.ExecuteNonQueryAsync();
                     }
+                    return true;
                 }
-                return true;
+                // Fail -->
+                throw new InvalidOperationException("Pas de connexion disponible.");
             }
             catch (Exception ex) { _exceptionLogger.LogException(ex); return false; }
         }
@@ -681,8 +682,10 @@ namespace CoreToolKit.Com
                     {
                         await command.ExecuteNonQueryAsync();
                     }
+                    return true;
                 }
-                return true;
+                // Fail -->
+                throw new InvalidOperationException("Pas de connexion disponible.");
             }
             catch (Exception ex) { _exceptionLogger.LogException(ex); return false; }
         }
@@ -703,8 +706,10 @@ namespace CoreToolKit.Com
                     {
                         await command.ExecuteNonQueryAsync();
                     }
+                    return true;
                 }
-                return true;
+                // Fail -->
+                throw new InvalidOperationException("Pas de connexion disponible.");
             }
             catch (Exception ex) { _exceptionLogger.LogException(ex); return false; }
         }
@@ -727,8 +732,10 @@ namespace CoreToolKit.Com
                     {
                         await command.ExecuteNonQueryAsync();
                     }
+                    return true;
                 }
-                return true;
+                // Fail -->
+                throw new InvalidOperationException("Pas de connexion disponible.");
             }
             catch (Exception ex) { _exceptionLogger.LogException(ex); return false; }
         }
