@@ -1,3 +1,5 @@
+using System.Runtime.Serialization;
+using CoreToolKit.IO;
 using CoreToolKit.UsersManagement;
 using CoreToolKit.Utilities;
 using static CoreToolKit.UsersManagement.ManageUsers;
@@ -22,6 +24,8 @@ public class UsersTests
         users.AddUser("bob", new UserInfos { Password = "short" });
         Assert.Equal(Status.PasswordDenied, users.UserStatus);
         Assert.Equal(EnumPasswordCheck.TooShort, users.ResultCheckPassword);
+        users.AddUser("carol", new UserInfos { Password = Password }, null); // null rules: those applied before
+        Assert.Equal(Status.IsAdded, users.UserStatus);
         users.AddGroup("ops", new GroupSettings { Privileges = new List<string> { "write" } });
         Assert.True(File.Exists(Path.Combine(dir.Path, "Bin", "AppData_U.bin")));
 
@@ -95,6 +99,57 @@ public class UsersTests
         users.UserChanged += (_, _) => changes++;
         users.AddUser("bob", new UserInfos { Password = Password });
         Assert.Equal(1, changes); // forwarded once, although the import initialised the store again
+    }
+
+    [Fact] // a store that can't be read stops the start instead of being overwritten
+    public void FileMode_UnreadableStoreIsNotOverwritten()
+    {
+        using var dir = new TempDir();
+        var (key, iv) = Keys();
+        var (otherKey, otherIv) = Keys();
+        new ManageUsers(dir.Path, key, iv).AddUser("alice", new UserInfos { Password = Password });
+        Assert.ThrowsAny<Exception>(() => new ManageUsers(dir.Path, otherKey, otherIv));
+        Assert.True(new ManageUsers(dir.Path, key, iv).Connect("alice", Password));
+    }
+
+    [Fact] // import keeps the store when the archive lacks a file or was made with another key
+    public void Import_IncompleteOrForeignArchiveKeepsTheStore()
+    {
+        using var dir = new TempDir();
+        var (key, iv) = Keys();
+        var (otherKey, otherIv) = Keys();
+        string store = dir.Sub("store"), partial = dir.Sub("partial"), foreign = dir.Sub("foreign");
+        var users = new ManageUsers(store, key, iv);
+        users.AddUser("alice", new UserInfos { Password = Password });
+        File.Copy(Path.Combine(store, "Bin", "AppData_U.bin"), Path.Combine(partial, "File1"));
+        Zip.ZipFolderWithPassword(partial, Path.Combine(dir.Path, "partial.zip"), "zip!pw");
+        Assert.Equal(ResultImportExportData.Fail, users.ImportUserData(Path.Combine(dir.Path, "partial.zip"), "zip!pw"));
+        new ManageUsers(dir.Sub("other"), otherKey, otherIv).ExportUserData(foreign, "zip!pw");
+        Assert.Equal(ResultImportExportData.Fail, users.ImportUserData(Path.Combine(foreign, "Export_UserData.zip"), "zip!pw"));
+        Assert.True(new ManageUsers(store, key, iv).Connect("alice", Password));
+    }
+
+    [Fact] // access lists: restored objects take items, the owner's dereference event removes them
+    public void AccessLists_RestoredObjectsAndDereferenceEvent()
+    {
+        using var dir = new TempDir();
+        var (key, iv) = Keys();
+        new ManageUsers(dir.Path, key, iv).AddGroup("ops", new GroupSettings());
+        var group = Assert.Single(new ManageUsers(dir.Path, key, iv).GroupsList).Infos;
+        var dcs = new DataContractSerializer(typeof(UserInfos));
+        using var ms = new MemoryStream();
+        dcs.WriteObject(ms, new UserInfos());
+        ms.Position = 0;
+        var user = (UserInfos)dcs.ReadObject(ms)!;
+        EventHandler? gone = null;
+        group.AddAccessDenied("screen", ref gone);
+        user.AddAccessDenied("screen", ref gone);
+        user.AddAccessAuthorized("report", ref gone);
+        Assert.Single(user.AccessAuthorized);
+        gone!(null, EventArgs.Empty);
+        Assert.Empty(group.AccessDenied);
+        Assert.Empty(user.AccessDenied);
+        Assert.Empty(user.AccessAuthorized);
     }
 
     [Fact] // DataContract mode with host-held data

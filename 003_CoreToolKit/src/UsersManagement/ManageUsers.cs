@@ -39,7 +39,7 @@ namespace CoreToolKit.UsersManagement
             [NonSerialized]
             private List<object> lAccessDenied = new List<object>();
             public List<object> AccessDenied { get => lAccessDenied; }
-            public void AddAccessDenied(object Item, System.EventHandler ObjDereferenceEvent)
+            public void AddAccessDenied(object Item, ref System.EventHandler ObjDereferenceEvent)
             {
                 //Souscription descendante à l'évènement ObjDereferenceEvent
                 ObjDereferenceEvent += new System.EventHandler((object s, System.EventArgs e) =>
@@ -53,6 +53,9 @@ namespace CoreToolKit.UsersManagement
             {
                 lAccessDenied.Remove(Item);
             }
+            // Les initialiseurs ne s'exécutent pas à la désérialisation
+            [OnDeserialized]
+            private void OnDeserialized(StreamingContext Context) => lAccessDenied = new List<object>();
 
         }
 
@@ -238,13 +241,13 @@ namespace CoreToolKit.UsersManagement
                     // On vérifie l'existence d'un fichier spécifique.
                     // Si o on tente de le charger en utilisant les paramètres utilisateur ( clé de cryptage et IV )
                     if (File.Exists(UsersDataFile))
-                        this.Users = (Dictionary<string, UserInfos>)Debinarise(this.UsersDataFile, this.PrivateKey, this.PrivateIV);
+                        this.Users = (Dictionary<string, UserInfos>)Debinarise(this.UsersDataFile, this.PrivateKey, this.PrivateIV) ?? throw new SerializationException(ErrMessDebinarise);
 
                     if (File.Exists(UsersGroupsDataFile))
-                        this.UsersGroups = (Dictionary<string, GroupSettings>)Debinarise(this.UsersGroupsDataFile, this.PrivateKey, this.PrivateIV);
+                        this.UsersGroups = (Dictionary<string, GroupSettings>)Debinarise(this.UsersGroupsDataFile, this.PrivateKey, this.PrivateIV) ?? throw new SerializationException(ErrMessDebinarise);
 
                     if (File.Exists(PasswordRulesDataFile))
-                        this.MyRulesPassword = (PasswordRules)Debinarise(this.PasswordRulesDataFile, this.PrivateKey, this.PrivateIV);
+                        this.MyRulesPassword = (PasswordRules)Debinarise(this.PasswordRulesDataFile, this.PrivateKey, this.PrivateIV) ?? throw new SerializationException(ErrMessDebinarise);
                 }
                 //Si non, on créé tous simplement le dossier
                 else
@@ -261,19 +264,20 @@ namespace CoreToolKit.UsersManagement
                     //On demande les données privée au propriétaire de la store data
                     DataToRestore?.Invoke(TypeOfData.User, out Data);
                     if (!string.IsNullOrEmpty(Data))
-                        this.Users = (Dictionary<string, UserInfos>)DebinariseString(Data, this.PrivateKey, this.PrivateIV);
+                        this.Users = (Dictionary<string, UserInfos>)DebinariseString(Data, this.PrivateKey, this.PrivateIV) ?? throw new SerializationException(ErrMessDebinarise);
 
                     DataToRestore?.Invoke(TypeOfData.Group, out DataG);
                     if (!string.IsNullOrEmpty(DataG))
-                        this.UsersGroups = (Dictionary<string, GroupSettings>)DebinariseString(DataG, this.PrivateKey, this.PrivateIV);
+                        this.UsersGroups = (Dictionary<string, GroupSettings>)DebinariseString(DataG, this.PrivateKey, this.PrivateIV) ?? throw new SerializationException(ErrMessDebinarise);
 
                     DataToRestore?.Invoke(TypeOfData.PasswordRules, out DataP);
                     if (!string.IsNullOrEmpty(DataP))
-                        MyRulesPassword = (PasswordRules)DebinariseString(DataP, PrivateKey, PrivateIV);
+                        MyRulesPassword = (PasswordRules)DebinariseString(DataP, PrivateKey, PrivateIV) ?? throw new SerializationException(ErrMessDebinarise);
                 }
                 catch (Exception ex)
                 {
                     _exceptionLogger.LogException(ex);
+                    throw;
                 }
 
         }
@@ -326,8 +330,8 @@ namespace CoreToolKit.UsersManagement
                         : Utilities.Encryption.CryptString(UI.Password, this.PrivateKey, this.PrivateIV);
                 UI.mDateOfCreation = DateTime.Now;
                 UI.mPasswordChange = DateTime.Now;
-                UI.mMustChange = Rules.User_MustChanged;
-                UI.mOccurenceChange = Rules.OccurPasswordChange;
+                UI.mMustChange = (Rules ?? this.MyRulesPassword).User_MustChanged;
+                UI.mOccurenceChange = (Rules ?? this.MyRulesPassword).OccurPasswordChange;
                 UI.OwningGroups = UsersGroups;
                 // ajout de l'utilisateur
                 Users.Add(Id, UI);
@@ -1014,6 +1018,10 @@ namespace CoreToolKit.UsersManagement
             //On peut sauvegarder les documents
             //On décrypte le fichier binaire
             CoreToolKit.IO.Zip.UnzipFolderWithPassword(Source, FTD, Password);
+            // Les données existantes ne sont remplacées que si l'archive contient trois fichiers lisibles
+            foreach (string F in new[] { "File1", "File2", "File3" })
+                if (!System.IO.File.Exists(FTD + F) || Debinarise(FTD + F, this.PrivateKey, this.PrivateIV) == null)
+                    return ResultImportExportData.Fail;
 
             if (System.IO.File.Exists(this.UsersDataFile))
                 System.IO.File.Delete(UsersDataFile);
@@ -1449,7 +1457,7 @@ namespace CoreToolKit.UsersManagement
             }
 
             public List<object> AccessDenied { get => lAccessDenied; }
-            public void AddAccessDenied(object Item, System.EventHandler ObjDereferenceEvent)
+            public void AddAccessDenied(object Item, ref System.EventHandler ObjDereferenceEvent)
             {
                 //Souscription descendante à l'évènement ObjDereferenceEvent
                 ObjDereferenceEvent += new System.EventHandler((object s, System.EventArgs e) =>
@@ -1466,7 +1474,7 @@ namespace CoreToolKit.UsersManagement
 
             public List<object> AccessAuthorized { get => lAccessAuthorized; }
             public bool NeverDisconnectUser { get; set; }           // L'utilisateur n'est jamais déconnecté automatiquement
-            public void AddAccessAuthorized(object Item, System.EventHandler ObjDereferenceEvent)
+            public void AddAccessAuthorized(object Item, ref System.EventHandler ObjDereferenceEvent)
             {
                 //Souscription descendante à l'évènement ObjDereferenceEvent
                 ObjDereferenceEvent += new System.EventHandler((object s, System.EventArgs e) =>
@@ -1542,6 +1550,13 @@ namespace CoreToolKit.UsersManagement
             private List<object> lAccessDenied = new List<object>();
             [NonSerialized]
             private List<object> lAccessAuthorized = new List<object>();
+            // Les initialiseurs ne s'exécutent pas à la désérialisation
+            [OnDeserialized]
+            private void OnDeserialized(StreamingContext Context)
+            {
+                lAccessDenied = new List<object>();
+                lAccessAuthorized = new List<object>();
+            }
 
             public TimeSpan TimeBeforeDisconnect { get; set; } = new TimeSpan(0, 10, 0);   // Délai avant déconnexion automatique
 
