@@ -93,6 +93,24 @@ public class UtilitiesTests
         Assert.False(ticks.Wait(600));
     }
 
+    [Fact] // timer: Start right after Abort runs again, also while the aborted run is still in its Tick
+    public void Timer_StartsAgainRightAfterAbort()
+    {
+        var timer = new Timer { Interval = TimeSpan.FromMilliseconds(1000) };
+        using var ticks = new SemaphoreSlim(0);
+        int count = 0;
+        timer.Tick += () => { if (++count == 1) { timer.Abort(); } ticks.Release(); Thread.Sleep(300); };
+        timer.Start();
+        Thread.Sleep(50);
+        timer.Abort();
+        timer.Start();
+        Assert.True(ticks.Wait(5000), "Start right after Abort runs again");
+        timer.Start();
+        Thread.Sleep(500); // the first run ends while the new one waits
+        timer.Abort();
+        Assert.False(ticks.Wait(1500), "Abort still stops the new run");
+    }
+
     [Fact] // checks
     public void Check_NumbersEmailsAndDirectories()
     {

@@ -40,13 +40,17 @@ namespace CoreToolKit.Utilities
         /// <summary>Démarre le timer</summary>
         public void Start()
         {
-            if (IsRunning) { return; }
+            // A cancelled source means the old run was aborted and is only leaving its wait.
+            if (IsRunning && TokenAbort?.IsCancellationRequested == false) { return; }
 
             _stopwatch.Restart();
 
             // Cancels any previous run loop before a fresh token source replaces it.
             Abort();
-            TokenAbort = new CancellationTokenSource();
+            CancellationTokenSource tokenAbort = new CancellationTokenSource();
+            CancellationToken token = tokenAbort.Token;
+            // Under the lock, so a finishing earlier run sees either its own source or this one.
+            lock (lockIsRunning) { TokenAbort = tokenAbort; }
             // An Abort that comes before the run loop has started must still cancel this run.
             _isDisposed = false;
             ActiveTimers?.Add(this);
@@ -54,7 +58,7 @@ namespace CoreToolKit.Utilities
 #pragma warning disable CS4014
             // Start has already restarted the stopwatch, so the first wait counts from here. Later
             // perpetual rounds restart it from zero.
-            _ = Task.Run(() => { RunTimer(TokenAbort.Token); });
+            _ = Task.Run(() => { RunTimer(token, tokenAbort); });
 #pragma warning restore CS4014
         }
 
@@ -88,7 +92,7 @@ namespace CoreToolKit.Utilities
         }
 
 
-        private void RunTimer(CancellationToken token)
+        private void RunTimer(CancellationToken token, CancellationTokenSource tokenAbort)
         {
             _isDisposed = false;
 
@@ -113,7 +117,8 @@ namespace CoreToolKit.Utilities
                 }
 
                 // Nouvelle Tick
-                _stopwatch.Stop();
+                // Once a newer Start has replaced this run's source, the stopwatch is the new run's.
+                lock (lockIsRunning) { if (TokenAbort != tokenAbort) { break; } _stopwatch.Stop(); }
                 // A cancelled wait falls through to here, but this check keeps Tick from firing.
                 if (!token.IsCancellationRequested) { Tick?.Invoke(); }
                 IsRunning = false;
@@ -127,15 +132,20 @@ namespace CoreToolKit.Utilities
             {
                 try
                 {
-                    TokenAbort?.Cancel();
-                    TokenAbort?.Dispose();
+                    tokenAbort.Cancel();
+                    tokenAbort.Dispose();
                 }
                 catch { }
             }
-            IsRunning = false;
-            // After this, Abort does nothing until a new run starts.
-            _isDisposed = true;
-            ActiveTimers?.Remove(this);
+            lock (lockIsRunning)
+            {
+                // A newer Start owns the shared state once it has replaced this run's source.
+                if (TokenAbort != tokenAbort) { return; }
+                IsRunning = false;
+                // After this, Abort does nothing until a new run starts.
+                _isDisposed = true;
+                ActiveTimers?.Remove(this);
+            }
         }
 
     }
