@@ -188,4 +188,26 @@ public sealed class TransferServiceTests : IDisposable
             ftpd.WaitForExit();
         }
     }
+
+    private sealed class NoRenameClient : IFileTransferClient
+    {
+        public bool Deleted;
+        public bool IsConnected => true;
+        public Task ConnectAsync(CancellationToken ct) => Task.CompletedTask;
+        public Task UploadAsync(string localPath, string remotePath, CancellationToken ct) => Task.CompletedTask;
+        public Task DownloadAsync(string remotePath, string localPath, CancellationToken ct) => Task.CompletedTask;
+        public Task DeleteAsync(string remotePath, CancellationToken ct) { Deleted = true; return Task.CompletedTask; }
+        public Task<bool> ExistsAsync(string remotePath, CancellationToken ct) => Task.FromResult(true);
+        public Task EnsureDirectoryAsync(string remoteDirectory, CancellationToken ct) => Task.CompletedTask;
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task RenameOnClientWithoutRenameKeepsTheDestination()
+    {
+        var client = new NoRenameClient();
+        var request = new RenameRequest { RemoteSourcePath = "a.tmp", RemoteDestinationPath = "a.txt" };
+        await Assert.ThrowsAsync<NotSupportedException>(() => request.ExecuteAsync(client, null!, CancellationToken.None));
+        Assert.False(client.Deleted);
+    }
 }

@@ -32,14 +32,13 @@ namespace CoreToolKit.Com.NetFtp.Requests
             // A null client throws before anything on the server is touched.
             if (client == null) throw new ArgumentNullException(nameof(client));
             logger?.Info($"[{Id}] Renommage {RemoteSourcePath} -> {RemoteDestinationPath}");
-            // An existing destination is deleted first, so the rename replaces it.
-            if ((await client.ExistsAsync(RemoteDestinationPath, ct).ConfigureAwait(false)))
-                await client.DeleteAsync(RemoteDestinationPath, ct).ConfigureAwait(false);
-
             // Only clients that implement IRenameCapable can rename; any other client gets
-            // NotSupportedException.
+            // NotSupportedException, before anything on the server is deleted.
             if (client is IRenameCapable renameable)
             {
+                // An existing destination is deleted first, so the rename replaces it.
+                if ((await client.ExistsAsync(RemoteDestinationPath, ct).ConfigureAwait(false)))
+                    await client.DeleteAsync(RemoteDestinationPath, ct).ConfigureAwait(false);
                 await renameable.RenameAsync(RemoteSourcePath, RemoteDestinationPath, ct).ConfigureAwait(false);
             }
             else
